@@ -1,0 +1,11 @@
+namespace MCP
+{
+    public enum ChatbotActionType
+    {
+        HelloWorld,
+        GetData,
+        MoveElement,
+        ClashDetection,
+        ExecutePluginCommand,
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Cymevio.Core.Api
+{
+    public static class CymevioLogger
+    {
+        public static Action<string> WriteLog { get; set; } = _ => { };
+    }
+}

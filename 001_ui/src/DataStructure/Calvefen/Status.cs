@@ -1,0 +1,12 @@
+namespace DataStructure.Calvefen
+{
+    public enum Status
+    {
+        Approved,
+        Resolved,
+        UnResolved,
+        Deleted,
+        NewClash,
+        Manual
+    }
+}

@@ -1,0 +1,21 @@
+using RevitPlugin_Solvivo_rest.UI.ViewModels;
+using RevitPlugin_Solvivo_rest.UI.Services;
+using System.Windows.Controls;
+using RevitPlugin_Solvivo_rest.UI.Views;
+
+namespace RevitPlugin_Solvivo_rest.UI.Views
+{
+    public partial class ProfileOverviewView : UserControl
+    {
+        private readonly ProfileOverviewViewModel _viewModel;
+
+        public ProfileOverviewView(string token, ApiService apiService)
+        {
+            InitializeComponent();
+            _viewModel = new ProfileOverviewViewModel(token, apiService);
+            DataContext = _viewModel;
+
+            this.Loaded += async (s, e) => await _viewModel.LoadData();
+        }
+    }
+}

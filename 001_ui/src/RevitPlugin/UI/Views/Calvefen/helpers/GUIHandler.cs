@@ -1,0 +1,8 @@
+namespace RevitPlugin.UI.Views.Samroc.helpers
+{
+    public enum ResolutionStrategy
+    {
+        Move,
+        Bend
+    };
+}

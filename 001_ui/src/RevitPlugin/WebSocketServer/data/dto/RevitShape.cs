@@ -1,0 +1,8 @@
+namespace RevitPlugin_Solvivo_rest.data.dto
+{
+    public enum RevitShape
+    {
+        cuboid,
+        cylinder
+    }
+}

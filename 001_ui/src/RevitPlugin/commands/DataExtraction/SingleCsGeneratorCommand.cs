@@ -1,0 +1,4 @@
+namespace RevitPlugin.commands.DataExtraction
+{
+    public enum Shape { Cylinder, Rectangular, PointBasedObject }
+}

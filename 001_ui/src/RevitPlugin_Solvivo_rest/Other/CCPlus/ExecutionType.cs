@@ -1,0 +1,8 @@
+namespace Run
+{
+    public enum ExecutionType
+    {
+        Async, 
+        BendAsync, 
+    }
+}

@@ -1,0 +1,10 @@
+namespace SyraVio.UI.Views.SyraVio
+{
+    public enum ClashStatus
+    {
+        Active,
+        Reviewed,
+        Verified,
+        Completed
+    }
+}

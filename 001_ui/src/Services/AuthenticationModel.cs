@@ -1,0 +1,10 @@
+namespace Services
+{
+    public enum AuthenticationStatus
+    {
+        Pending,
+        Authenticated,
+        Expired,
+        Error
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace RevitPlugin.UI.Views.Samroc.EventHandlers
+{
+    public class CymevioStartEventArgs : System.EventArgs
+    {
+    }
+}
