@@ -1,0 +1,2 @@
+// Stand-in for the Revit API (RevitAPI/RevitAPIUI): not Revit.
+namespace Autodesk.Revit.DB { public class Document { } }
