@@ -1,0 +1,79 @@
+// Stand-in for the Revit API (RevitAPI.dll), transactions and edits: not Revit. Transactions
+// and groups are recorded in Document.Journal; a roll-back is recorded but undoes nothing.
+using System;
+using System.Collections.Generic;
+
+namespace Autodesk.Revit.DB
+{
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
+
+    public abstract class TransactionBase : IDisposable
+    {
+        readonly Document _document;
+        readonly string _kind;
+        TransactionStatus _status = TransactionStatus.Uninitialized;
+
+        protected TransactionBase(Document document, string name, string kind) { _document = document; Name = name; _kind = kind; }
+
+        public string Name { get; set; }
+        public string GetName() => Name;
+        public void SetName(string name) => Name = name;
+        public TransactionStatus GetStatus() => _status;
+        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
+        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
+        public bool IsValidObject => true;
+
+        public TransactionStatus Start()
+        {
+            if (_status == TransactionStatus.Started)
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException(_kind + " '" + Name + "' has already started.");
+            _document.OpenTransactions++;
+            _document.Record(_kind + " '" + Name + "' started");
+            return _status = TransactionStatus.Started;
+        }
+
+        public TransactionStatus Start(string name) { Name = name; return Start(); }
+        public TransactionStatus Commit() => End(TransactionStatus.Committed, "committed");
+        public TransactionStatus RollBack() => End(TransactionStatus.RolledBack, "rolled back");
+
+        protected TransactionStatus End(TransactionStatus status, string what)
+        {
+            if (_status != TransactionStatus.Started)
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException(_kind + " '" + Name + "' has not started.");
+            _document.OpenTransactions--;
+            _document.Record(_kind + " '" + Name + "' " + what);
+            return _status = status;
+        }
+
+        public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
+    }
+
+    public class Transaction : TransactionBase
+    {
+        public Transaction(Document document) : base(document, "", "Transaction") { }
+        public Transaction(Document document, string name) : base(document, name, "Transaction") { }
+    }
+
+    public class TransactionGroup : TransactionBase
+    {
+        public TransactionGroup(Document document) : base(document, "", "Group") { }
+        public TransactionGroup(Document document, string name) : base(document, name, "Group") { }
+        public TransactionStatus Assimilate() => End(TransactionStatus.Committed, "assimilated");
+    }
+
+    public static class ElementTransformUtils
+    {
+        public static void MoveElement(Document document, ElementId elementId, XYZ translation)
+        {
+            Element element = document.GetElement(elementId)
+                ?? throw new Autodesk.Revit.Exceptions.ArgumentException("No element " + elementId + " in the document.");
+            element.MoveBy(translation);
+            document.Record("Moved " + elementId + " by " + translation);
+        }
+
+        public static void MoveElements(Document document, ICollection<ElementId> elementIds, XYZ translation)
+        {
+            foreach (ElementId id in elementIds) MoveElement(document, id, translation);
+        }
+    }
+}

@@ -1,2 +1,0 @@
-// Stand-in for the Revit API (RevitAPI/RevitAPIUI): not Revit.
-namespace Autodesk.Revit.DB { public class Document { } }
