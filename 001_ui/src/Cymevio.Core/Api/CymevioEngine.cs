@@ -5,7 +5,6 @@ using Cymevio.Core.Geometry;
 using Cymevio.Core.SpatialIndex;
 using DataStructure.Calvefen;
 using MCP;
-using RevitPlugin.UI.Views.Samroc.models;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

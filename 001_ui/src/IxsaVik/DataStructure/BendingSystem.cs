@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 
 using Run;
-using Autodesk.Revit.UI;
-using Autodesk.Revit.DB;
 
 using MessageBox = System.Windows.Forms.MessageBox;
 

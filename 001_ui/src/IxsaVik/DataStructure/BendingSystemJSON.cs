@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Run;
-using Autodesk.Revit.UI;
-using Autodesk.Revit.DB;
 
 using MessageBox = System.Windows.Forms.MessageBox;
 

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 using Run;
 using Newtonsoft.Json;
-using Autodesk.Revit.UI;
-using Autodesk.Revit.DB;
 
 using MessageBox = System.Windows.Forms.MessageBox;
 

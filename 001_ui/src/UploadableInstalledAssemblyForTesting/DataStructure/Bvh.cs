@@ -1,10 +1,8 @@
-using Autodesk.Revit.DB;
 using Run;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using g3;
-using Autodesk.Revit.DB.Visual;
 
 namespace DataStructure
 {

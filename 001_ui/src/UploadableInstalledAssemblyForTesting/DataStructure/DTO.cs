@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Autodesk.Revit.DB;
 using g3;
 
 namespace DataStructure

@@ -26,6 +26,7 @@ using Cymevio.Core.Api;
 using Cymevio.Core.DTO;
 using Cymevio.Core.SpatialIndex;
 using Cymevio.Core.Geometry;
+using BoundingBox = Cymevio.Core.Geometry.BoundingBox;
 using DataStructure.Calvefen;
 using NetTopologySuite.Geometries;
 using RevitPlugin.Features;

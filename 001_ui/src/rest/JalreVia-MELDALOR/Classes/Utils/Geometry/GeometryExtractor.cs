@@ -7,6 +7,7 @@ using System.Linq;
 
 namespace Run.CymevioRevit
 {
+    using BoundingBox = Cymevio.Core.Geometry.BoundingBox;
     public static class GeometryExtractor
     {
         private const double MmPerFoot = 304.8;
