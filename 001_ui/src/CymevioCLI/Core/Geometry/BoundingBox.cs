@@ -31,14 +31,16 @@ namespace Cymevio.Core.Geometry
         }
 
         /// <summary>
-        /// True if the two boxes overlap or lie within <paramref name="tolerance"/> of each other on every axis.
+        /// True if the two boxes overlap by more than <paramref name="tolerance"/> on every axis.
+        /// Boxes that only touch, or overlap within the tolerance, do not intersect: this is how
+        /// ClashDetection ignores the last 0.1 mm of contact (ConservativeContactEpsilonMm).
         /// </summary>
         public bool Intersects(BoundingBox other, double tolerance)
         {
             if (other == null) return false;
-            return Max.X + tolerance >= other.Min.X && Min.X - tolerance <= other.Max.X &&
-                   Max.Y + tolerance >= other.Min.Y && Min.Y - tolerance <= other.Max.Y &&
-                   Max.Z + tolerance >= other.Min.Z && Min.Z - tolerance <= other.Max.Z;
+            return Max.X - tolerance > other.Min.X && Min.X + tolerance < other.Max.X &&
+                   Max.Y - tolerance > other.Min.Y && Min.Y + tolerance < other.Max.Y &&
+                   Max.Z - tolerance > other.Min.Z && Min.Z + tolerance < other.Max.Z;
         }
 
         /// <summary>

@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using Cymevio.Core.Api;
+using Cymevio.Core.Detection;
+using Xunit;
+
+namespace Solvivo.Tests.Cymevio
+{
+    /// <summary>
+    /// Rules the clash jobs rest on. CymevioEngine is a singleton: these tests share one class so they never run in parallel.
+    /// </summary>
+    public class CymevioEngineTests
+    {
+        // Box A = [0,100]^3 mm; boxes B below overlap it along X by 100 - x0 mm.
+        private static ElementData A(params string[] connected) => BoxElement.Create("A", 0, 0, 0, 100, 100, 100, connected);
+        private static ElementData B(double x0, params string[] connected) => BoxElement.Create("B", x0, 20, 10, x0 + 100, 80, 90, connected);
+
+        private static CymevioEngine NewEngine(params ElementData[] elements)
+        {
+            CymevioEngine.ResetCymevioEngine();
+            var engine = CymevioEngine.GetInstance(0, _ => null);
+            engine.ElementCreated(new List<ElementData>(elements));
+            return engine;
+        }
+
+        private static List<(string, string)> Clashes(CymevioEngine engine, double severityMm = 0) =>
+            engine.ClashList(severityMm, _ => true, _ => true);
+
+        [Fact]
+        public void OverlappingElementsClashWithTheComputedSeverityAndAreNotListedAboveIt()
+        {
+            ElementData a = A(), b = B(50);
+            Assert.True(ClashDetection.ComputeClash(a.TriangleList, b.TriangleList, a.Faces, b.Faces,
+                a.BoundingBox, b.BoundingBox, 0, a.ElementCategory, b.ElementCategory, out double depth));
+            var engine = NewEngine(a, b);
+
+            Assert.Equal(new[] { ("A", "B") }, Clashes(engine, 50));
+            Assert.Equal(50, engine.GetSeverity("A", "B"));
+            Assert.Equal(System.Math.Ceiling(depth), engine.GetSeverity("A", "B"));
+            Assert.Empty(Clashes(engine, 51));
+        }
+
+        [Fact]
+        public void TouchingAndConnectedElementsDoNotClash()
+        {
+            Assert.Empty(Clashes(NewEngine(A(), B(100))));
+            Assert.Empty(Clashes(NewEngine(A("B"), B(50, "A"))));
+        }
+
+        [Fact]
+        public void UpdatedOrDeletedElementChangesTheNextClashList()
+        {
+            var engine = NewEngine(A(), B(50));
+            Assert.Single(Clashes(engine));
+
+            engine.ElementUpdated(new List<ElementData> { B(300) });
+            Assert.Empty(Clashes(engine));
+
+            engine.ElementUpdated(new List<ElementData> { B(90) });
+            Assert.Equal(new[] { ("A", "B") }, Clashes(engine));
+
+            engine.ElementDeleted(new List<string> { "B" });
+            Assert.Empty(Clashes(engine));
+        }
+    }
+}
