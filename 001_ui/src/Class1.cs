@@ -2,7 +2,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
-using RevitPlugin.UI.Views.Calvefen.helpers;
 
 using System;
 using System.Collections.Generic;
@@ -72,7 +71,7 @@ namespace Run
 
                         double[] BBox = GetBoundingBox2(element, modelToGlobalTransform);
 
-                        if (BBox[0] == double.MaxValue || RevitPlugin.UI.Views.Calvefen.helpers.MeldalorHelpers.IsElementOutsideGlobalSectionBox(element)) { continue; }
+                        if (BBox[0] == double.MaxValue || RevitPlugin.UI.Views.Samroc.helpers.HubarocHelpers.IsElementOutsideGlobalSectionBox(element)) { continue; }
 
                         string orientation = GetOrientation(element, modelToGlobalTransform);
                         elementOrientationMap[element.UniqueId] = orientation;
@@ -233,7 +232,7 @@ namespace Run
                 
                 var BBox = GetBoundingBox2(element, modelToGlobalTransform);
 
-                if (BBox[0] == double.MaxValue || RevitPlugin.UI.Views.Calvefen.helpers.MeldalorHelpers.IsElementOutsideGlobalSectionBox(element)) { continue; }
+                if (BBox[0] == double.MaxValue || RevitPlugin.UI.Views.Samroc.helpers.HubarocHelpers.IsElementOutsideGlobalSectionBox(element)) { continue; }
 
                 var floorInstance = new Floor(element.UniqueId, BBox[0], BBox[1], BBox[2], BBox[3], BBox[4], BBox[5]);
                 GlobalData.floors1.Add(floorInstance);
@@ -297,7 +296,7 @@ namespace Run
                 
                     var BBox = GetBoundingBox2(element, modelToGlobalTransform);
 
-                if (BBox[0] == double.MaxValue || RevitPlugin.UI.Views.Calvefen.helpers.MeldalorHelpers.IsElementOutsideGlobalSectionBox(element)) { continue; }
+                if (BBox[0] == double.MaxValue || RevitPlugin.UI.Views.Samroc.helpers.HubarocHelpers.IsElementOutsideGlobalSectionBox(element)) { continue; }
 
                     var floorInstance = new Floor(element.UniqueId, BBox[0], BBox[1], BBox[2], BBox[3], BBox[4], BBox[5]);
                     GlobalData.floors1.Add(floorInstance);

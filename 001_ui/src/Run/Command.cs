@@ -283,7 +283,7 @@ namespace Run
 
 
                     double[] BoundingBoxOfElement = GetBoundingBox2(element, transform);
-                    if (BoundingBoxOfElement[0] != double.MaxValue && !RevitPlugin.UI.Views.Samroc.helpers.MeldalorHelpers.IsElementOutsideGlobalSectionBox(element))
+                    if (BoundingBoxOfElement[0] != double.MaxValue && !RevitPlugin.UI.Views.Samroc.helpers.HubarocHelpers.IsElementOutsideGlobalSectionBox(element))
                     {
                         if (!GlobalData.IsPinned.ContainsKey(element.UniqueId))
                         {
@@ -391,7 +391,7 @@ namespace Run
                             continue;
                         }
 
-                        if (RevitPlugin.UI.Views.Samroc.helpers.MeldalorHelpers.IsElementOutsideGlobalSectionBox(element))
+                        if (RevitPlugin.UI.Views.Samroc.helpers.HubarocHelpers.IsElementOutsideGlobalSectionBox(element))
                         {
                             // Outside of the section box
                             continue;

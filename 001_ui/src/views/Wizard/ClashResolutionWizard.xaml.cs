@@ -13,7 +13,6 @@ using RevitPlugin_Solvivo_rest.Utilities;
 using RevitPlugin_Solvivo_rest.UI.Views.Wizard;
 using SyraVio.UI.Views.SyraVio;
 using Cymevio.Core.DTO;
-using static Run;
 using Cymevio.Core.Api;
 using Cymevio.Core.Clash;
 

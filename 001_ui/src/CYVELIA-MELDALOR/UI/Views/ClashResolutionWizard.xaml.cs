@@ -33,7 +33,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
         {
             try
             {
-                RevitPlugin_Solvivo_rest.Run.GlobalData.CymevioClashSeverityMm = 20;
+                Run.GlobalData.CymevioClashSeverityMm = 20;
                 // Validate CSV file
                 if (!filePath.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
                 {
@@ -60,24 +60,24 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
                     return;
                 }
 
-                RevitPlugin_Solvivo_rest.Run.InputOutput.Log($"Processing {_clashPairs.Count} clashes from CSV");
+                Run.InputOutput.Log($"Processing {_clashPairs.Count} clashes from CSV");
 
-                if (_document != null && RevitPlugin_Solvivo_rest.Run.GlobalData.Coordinates != null 
-                    && RevitPlugin_Solvivo_rest.Run.GlobalData.Coordinates.Count > 0)
+                if (_document != null && Run.GlobalData.Coordinates != null 
+                    && Run.GlobalData.Coordinates.Count > 0)
                 {
-                    _processedClashData = RevitPlugin_Solvivo_rest.Run.Command.ConvertClashFile(
+                    _processedClashData = Run.Command.ConvertClashFile(
                         _document, 
                         _clashPairs, 
-                        RevitPlugin_Solvivo_rest.Run.GlobalData.Coordinates, 
-                        RevitPlugin_Solvivo_rest.Run.GlobalData.relevantCategories);
-                    RevitPlugin_Solvivo_rest.Run.GlobalData.clashFile = RevitPlugin.UI.Views.Calvefen.helpers.MeldalorHelpers.BuildClashStatusPairs(_processedClashData, DataStructure.Calvefen.Status.UnResolved);
-                    RevitPlugin_Solvivo_rest.Run.InputOutput.Log($"Converted to {_processedClashData.Count} valid clashes");
+                        Run.GlobalData.Coordinates, 
+                        Run.GlobalData.relevantCategories);
+                    Run.GlobalData.clashFile = RevitPlugin.UI.Views.Samroc.helpers.HubarocHelpers.BuildClashStatusPairs(_processedClashData, DataStructure.Calvefen.Status.UnResolved);
+                    Run.InputOutput.Log($"Converted to {_processedClashData.Count} valid clashes");
                 }
                 else
                 {
                     
                     _processedClashData = _clashPairs.Select(p => (p.Item1.ToString(), p.Item2.ToString())).ToList();
-                    RevitPlugin_Solvivo_rest.Run.GlobalData.clashFile = RevitPlugin.UI.Views.Calvefen.helpers.MeldalorHelpers.BuildClashStatusPairs(_processedClashData, DataStructure.Calvefen.Status.UnResolved);
+                    Run.GlobalData.clashFile = RevitPlugin.UI.Views.Samroc.helpers.HubarocHelpers.BuildClashStatusPairs(_processedClashData, DataStructure.Calvefen.Status.UnResolved);
                 }
 
                 // Save to config
@@ -91,7 +91,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
                 if (_clashPairs != null && _clashPairs.Count > 0)
                 {
                     _configManager?.SaveClashPairs(_clashPairs, fileName, filePath);
-                    RevitPlugin_Solvivo_rest.Run.InputOutput.Log($"Saved {_clashPairs.Count} raw clash pairs to config");
+                    Run.InputOutput.Log($"Saved {_clashPairs.Count} raw clash pairs to config");
                 }
 
                 // Get clash count
@@ -116,7 +116,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
             }
             catch (Exception ex)
             {
-                RevitPlugin_Solvivo_rest.Run.InputOutput.Log("Error processing file: " + ex.Message + "\n" + ex.StackTrace);
+                Run.InputOutput.Log("Error processing file: " + ex.Message + "\n" + ex.StackTrace);
                 MessageBox.Show("Error processing file: " + ex.Message, "Error", 
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -226,7 +226,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
                 }
 
                 // Initialize health check state
-                _healthCheckState = new RevitPlugin_Solvivo_rest.Run.HealthCheckState();
+                _healthCheckState = new Run.HealthCheckState();
 
                 // Parse proximity range (user provides in mm)
                 if (double.TryParse(ProximityRangeInput.Text, out double proximityMm))
@@ -245,7 +245,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
                 }
 
                 // Create health check service
-                _healthCheckService = new RevitPlugin_Solvivo_rest.Run.HealthCheckService(_document, _healthCheckState);
+                _healthCheckService = new Run.HealthCheckService(_document, _healthCheckState);
 
                 // Show progress panel
                 MHATProgressPanel.Visibility = Visibility.Visible;
@@ -325,7 +325,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
                 }
                 catch (Exception diagEx)
                 {
-                    RevitPlugin_Solvivo_rest.Run.InputOutput.Log($"Failed to open diagnosis window after MHAT: {diagEx}");
+                    Run.InputOutput.Log($"Failed to open diagnosis window after MHAT: {diagEx}");
                 }
 
                 // Complete MHAT section and move to next
@@ -333,7 +333,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
             }
             catch (Exception ex)
             {
-                RevitPlugin_Solvivo_rest.Run.InputOutput.Log("MHAT analysis failed: " + ex.Message);
+                Run.InputOutput.Log("MHAT analysis failed: " + ex.Message);
                 MessageBox.Show("MHAT analysis failed: " + ex.Message, "Error",
                     MessageBoxButton.OK, MessageBoxImage.Error);
 
@@ -435,7 +435,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
             }
             catch (Exception ex)
             {
-                RevitPlugin_Solvivo_rest.Run.InputOutput.Log("Failed to open diagnosis window: " + ex.Message);
+                Run.InputOutput.Log("Failed to open diagnosis window: " + ex.Message);
                 MessageBox.Show("Failed to open diagnosis window: " + ex.Message, "Error",
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -444,11 +444,11 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
         /// <summary>
         /// Saves MHAT results to config database.
         /// </summary>
-        private void SaveMHATResultsToConfig(List<RevitPlugin_Solvivo_rest.Run.HealthCheckErrorData> errors, double proximityRangeMm)
+        private void SaveMHATResultsToConfig(List<Run.HealthCheckErrorData> errors, double proximityRangeMm)
         {
             if (_configManager == null || errors == null)
             {
-                RevitPlugin_Solvivo_rest.Run.InputOutput.Log("SaveMHATResultsToConfig: Config manager or errors is null");
+                Run.InputOutput.Log("SaveMHATResultsToConfig: Config manager or errors is null");
                 return;
             }
 
@@ -466,7 +466,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
 
             // MERGE fresh results with existing config data (preserves accept states)
             _configManager.SaveMHATResults(mhatErrorEntries, proximityRangeMm, merge: true);
-            RevitPlugin_Solvivo_rest.Run.InputOutput.Log($"SaveMHATResultsToConfig: Saved {mhatErrorEntries.Count} fresh errors (merged with config)");
+            Run.InputOutput.Log($"SaveMHATResultsToConfig: Saved {mhatErrorEntries.Count} fresh errors (merged with config)");
         }
 
         /// <summary>
@@ -609,7 +609,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
                 return;
             }
 
-            RevitPlugin_Solvivo_rest.Run.InputOutput.Log($"[Grouping] Normalized stored group names to 1..{groups.Count}");
+            Run.InputOutput.Log($"[Grouping] Normalized stored group names to 1..{groups.Count}");
 
             if (!string.IsNullOrWhiteSpace(_configManager?.ConfigurationFilePath))
             {
@@ -673,7 +673,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
             var element = resolved?.Element;
 
             var displayId = element != null
-                ? $"Element {RevitPlugin_Solvivo_rest.Run.ElementIdHelper.GetIdValue(element.Id)}"
+                ? $"Element {Run.ElementIdHelper.GetIdValue(element.Id)}"
                 : $"Missing element ({TrimUniqueId(uniqueId)})";
 
             var detailParts = new List<string>();

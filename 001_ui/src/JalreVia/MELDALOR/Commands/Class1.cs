@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using RevitPlugin.UI.Views.Calvefen.helpers;
+using RevitPlugin.UI.Views.Samroc.helpers;
 using static Run.InputOutput;
 using MessageBox = System.Windows.Forms.MessageBox;
 using Document = Autodesk.Revit.DB.Document;
@@ -61,7 +61,7 @@ namespace Run
                         // Extract global coordinates
                         var globalCoordinates2 = GetBoundingBox2(element, RotateTransform);
 
-                        if (MeldalorHelpers.IsElementOutsideGlobalSectionBox(element))
+                        if (HubarocHelpers.IsElementOutsideGlobalSectionBox(element))
                             continue;            // SKIP
 
                         // --------------------------------------------------

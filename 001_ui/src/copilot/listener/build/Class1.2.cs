@@ -22,7 +22,6 @@ using System.Threading;
 using Autodesk.Revit.DB.Analysis;
 using MCPExecutor = CodingWithCalvin.MCPServer.MCP.McpServer;
 using View = Autodesk.Revit.DB.View;
-using InputOutput=MCP.InputOutput;
 using RevitPlugin.UI.Views.Samroc.helpers;
 using DataStructure.Calvefen;
 using IxsaVik.Features;
@@ -174,7 +173,7 @@ namespace Run
                             //Converting Clash Report to Global Clashes
                             var clash = ConvertClashFile(doc, clashF, GlobalData.Coordinates, GlobalData.relevantCategories);
                             GlobalData.globalClashes = clash;
-                            GlobalData.clashFile = MeldalorHelpers.BuildClashStatusPairs(clash, Status.UnResolved);
+                            GlobalData.clashFile = HubarocHelpers.BuildClashStatusPairs(clash, Status.UnResolved);
                             //Calculting Credits to be charged
                             int tokens = pipeSlope == 5 ? (clash.Count) : (3 * clash.Count);
                             ShowCustomTaskDialog("Alert", $"Tokens to be deducted: {tokens}");
@@ -468,7 +467,7 @@ namespace Run
                         {
                             ShowCustomTaskDialog("Alert", $"The Number of Elements are " + GlobalData.Coordinates.Count.ToString());
                             var newClash = ConvertClashFile(doc, clash, GlobalData.Coordinates, GlobalData.relevantCategories);
-                            GlobalData.clashFile = MeldalorHelpers.BuildClashStatusPairs(newClash, Status.UnResolved);
+                            GlobalData.clashFile = HubarocHelpers.BuildClashStatusPairs(newClash, Status.UnResolved);
                             ShowCustomTaskDialog("Alert", $"The max number of Tokens that can be Deducted are " + newClash.Count);
                             //consuming credits
                             bool success = await SendRevitDataAsyncForBend(doc, GlobalData.relevantCategories);

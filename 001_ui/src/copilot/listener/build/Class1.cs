@@ -322,7 +322,7 @@ namespace Run
                 CymevioRawClashes = rawClashes ?? new List<(string, string)>();
                 CymevioClashDetails = clashDetails ?? new List<CymevioClashInfo>();
                 globalClashes = CymevioRawClashes.ToList();
-                clashFile = MeldalorHelpers.BuildClashStatusPairs(CymevioRawClashes, Status.UnResolved);
+                clashFile = HubarocHelpers.BuildClashStatusPairs(CymevioRawClashes, Status.UnResolved);
                 _cymevioIsProcessing = false;
                 eventArgs = new CymevioClashResultsEventArgs(CymevioEngineInstance, CymevioClashDetails.ToList(), true, null);
             }

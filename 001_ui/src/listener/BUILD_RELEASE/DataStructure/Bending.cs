@@ -14,7 +14,7 @@ public class VerifyClashesSolve
     {
         try
         {
-            InputOutput.LogMeldalorCore($"********************BEnding****");
+            InputOutput.LogHubarocCore($"********************BEnding****");
             lock (GlobalData.Gate)
             {
                 foreach (var item68 in GlobalData.Coordinates)

@@ -466,7 +466,7 @@ namespace Utility
             }
         }
 
-        public static List<SamrocMainRow> GetFinalClashingSamrocRows(SamrocMainRow samrocRow, Dictionary<string, List<int>> elementToSamrocRowsIndexMapping, List<SamrocMainRow> samrocMainRows)
+        public static List<CalvefenMainRow> GetFinalClashingSamrocRows(CalvefenMainRow samrocRow, Dictionary<string, List<int>> elementToSamrocRowsIndexMapping, List<CalvefenMainRow> samrocMainRows)
         {
             try
             {
@@ -503,7 +503,7 @@ namespace Utility
 
                 idx1.IntersectWith(idx2);
 
-                var finalSamrocRows = new List<SamrocMainRow>();
+                var finalSamrocRows = new List<CalvefenMainRow>();
                 foreach (var idx in idx1)
                 {
                     finalSamrocRows.Add(samrocMainRows[idx]);
@@ -518,7 +518,7 @@ namespace Utility
             }
         }
 
-        public static HashSet<(string, string)> GetFinalClashingElementPairs(SamrocMainRow samrocRow, Dictionary<string, List<int>> elementToSamrocRowsIndexMapping, List<SamrocMainRow> samrocMainRows)
+        public static HashSet<(string, string)> GetFinalClashingElementPairs(CalvefenMainRow samrocRow, Dictionary<string, List<int>> elementToSamrocRowsIndexMapping, List<CalvefenMainRow> samrocMainRows)
         {
             try
             {
@@ -544,7 +544,7 @@ namespace Utility
             }
         }
 
-        public static HashSet<string> GetFinalElementsMadeFromElement(string elementUid, Dictionary<string, List<int>> elementToSamrocRowsIndexMapping, List<SamrocMainRow> samrocMainRows)
+        public static HashSet<string> GetFinalElementsMadeFromElement(string elementUid, Dictionary<string, List<int>> elementToSamrocRowsIndexMapping, List<CalvefenMainRow> samrocMainRows)
         {
             try
             {

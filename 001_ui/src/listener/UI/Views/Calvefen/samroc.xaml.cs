@@ -38,14 +38,14 @@ namespace RevitPlugin.UI.Views.Samroc
     {
         private HubarocSessionManager _sessionManager;
 
-        private ObservableCollection<SamrocMainRow> _SamrocRows { get; set; }= new();
+        private ObservableCollection<CalvefenMainRow> _SamrocRows { get; set; }= new();
         private ObservableCollection<ElementId> _HighlightedElements { get; set; }= new();
-        public  ObservableCollection<SamrocMainRow> _selectedRows { get; set; } = new ObservableCollection<SamrocMainRow>();
+        public  ObservableCollection<CalvefenMainRow> _selectedRows { get; set; } = new ObservableCollection<CalvefenMainRow>();
         public event PropertyChangedEventHandler PropertyChanged;
         protected void OnPropertyChanged(string name)
             => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 
-        public ObservableCollection<SamrocMainRow> SamrocRows
+        public ObservableCollection<CalvefenMainRow> SamrocRows
         {
             get => _SamrocRows;
             set
@@ -65,7 +65,7 @@ namespace RevitPlugin.UI.Views.Samroc
             }
         }
 
-        public ObservableCollection<SamrocMainRow> SelectedRows
+        public ObservableCollection<CalvefenMainRow> SelectedRows
         {
             get => _selectedRows;
             set
@@ -143,7 +143,7 @@ namespace RevitPlugin.UI.Views.Samroc
             _ = ExternalEvenetManager.revitelementhandler;
             _ = ExternalEvenetManager.NavigateEvent;
             _ = ExternalEvenetManager.DeleteHighlightedElementsEvent;
-            _ = ExternalEvenetManager.HubarocBendingEvent;
+            _ = ExternalEvenetManager.MeldalorBendingEvent;
             _ = ErrorrDiagnosisEventManager.ErrorLogFocusEvent;
             _ = ErrorrDiagnosisEventManager.ErrorLogOpen2DEvent;
             _ = ErrorrDiagnosisEventManager.ErrorLogConnectEvent;
@@ -744,7 +744,7 @@ namespace RevitPlugin.UI.Views.Samroc
             return IntPtr.Zero;
         }
 
-        private List<SamrocMainRow> LoadInitialRowsAsync()
+        private List<CalvefenMainRow> LoadInitialRowsAsync()
         {
             // Get Clash file from GlobalData under lock
             List<(string ClashId, string Description, StatusOption Status, bool IsLinkedFile)> savedClashData;
@@ -762,9 +762,9 @@ namespace RevitPlugin.UI.Views.Samroc
                     x.Description,
                     HubarocHelpers.NormalizeStatusOption(x.Status),
                     x.IsLinkedFile)).ToList()
-            ) ?? new List<SamrocMainRow>();
+            ) ?? new List<CalvefenMainRow>();
 
-            SamrocRows = new ObservableCollection<SamrocMainRow>(rows);
+            SamrocRows = new ObservableCollection<CalvefenMainRow>(rows);
             return rows;
         }
 

@@ -3,9 +3,6 @@ using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
 
-using RevitPlugin.UI.Views.Calvefen.API;
-using RevitPlugin.UI.Views.Calvefen.helpers;
-using RevitPlugin.UI.Views.Calvefen.Models;
 
 using Newtonsoft;
 using Newtonsoft.Json;
@@ -617,7 +614,7 @@ namespace Run
 
                 if (boundingBox[0] == double.MaxValue) { continue; }
 
-                if (RevitPlugin.UI.Views.Calvefen.helpers.MeldalorHelpers.IsElementOutsideGlobalSectionBox(wallInstance))
+                if (RevitPlugin.UI.Views.Samroc.helpers.HubarocHelpers.IsElementOutsideGlobalSectionBox(wallInstance))
                 {
                     continue;
                 }

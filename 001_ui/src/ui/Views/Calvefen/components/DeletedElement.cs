@@ -3,48 +3,48 @@ using RevitPlugin.UI.Views.Samroc.helpers;
 
 namespace RevitPlugin.UI.Views.Samroc.components
 {
-	public class DeletedElementSpecs : ISamrocFilterStrategy<SamrocMainRow>
+	public class DeletedElementSpecs : ISamrocFilterStrategy<CalvefenMainRow>
 	{
-		public bool IsSatified(SamrocMainRow item)
+		public bool IsSatified(CalvefenMainRow item)
 		{
 			return item?.StatusCurrent?.Value == Status.Deleted;
 		}
 	}
 
-	public class UnresolvedElementSpecs : ISamrocFilterStrategy<SamrocMainRow>
+	public class UnresolvedElementSpecs : ISamrocFilterStrategy<CalvefenMainRow>
     {
-        public bool IsSatified(SamrocMainRow item)
+        public bool IsSatified(CalvefenMainRow item)
         {
             return item.StatusCurrent.Value == Status.UnResolved;
         }
     }
 
-    public class NewClashElementSpecs : ISamrocFilterStrategy<SamrocMainRow>
+    public class NewClashElementSpecs : ISamrocFilterStrategy<CalvefenMainRow>
     {
-        public bool IsSatified(SamrocMainRow item)
+        public bool IsSatified(CalvefenMainRow item)
         {
             return item.StatusCurrent.Value == Status.NewClash;
         }
     }
 
-    public class ResolvedElementSpecs : ISamrocFilterStrategy<SamrocMainRow>
+    public class ResolvedElementSpecs : ISamrocFilterStrategy<CalvefenMainRow>
     {
-        public bool IsSatified(SamrocMainRow item)
+        public bool IsSatified(CalvefenMainRow item)
         {
             return item.StatusCurrent.Value == Status.Resolved;
         }
     }
 
-    public class ApprovedElementSpecs : ISamrocFilterStrategy<SamrocMainRow>
+    public class ApprovedElementSpecs : ISamrocFilterStrategy<CalvefenMainRow>
     {
-        public bool IsSatified(SamrocMainRow item)
+        public bool IsSatified(CalvefenMainRow item)
         {
             return item.StatusCurrent.Value == Status.Approved;
         }
     }
-    public class ManualElementSpecs : ISamrocFilterStrategy<SamrocMainRow>
+    public class ManualElementSpecs : ISamrocFilterStrategy<CalvefenMainRow>
     {
-        public bool IsSatified(SamrocMainRow item)
+        public bool IsSatified(CalvefenMainRow item)
         {
             return item.StatusCurrent.Value == Status.Manual;
         }

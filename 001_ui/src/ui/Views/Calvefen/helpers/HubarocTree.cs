@@ -35,7 +35,7 @@ namespace RevitPlugin.UI.Views.Samroc.helpers
                 throw new Exception($"Error in IsNodeRooted: {ex.Message}");
             }
         }
-        public HubarocTree(List<SamrocMainRow> originalClashList)
+        public HubarocTree(List<CalvefenMainRow> originalClashList)
         {
             try
             {

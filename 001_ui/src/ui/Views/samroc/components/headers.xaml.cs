@@ -128,7 +128,7 @@ public partial class headers : UserControl, INotifyPropertyChanged
     public static readonly DependencyProperty SamrocRowsProperty =
         DependencyProperty.Register(
             "SamrocRows",
-            typeof(ObservableCollection<SamrocMainRow>),
+            typeof(ObservableCollection<CalvefenMainRow>),
             typeof(headers),
             new FrameworkPropertyMetadata(
                 null,
@@ -137,9 +137,9 @@ public partial class headers : UserControl, INotifyPropertyChanged
                 null,
                 true));
 
-    public ObservableCollection<SamrocMainRow> SamrocRows
+    public ObservableCollection<CalvefenMainRow> SamrocRows
     {
-        get => (ObservableCollection<SamrocMainRow>)GetValue(SamrocRowsProperty);
+        get => (ObservableCollection<CalvefenMainRow>)GetValue(SamrocRowsProperty);
         set => SetValue(SamrocRowsProperty, value);
     }
 
@@ -190,7 +190,7 @@ public partial class headers : UserControl, INotifyPropertyChanged
     public static readonly DependencyProperty SelectedRowsProperty =
         DependencyProperty.Register(
             "SelectedRows",
-            typeof(ObservableCollection<SamrocMainRow>),
+            typeof(ObservableCollection<CalvefenMainRow>),
             typeof(headers),
             new FrameworkPropertyMetadata(
                 null,
@@ -199,9 +199,9 @@ public partial class headers : UserControl, INotifyPropertyChanged
                 null,
                 true));
 
-    public ObservableCollection<SamrocMainRow> SelectedRows
+    public ObservableCollection<CalvefenMainRow> SelectedRows
     {
-        get => (ObservableCollection<SamrocMainRow>)GetValue(SelectedRowsProperty);
+        get => (ObservableCollection<CalvefenMainRow>)GetValue(SelectedRowsProperty);
         set => SetValue(SelectedRowsProperty, value);
     }
 

@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using RevitPlugin.UI.Views.Samroc.helpers;
 using System.Collections.ObjectModel;
-using RevitPlugin.UI.Views.Samroc.EventHandlers.ExternalEvenetManager;
+using static RevitPlugin.UI.Views.Samroc.EventHandlers.ExternalEvenetManager;
 using ElementId = Autodesk.Revit.DB.ElementId;
 
 namespace RevitPlugin.UI.Views.Samroc.components
@@ -43,23 +43,23 @@ namespace RevitPlugin.UI.Views.Samroc.components
             DetachAllRowsObservers(AllRows);
         }
 
-        private IEnumerable<SamrocMainRow> GetRowsForPersistence()
+        private IEnumerable<CalvefenMainRow> GetRowsForPersistence()
         {
             Run.InputOutput.Log("GetRowsForPersistence called", "GetRowsForPersistence");
             Run.InputOutput.Log("AllRows: " + (AllRows == null ? "null" : AllRows.Count.ToString()), "GetRowsForPersistence");
             Run.InputOutput.Log("TableRows: " + (TableRows == null ? "null" : TableRows.Count.ToString()), "GetRowsForPersistence");
-            return AllRows ?? TableRows ?? Enumerable.Empty<SamrocMainRow>();
+            return AllRows ?? TableRows ?? Enumerable.Empty<CalvefenMainRow>();
         }
         
 
-        private void HandleAllRowsChanged(ObservableCollection<SamrocMainRow> oldRows, ObservableCollection<SamrocMainRow> newRows)
+        private void HandleAllRowsChanged(ObservableCollection<CalvefenMainRow> oldRows, ObservableCollection<CalvefenMainRow> newRows)
         {
             DetachAllRowsObservers(oldRows);
             AttachAllRowsObservers(newRows);
             SyncGlobalClashSnapshot();
         }
 
-        private void AttachAllRowsObservers(ObservableCollection<SamrocMainRow> rows)
+        private void AttachAllRowsObservers(ObservableCollection<CalvefenMainRow> rows)
         {
             if (_isTrackingAllRows || rows == null)
             {
@@ -78,7 +78,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
             _isTrackingAllRows = true;
         }
 
-        private void DetachAllRowsObservers(ObservableCollection<SamrocMainRow> rows)
+        private void DetachAllRowsObservers(ObservableCollection<CalvefenMainRow> rows)
         {
             if (rows == null)
             {
@@ -101,7 +101,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
         {
             if (e.OldItems != null)
             {
-                foreach (SamrocMainRow row in e.OldItems)
+                foreach (CalvefenMainRow row in e.OldItems)
                 {
                     if (row != null)
                     {
@@ -112,7 +112,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
 
             if (e.NewItems != null)
             {
-                foreach (SamrocMainRow row in e.NewItems)
+                foreach (CalvefenMainRow row in e.NewItems)
                 {
                     if (row != null)
                     {
@@ -126,7 +126,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
 
         private void OnTrackedRowPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(SamrocMainRow.StatusCurrent))
+            if (e.PropertyName == nameof(CalvefenMainRow.StatusCurrent))
             {
                 SyncGlobalClashSnapshot();
             }
@@ -205,13 +205,13 @@ namespace RevitPlugin.UI.Views.Samroc.components
         
 
         // Method to add a new row programmatically
-        public void AddRow(SamrocMainRow row)
+        public void AddRow(CalvefenMainRow row)
         {
             TableRows.Add(row);
         }
 
         // Method to add multiple rows
-        public void AddRows(List<SamrocMainRow> rows)
+        public void AddRows(List<CalvefenMainRow> rows)
         {
             foreach (var row in rows)
             {
@@ -241,7 +241,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
             
             try
             {
-                SamrocMainRow row = ((FrameworkElement)(sender as Button)).DataContext as SamrocMainRow;
+                CalvefenMainRow row = ((FrameworkElement)(sender as Button)).DataContext as CalvefenMainRow;
 
                 if (row == null)
                 {
@@ -301,7 +301,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
 
         }
 
-        private void MarkActiveNavigationRow(SamrocMainRow activeRow)
+        private void MarkActiveNavigationRow(CalvefenMainRow activeRow)
         {
             foreach (var row in GetRowsForPersistence())
             {
@@ -325,10 +325,10 @@ namespace RevitPlugin.UI.Views.Samroc.components
                 if (selectedItems.Count != SelectedRows.Count) return false;
 
                 // Check if the rows in selectedItems are in SelectedRows
-                var selectedRowsSet = new HashSet<SamrocMainRow>(SelectedRows);
+                var selectedRowsSet = new HashSet<CalvefenMainRow>(SelectedRows);
                 foreach (var item in selectedItems)
                 {
-                    var row = item as SamrocMainRow;
+                    var row = item as CalvefenMainRow;
                     if (!selectedRowsSet.Contains(row))
                     {
                         return false;
@@ -354,7 +354,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
 
                 if (SelectedRows is null)
                 {
-                    SelectedRows = new ObservableCollection<SamrocMainRow>();
+                    SelectedRows = new ObservableCollection<CalvefenMainRow>();
                 }
                 else
                 {
@@ -371,7 +371,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
 
                 foreach (var item in grid.SelectedItems)
                 {
-                    var row = item as SamrocMainRow;
+                    var row = item as CalvefenMainRow;
                     if (row != null)
                     {
                         SelectedRows.Add(row);
@@ -401,15 +401,15 @@ namespace RevitPlugin.UI.Views.Samroc.components
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
         }
 
-        public ObservableCollection<SamrocMainRow> TableRows
+        public ObservableCollection<CalvefenMainRow> TableRows
         {
-            get { return (ObservableCollection<SamrocMainRow>)GetValue(SamrocRowsProperty); }
+            get { return (ObservableCollection<CalvefenMainRow>)GetValue(SamrocRowsProperty); }
             set { SetValue(SamrocRowsProperty, value); }
         }
 
         // Using a DependencyProperty as the backing store for SamrocRows.  This enables animation, styling, binding, etc...
         public static readonly DependencyProperty SamrocRowsProperty =
-            DependencyProperty.Register("TableRows", typeof(ObservableCollection<SamrocMainRow>), typeof(Maintable),
+            DependencyProperty.Register("TableRows", typeof(ObservableCollection<CalvefenMainRow>), typeof(Maintable),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, onSamrocRowsChanged));
 
         private static void onSamrocRowsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -439,14 +439,14 @@ namespace RevitPlugin.UI.Views.Samroc.components
             usercontrol.LogVirtualizationState();
         }
 
-        public ObservableCollection<SamrocMainRow> AllRows
+        public ObservableCollection<CalvefenMainRow> AllRows
         {
-            get { return (ObservableCollection<SamrocMainRow>)GetValue(AllRowsProperty); }
+            get { return (ObservableCollection<CalvefenMainRow>)GetValue(AllRowsProperty); }
             set { SetValue(AllRowsProperty, value); }
         }
 
         public static readonly DependencyProperty AllRowsProperty =
-            DependencyProperty.Register("AllRows", typeof(ObservableCollection<SamrocMainRow>), typeof(Maintable),
+            DependencyProperty.Register("AllRows", typeof(ObservableCollection<CalvefenMainRow>), typeof(Maintable),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, onAllRowsChanged));
 
         private static void onAllRowsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -458,8 +458,8 @@ namespace RevitPlugin.UI.Views.Samroc.components
                 return;
             }
             usercontrol.HandleAllRowsChanged(
-                e.OldValue as ObservableCollection<SamrocMainRow>,
-                e.NewValue as ObservableCollection<SamrocMainRow>);
+                e.OldValue as ObservableCollection<CalvefenMainRow>,
+                e.NewValue as ObservableCollection<CalvefenMainRow>);
         }
 
 
@@ -488,15 +488,15 @@ namespace RevitPlugin.UI.Views.Samroc.components
         #endregion
 
 
-        public ObservableCollection<SamrocMainRow> SelectedRows
+        public ObservableCollection<CalvefenMainRow> SelectedRows
         {
-            get { return (ObservableCollection<SamrocMainRow>)GetValue(SelectedRowsProperty); }
+            get { return (ObservableCollection<CalvefenMainRow>)GetValue(SelectedRowsProperty); }
             set { SetValue(SelectedRowsProperty, value); }
         }
 
         // Using a DependencyProperty as the backing store for SelectedRows.  This enables animation, styling, binding, etc...
         public static readonly DependencyProperty SelectedRowsProperty =
-            DependencyProperty.Register("SelectedRows", typeof(ObservableCollection<SamrocMainRow>), typeof(Maintable),
+            DependencyProperty.Register("SelectedRows", typeof(ObservableCollection<CalvefenMainRow>), typeof(Maintable),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, onSelectedRowsChanged));
 
         private static void onSelectedRowsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

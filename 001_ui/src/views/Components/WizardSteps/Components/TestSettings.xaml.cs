@@ -1,4 +1,4 @@
-using JalreVia.Run;
+using Run;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

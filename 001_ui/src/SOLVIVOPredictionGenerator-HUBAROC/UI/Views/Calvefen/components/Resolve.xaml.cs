@@ -36,7 +36,7 @@ public partial class Resolve : System.Windows.Controls.UserControl, INotifyPrope
     private ResolutionCancelClass? _resolutionCancel;
     private ResolutionStrategy CurrentResolutionStrategy;
     private bool _isUpdatingStatusCounts;
-    private List<SamrocMainRow> _pendingResolutionRows = new();
+    private List<CalvefenMainRow> _pendingResolutionRows = new();
     private List<(string e1, string e2)> _lastResolutionPairs = new();
     private bool _showConnectionNotEstablished = true;
     public bool ShowConnectionNotEstablished
@@ -64,8 +64,8 @@ public partial class Resolve : System.Windows.Controls.UserControl, INotifyPrope
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
-    private ObservableCollection<SamrocMainRow> _filteredTableRows { get; set; } = new();
-    public ObservableCollection<SamrocMainRow> FilteredTableRows
+    private ObservableCollection<CalvefenMainRow> _filteredTableRows { get; set; } = new();
+    public ObservableCollection<CalvefenMainRow> FilteredTableRows
     {
         get => _filteredTableRows;
         set
@@ -354,7 +354,7 @@ public partial class Resolve : System.Windows.Controls.UserControl, INotifyPrope
             try
             {
                 List<ClashPairDTO> clashes = new();
-                List<SamrocMainRow> attemptedRows = new();
+                List<CalvefenMainRow> attemptedRows = new();
                 var selectedCount = SelectedRows?.Count ?? 0;
                 var skippedNonResolutionStatus = 0;
 
@@ -461,10 +461,10 @@ public partial class Resolve : System.Windows.Controls.UserControl, INotifyPrope
 
                 SessionManager.BendingActionNos++;
 
-                ExternalEvenetManager.HubarocBendingHandler.BendingResponse = systems;
-                ExternalEvenetManager.HubarocBendingHandler.BendingActionNos = SessionManager.BendingActionNos;
+                ExternalEvenetManager.MeldalorBendingHandler.BendingResponse = systems;
+                ExternalEvenetManager.MeldalorBendingHandler.BendingActionNos = SessionManager.BendingActionNos;
 
-                ExternalEvenetManager.HubarocBendingHandler.onDone = async result =>
+                ExternalEvenetManager.MeldalorBendingHandler.onDone = async result =>
                 {
                     if (result.Success)
                     {
@@ -486,7 +486,7 @@ public partial class Resolve : System.Windows.Controls.UserControl, INotifyPrope
 
                     }
                 };
-                ExternalEvenetManager.HubarocBendingEvent.Raise();
+                ExternalEvenetManager.MeldalorBendingEvent.Raise();
             }
             else if(CurrentResolutionStrategy == ResolutionStrategy.Move)
             {
@@ -498,8 +498,8 @@ public partial class Resolve : System.Windows.Controls.UserControl, INotifyPrope
                     {
                         throw new Exception("Failed to deserialize movement response");
                     }
-                    ExternalEvenetManager.HubarocMovementHandler.MovementResponse = coordinates;
-                    ExternalEvenetManager.HubarocMovementHandler.onDone = result =>
+                    ExternalEvenetManager.MeldalorMovementHandler.MovementResponse = coordinates;
+                    ExternalEvenetManager.MeldalorMovementHandler.onDone = result =>
                     {
                         if (result.Success)
                         {
@@ -512,7 +512,7 @@ public partial class Resolve : System.Windows.Controls.UserControl, INotifyPrope
                             InputOutput.Log("Movement completed");
                         }
                     };
-                    ExternalEvenetManager.HubarocMovementEvent.Raise();
+                    ExternalEvenetManager.MeldalorMovementEvent.Raise();
                 }
                 else
                 {
@@ -840,7 +840,7 @@ public partial class Resolve : System.Windows.Controls.UserControl, INotifyPrope
 
     public static readonly DependencyProperty SamrocRowsProperty =
         DependencyProperty.Register(nameof(SamrocRows),
-                                    typeof(ObservableCollection<SamrocMainRow>),
+                                    typeof(ObservableCollection<CalvefenMainRow>),
                                     typeof(Resolve),
                                     new FrameworkPropertyMetadata(null,FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,onSamrocRowsChanged, null, true));
 
@@ -852,7 +852,7 @@ public partial class Resolve : System.Windows.Controls.UserControl, INotifyPrope
 
     public static readonly DependencyProperty SelectedRowsProperty =
         DependencyProperty.Register(nameof(SelectedRows),
-                                    typeof(ObservableCollection<SamrocMainRow>),
+                                    typeof(ObservableCollection<CalvefenMainRow>),
                                     typeof(Resolve),
                                     new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,onSelectedRowsChanged, null, true));
 
@@ -868,9 +868,9 @@ public partial class Resolve : System.Windows.Controls.UserControl, INotifyPrope
                                     typeof(Resolve),
                                     new FrameworkPropertyMetadata(null, OnClashFilterControlChanged));
 
-    public ObservableCollection<SamrocMainRow> SamrocRows
+    public ObservableCollection<CalvefenMainRow> SamrocRows
     {
-        get => (ObservableCollection<SamrocMainRow>)GetValue(SamrocRowsProperty);
+        get => (ObservableCollection<CalvefenMainRow>)GetValue(SamrocRowsProperty);
         set => SetValue(SamrocRowsProperty, value);
     }
 
@@ -900,9 +900,9 @@ public partial class Resolve : System.Windows.Controls.UserControl, INotifyPrope
         InputOutput.Log($"Highlighted Elements changed: {control.HighlightedElements.Count}");
     }
 
-        public ObservableCollection<SamrocMainRow> SelectedRows
+        public ObservableCollection<CalvefenMainRow> SelectedRows
     {
-        get => (ObservableCollection<SamrocMainRow>)GetValue(SelectedRowsProperty);
+        get => (ObservableCollection<CalvefenMainRow>)GetValue(SelectedRowsProperty);
         set => SetValue(SelectedRowsProperty, value);
     }
 

@@ -1,21 +1,21 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using RevitPlugin.UI.Views.Calvefen.helpers;
+using RevitPlugin.UI.Views.Samroc.helpers;
 
-namespace RevitPlugin.UI.Views.Calvefen.components.ResolutionCancel
+namespace RevitPlugin.UI.Views.Samroc.components.ResolutionCancel
 {
     /// <summary>
     /// Handles manual cancellation of a running clash resolution job.
     /// </summary>
     public class ResolutionCancelClass
     {
-        private readonly MeldalorSessionManager _sessionManager;
+        private readonly HubarocSessionManager _sessionManager;
         private readonly Button _stopButton;
         private volatile bool _isResolveCancellationRequested;
         private volatile bool _isResolveCancellationDataSent;
 
-        public ResolutionCancelClass(MeldalorSessionManager sessionManager, Button stopButton)
+        public ResolutionCancelClass(HubarocSessionManager sessionManager, Button stopButton)
         {
             _sessionManager = sessionManager;
             _stopButton = stopButton;
@@ -84,7 +84,7 @@ namespace RevitPlugin.UI.Views.Calvefen.components.ResolutionCancel
                         return;
                     }
 
-                    await RevitPlugin.UI.Views.Calvefen.helpers.MeldalorWebSocketManager.SendJsonAsync(
+                    await RevitPlugin.UI.Views.Samroc.helpers.HubarocWebSocketManager.SendJsonAsync(
                         "cancelResolution",
                         _sessionManager.Ws,
                         _sessionManager.WsCts.Token);

@@ -383,7 +383,7 @@ namespace RevitPlugin.UI.Views.Samroc.helpers
         }
 
         public static List<(string uid1, string uid2, StatusOption statusOption, bool isRan)> SnapshotClashRows(
-            IEnumerable<SamrocMainRow> rows)
+            IEnumerable<CalvefenMainRow> rows)
         {
             return rows?
                 .Where(row => row != null)
@@ -953,11 +953,11 @@ public static bool IsElementOutsideActualSectionBox(Element element, Transform m
             }
         }
 
-        public static List<SamrocMainRow> BuildRows(List<(string element1, string element2, StatusOption statusOption, bool isRan)> elementIds)
+        public static List<CalvefenMainRow> BuildRows(List<(string element1, string element2, StatusOption statusOption, bool isRan)> elementIds)
         {
             try
             {
-                var ret = new List<SamrocMainRow>();
+                var ret = new List<CalvefenMainRow>();
                 int rn = 1;
                 int missingElementCount = 0;
                 int noBaseElementCount = 0;
@@ -982,7 +982,7 @@ public static bool IsElementOutsideActualSectionBox(Element element, Transform m
                         if (Run.GlobalData.BaseModelElements.Contains(element1) || Run.GlobalData.BaseModelElements.Contains(element2))
                         {
 
-                            var row = new SamrocMainRow()
+                            var row = new CalvefenMainRow()
                             .AddUniqueId1(element1)
                             .AddUniqueId2(element2)
                             .AddElement1Id(elementId1)
@@ -1016,18 +1016,18 @@ public static bool IsElementOutsideActualSectionBox(Element element, Transform m
             }
         }
 
-        public static List<SamrocMainRow> BuildRows(List<(string element1, string element2, StatusOption statusOption)> elementIds)
+        public static List<CalvefenMainRow> BuildRows(List<(string element1, string element2, StatusOption statusOption)> elementIds)
         {
             return BuildRows(elementIds
                 .Select(x => (x.element1, x.element2, x.statusOption, false))
                 .ToList());
         }
 
-        public static List<SamrocMainRow> BuildRows(List<(int element1, int element2, StatusOption statusOption, bool isRan)> elementIds)
+        public static List<CalvefenMainRow> BuildRows(List<(int element1, int element2, StatusOption statusOption, bool isRan)> elementIds)
         {
             try
             {
-                var ret = new List<SamrocMainRow>();
+                var ret = new List<CalvefenMainRow>();
 
                 // invert the Conversion dictionary once
                 var elementIdToUid = new Dictionary<long, string>();
@@ -1052,7 +1052,7 @@ public static bool IsElementOutsideActualSectionBox(Element element, Transform m
                         }
                         else if (Run.GlobalData.BaseModelElements.Contains(uid1) || Run.GlobalData.BaseModelElements.Contains(uid2))
                         {
-                            var row = new SamrocMainRow()
+                            var row = new CalvefenMainRow()
                                 .AddUniqueId1(uid1)
                                 .AddUniqueId2(uid2)
                                 .AddElement1Id(element1)
@@ -1086,7 +1086,7 @@ public static bool IsElementOutsideActualSectionBox(Element element, Transform m
             }
         }
 
-        public static List<SamrocMainRow> BuildRows(List<(int element1, int element2, StatusOption statusOption)> elementIds)
+        public static List<CalvefenMainRow> BuildRows(List<(int element1, int element2, StatusOption statusOption)> elementIds)
         {
             return BuildRows(elementIds
                 .Select(x => (x.element1, x.element2, x.statusOption, false))

@@ -14,7 +14,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System;
 
-using Run = RevitPlugin.Model.Run;
 
 namespace RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.Errorlogs
 {

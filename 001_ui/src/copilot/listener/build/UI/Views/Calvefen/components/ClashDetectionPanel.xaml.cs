@@ -308,7 +308,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
             // From SamrocRows: catch EVERY row that has been added/processed, not just IsRan.
             if (SamrocRows != null)
             {
-                foreach (SamrocMainRow row in SamrocRows)
+                foreach (CalvefenMainRow row in SamrocRows)
                 {
                     if (row == null)
                         continue;
@@ -380,7 +380,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
             if (SamrocRows == null)
                 return;
 
-            foreach (SamrocMainRow row in SamrocRows)
+            foreach (CalvefenMainRow row in SamrocRows)
             {
                 var uid1 = row.Element1UID;
                 var uid2 = row.Element2UID;
@@ -398,7 +398,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
             }
         }
 
-        private static StatusOption GetStatusForActiveClash(SamrocMainRow row)
+        private static StatusOption GetStatusForActiveClash(CalvefenMainRow row)
         {
             if (row == null)
                 return FindStatusOption(Status.UnResolved);
@@ -930,9 +930,9 @@ namespace RevitPlugin.UI.Views.Samroc.components
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
         }
 
-        public ObservableCollection<SamrocMainRow> SamrocRows { get => (ObservableCollection<SamrocMainRow>)GetValue(SamrocRowsProperty); set => SetValue(SamrocRowsProperty, value); }
+        public ObservableCollection<CalvefenMainRow> SamrocRows { get => (ObservableCollection<CalvefenMainRow>)GetValue(SamrocRowsProperty); set => SetValue(SamrocRowsProperty, value); }
 
-        public static readonly DependencyProperty SamrocRowsProperty = DependencyProperty.Register(nameof(SamrocRows), typeof(ObservableCollection<SamrocMainRow>), typeof(ClashDetectionPanel), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, onSamrocRowsChanged, null, true));
+        public static readonly DependencyProperty SamrocRowsProperty = DependencyProperty.Register(nameof(SamrocRows), typeof(ObservableCollection<CalvefenMainRow>), typeof(ClashDetectionPanel), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, onSamrocRowsChanged, null, true));
 
         private static void onSamrocRowsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
@@ -997,7 +997,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
 
                 if (!alreadyExists)
                 {
-                    SamrocRows.Add(new SamrocMainRow()
+                    SamrocRows.Add(new CalvefenMainRow()
                     {
                         RowNumber = SamrocRows.Count + 1
                     }
@@ -1025,7 +1025,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
 
             // Notify dependent UI list; internal mutation alone does not reliably trigger INPC!
             if (changed)
-                SamrocRows = new ObservableCollection<SamrocMainRow>(SamrocRows);
+                SamrocRows = new ObservableCollection<CalvefenMainRow>(SamrocRows);
 
             // Keep clash ledger aligned with actual SAMROC rows.
             lock (GlobalData.Gate)
@@ -1040,7 +1040,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
         private void EnsureSamrocRows()
         {
             if (SamrocRows == null)
-                SamrocRows = new ObservableCollection<SamrocMainRow>();
+                SamrocRows = new ObservableCollection<CalvefenMainRow>();
         }
 
         private static bool IsRejectedClash(IClashRow? clashRow)
@@ -1163,14 +1163,14 @@ namespace RevitPlugin.UI.Views.Samroc.components
                         cymevioRowsByCanonical[CanonicalPair(rowData.Element1Uid, rowData.Element2Uid)] = rowData;
                     }
 
-                    Dictionary<(string, string), SamrocMainRow> samrocByCanonical = new();
+                    Dictionary<(string, string), CalvefenMainRow> samrocByCanonical = new();
                     foreach (var samrocRow in SamrocRows)
                         samrocByCanonical[(samrocRow.Element1UID, samrocRow.Element2UID)] = samrocRow;
 
                     List<CymevioClashRow> foundNewClashes = new();
                     foreach (var cymevioRow in CymevioClashRows)
                     {
-                        SamrocMainRow? existingPair = null;
+                        CalvefenMainRow? existingPair = null;
                         if (samrocByCanonical.TryGetValue((cymevioRow.Element1Uid, cymevioRow.Element2Uid), out var directMatch))
                         {
                             existingPair = directMatch;
@@ -1303,7 +1303,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
                             long element1Id = GlobalData.Conversion.TryGetValue(id1, out long convertedId1) ? convertedId1 : 0;
                             long element2Id = GlobalData.Conversion.TryGetValue(id2, out long convertedId2) ? convertedId2 : 0;
 
-                            SamrocRows.Add(new SamrocMainRow()
+                            SamrocRows.Add(new CalvefenMainRow()
                             {
                                 RowNumber = SamrocRows.Count + 1
                             }

@@ -551,7 +551,7 @@ namespace RevitPlugin.UI.Views.Samroc.EventHandlers
     public class GetRevitElementHandler : IExternalEventHandler
     {
         public List<(long, long)> elementIds { get; set; }
-        public Action<List<SamrocMainRow>> onDone { get; set; } = null;
+        public Action<List<CalvefenMainRow>> onDone { get; set; } = null;
         public static Autodesk.Revit.DB.Element FetchElementFromAllLinkedFilesOrbaseFile(Autodesk.Revit.DB.ElementId id, Autodesk.Revit.DB.Document document, ref bool belongsToBaseFile)
         {
             try
@@ -602,7 +602,7 @@ namespace RevitPlugin.UI.Views.Samroc.EventHandlers
                     throw new Exception("Document is null");
                 }
 
-                var listToKeep = new List<SamrocMainRow>();
+                var listToKeep = new List<CalvefenMainRow>();
                 foreach (var ids in elementIds)
                 {
                     var (Item1, Item2) = (ids.Item1, ids.Item2);
@@ -618,7 +618,7 @@ namespace RevitPlugin.UI.Views.Samroc.EventHandlers
                     // Ideally both should be from the same document
                     if (belongsToBaseFile == true)
                     {
-                        var samRows = new SamrocMainRow().AddUniqueId1(el1.UniqueId.ToString())
+                        var samRows = new CalvefenMainRow().AddUniqueId1(el1.UniqueId.ToString())
                                 .AddUniqueId2(el2.UniqueId.ToString())
                                 .AddElement1Id(Run.ElementIdHelper.GetIdValue(el1.Id))
                                 .AddElement2Id(Run.ElementIdHelper.GetIdValue(el2.Id))
