@@ -56,7 +56,6 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
         private Button AlignmentYesButton => GeometrySimulationStepViewControl.AlignmentYesBtn;
         private Button AlignmentNoButton => GeometrySimulationStepViewControl.AlignmentNoBtn;
         private TextBlock AlignmentSelectionStatusText => GeometrySimulationStepViewControl.AlignmentStatusText;
-        private bool? _northSouthAlignmentChoice;
 
         // Step 2 Fields
         private bool _isUpdatingPipeCategorySelection = false;

@@ -8,11 +8,6 @@ using System.Windows.Documents;
 
 namespace DataStructure.Calvefen
 {
-    public enum Status
-    {
-        UnResolved = 0,
-        Resolved = 1,
-    }
     public class StatusOption
     {
         public Status Value { get; set; }

@@ -181,7 +181,7 @@ namespace Run
                             //Make /predication API call
                             try
                             {
-                                await SendRevitDataAsync(doc, GlobalData.relevantCategories, progressWindow, progressHandler);
+                                await SendRevitDataAsync(progressHandler, progressWindow, doc);
                             }
                             catch (Exception)
                             {

@@ -471,16 +471,6 @@ namespace Run
         }
 
 
-        public async Task SendRevitDataAsync(Document doc, HashSet<string> relevantCategories,
-        ProgressWindow progressWindow, ProgressExternalEventHandler progressHandler)
-        {
-            using HttpClient client = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
-            List<object> document_data = PredictionDTO.ExportRevitData(doc, relevantCategories);
-            // Send the elements to the prediction service
-            var predict = new PredictionService();
-            var prediction_results = await predict.SendPredictionAsync(doc, client, uiapp, document_data, progressWindow, progressHandler, 2); 
-        }
-
         /// <summary>
         /// Check if the element is moved more than the maximum movement allowed
         /// </summary>
