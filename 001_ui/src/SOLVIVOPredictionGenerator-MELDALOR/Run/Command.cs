@@ -114,7 +114,7 @@ namespace Run
             var clashfile = new List<clash>();
             foreach (var elem in GlobalData.clashFile)
             {
-                var temp = new clash(elem.elementOneType, elem.elementTwoType);
+                var temp = new clash(elem.Item1, elem.Item2);
                 clashfile.Add(temp);
             }
             dto.clashFile = clashfile;

@@ -148,14 +148,14 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
         public ClashResolutionWizard(Autodesk.Revit.UI.ExternalCommandData commandData,
             Func<Action<string, int>, CancellationToken, Task<int>> dataExtractionAction = null,
             Action<string, int> dataCollectionCallback = null,
-            bool configOnlyMode = false)
+            bool configOnly = false)
         {
             InitializeComponent();
             WireComponentEvents();
             _commandData = commandData;
             _dataExtractionAction = dataExtractionAction;
             _dataCollectionCallback = dataCollectionCallback;
-            _configOnlyMode = configOnlyMode;
+            _configOnlyMode = configOnly;
 
             if (_configOnlyMode)
             {

@@ -77,7 +77,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
                 return;
             }
 
-            var (groupCount, _) = _configManager.GetGroupingSummary();
+            var (groupCount, _, _) = _configManager.GetGroupingSummary();
             CompleteGroupingSection(groupCount);
         }
 

@@ -465,7 +465,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
             }).ToList();
 
             // MERGE fresh results with existing config data (preserves accept states)
-            _configManager.SaveMHATResults(mhatErrorEntries, proximityRangeMm, merge: true);
+            _configManager.SaveMHATResults(mhatErrorEntries, proximityRangeMm, isFreshAnalysis: true);
             Run.InputOutput.Log($"SaveMHATResultsToConfig: Saved {mhatErrorEntries.Count} fresh errors (merged with config)");
         }
 

@@ -515,7 +515,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
                 return;
             }
 
-            if (!_configManager.TryBrowseConfigFiles(allowMultiSelect: true, out var filePaths))
+            if (!_configManager.TryBrowseConfigFiles(allowMultiple: true, out var filePaths))
                 return;
 
             HandleSelectedConfigPaths(filePaths);
@@ -555,7 +555,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
 
         private void ProjectConfig_AddMoreFilesRequested(object sender, EventArgs e)
         {
-            if (!_configManager.TryBrowseConfigFiles(allowMultiSelect: true, out var filePaths))
+            if (!_configManager.TryBrowseConfigFiles(allowMultiple: true, out var filePaths))
                 return;
 
             if (!ProjectConfigStepViewControl.TryAddMergeFiles(filePaths, out var message))

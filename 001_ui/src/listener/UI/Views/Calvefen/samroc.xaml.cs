@@ -206,10 +206,10 @@ namespace RevitPlugin.UI.Views.Samroc
                 {
                     snapshot = Run.GlobalData.clashFile?
                         .Select(row => (
-                            row.ClashId,
-                            row.Description,
-                            RevitPlugin.UI.Views.Samroc.helpers.HubarocHelpers.NormalizePersistedClashStatusOption(row.Status),
-                            row.IsLinkedFile))
+                            row.Item1,
+                            row.Item2,
+                            RevitPlugin.UI.Views.Samroc.helpers.HubarocHelpers.NormalizePersistedClashStatusOption(row.Item3),
+                            row.Item4))
                         .ToList();
                 }
 

@@ -107,7 +107,7 @@ public partial class headers : UserControl, INotifyPropertyChanged
         {
             Document doc = SessionManager?.UiApplication?.ActiveUIDocument?.Document
                 ?? Run.GlobalData.HostDoc;
-            ErrorLogStore.RefreshAndPublish(doc, full: true);
+            ErrorLogStore.RefreshAndPublish(doc, reloadFromDisk: true);
         }
         catch (Exception ex)
         {
@@ -252,7 +252,7 @@ public partial class headers : UserControl, INotifyPropertyChanged
     public void CloseAndPersistErrorLogs()
     {
         Run.InputOutput.Log("Closing and persisting error logs");
-        ErrorDiagnosisWindow?.Close(persistOnClose: true);
+        ErrorDiagnosisWindow?.Close(callFromSamrocRootWindow: true);
     }
 
     public async Task CloseAndPersistLogicalPinningAsync()

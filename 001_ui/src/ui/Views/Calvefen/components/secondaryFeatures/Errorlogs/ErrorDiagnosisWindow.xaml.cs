@@ -238,7 +238,7 @@ namespace RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.Errorlogs
                 TryPersistErrorLogToProjectConfig(warnIfNoConfig: false);
             }
 
-            var list = ErrorLogStore.Refresh(uiDoc.Document, persist: true, preserveResolveAndDismissState: false);
+            var list = ErrorLogStore.Refresh(uiDoc.Document, reloadFromDisk: false, raiseEvent: true);
             ApplyEntries(list, preserveSelection: false);
         }
         private void ApplyEntries(
@@ -346,7 +346,7 @@ namespace RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.Errorlogs
                     })
                     .ToList();
 
-                ErrorLogStore.ReplaceVisibleEntries(snapshot, persist: true);
+                ErrorLogStore.ReplaceVisibleEntries(snapshot, raiseEvent: true);
             }
             finally
             {
