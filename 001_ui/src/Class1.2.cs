@@ -20,7 +20,6 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.UI.Events;
 
-using SPLASHCADPLUGIN;
 using g3;
 using Microsoft.Extensions.Configuration;
 #endregion

@@ -12,23 +12,13 @@ using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
 using System.Windows.Forms;
-using static RevitPlugin.PipeSupport.Helper.Tuples;
 using Microsoft.Extensions.Configuration;
-using RevitPlugin.UI.Views.Samroc.helpers.SpoolGenerator;
 using RevitPlugin_Solvivo_rest.data.dto;
-using RevitPlugin.COBieExporterIfc2;
-using RevitPlugin_Solvivo_rest.util;
-using RevitPlugin_Solvivo_rest.data.repository.API;
 using RevitPlugin.UI.Views.Samroc.helpers;
-using RevitPlugin_Solvivo_rest.view.bending;
-using RevitPlugin.PipeSupport.Helper;
 using System.Text.Json;
 using Newtonsoft.Json.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Channels;
-using RevitPlugin.UI.Views.Samroc.LodGenerator;
-using RevitPlugin.ColumnSpoolGenerator;
-using RevitPlugin_Solvivo_rest.view.clash_detection;
 using System.CodeDom.Compiler;
 
 namespace Run

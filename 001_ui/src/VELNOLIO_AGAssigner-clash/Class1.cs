@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Mime;
 using Run;
-using Cymevio.Core.Utils;
 
 namespace Run
 {

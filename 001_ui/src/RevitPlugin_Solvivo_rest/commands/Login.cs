@@ -7,7 +7,6 @@ using System.Drawing.Drawing2D;
 using CredentialManagement;
 using System.Threading;
 using Services;
-using Execution;
 
 
 namespace Run

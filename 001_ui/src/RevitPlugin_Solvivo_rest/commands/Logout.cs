@@ -3,7 +3,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.Attributes;
 using System.Windows;
 using CredentialManagement;
-using Execution;
 
 namespace Run
 {

@@ -3,11 +3,8 @@ using Autodesk.Revit.DB.Visual;
 using Autodesk.Revit.UI;
 using Cymevio.Core.Api;
 using Cymevio.Core.DTO;
-using geometry3Sharp;
 using MCP;
 using MCP.Model;
-using MCP.Models;
-using MCP.Run;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RevitPlugin.commands.DataExtraction;
@@ -15,7 +12,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using XmlMCP.MCP;
 
 namespace MCP
 {

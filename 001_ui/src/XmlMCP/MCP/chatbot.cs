@@ -5,12 +5,10 @@ using Autodesk.Revit.UI.Selection;
 using Cymevio.Core.Api;
 using Cymevio.Core.DTO;
 using MCP.Model;
-using MCP.Run;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RevitPlugin.commands.DataExtraction;
 using System.IO;
-using XmlMCP.MCP;
 
 namespace MCP
 {

@@ -8,7 +8,6 @@ using Run;
 using Autodesk.Revit.UI.Selection;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.DB.Plumbing;
-using geometry3Sharp;
 using RevitPlugin_Solvivo_rest.UI;
 using Autodesk.Revit.UI;
 

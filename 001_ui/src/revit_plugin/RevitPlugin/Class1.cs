@@ -5,14 +5,12 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
-using algorithms;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using DataStructure.Governance;
 using RevitPlugin.UI.Views.Samroc.helpers;
 using DataStructure.Dsu;
 

@@ -8,11 +8,7 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using RevitPlugin_Solvivo_rest.ClashResolution;
-using RevitPlugin_Solvivo_rest.Core.Constants;
-using RevitPlugin_Solvivo_rest.Generator;
 using RevitPlugin_Solvivo_rest.UI.Views.Wizard;
-using RevitPlugin_Solvivo_rest.WebSocket;
 using Run;
 using static Run.InputOutput;
 

@@ -8,13 +8,10 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
 using RevitPlugin.UI.Views.Samroc.helpers;
-using RevitPlugin.UI.Views.Samroc.processor;
-using RevitPlugin_Solvivo_rest.Utilities;
 using RevitPlugin_Solvivo_rest.UI.Views.Wizard;
 using SyraVio.UI.Views.SyraVio;
 using Cymevio.Core.DTO;
 using Cymevio.Core.Api;
-using Cymevio.Core.Clash;
 
 namespace RevitPlugin_Solvivo_rest.UI.Views
 {

@@ -1,4 +1,3 @@
-using DataStructure.Elements;
 using Run;
 using System;
 using System.Collections.Generic;

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using Autodesk.Revit.DB;
 using RevitPlugin_Solvivo_rest.UI.ViewModels;
 using RevitPlugin_Solvivo_rest.UI.Views.Components.WizardSteps;
-using RevitPlugin_Solvivo_rest.UI.Views.Steps;
 using RevitPlugin_Solvivo_rest.UI.Views.Wizard;
 
 namespace RevitPlugin_Solvivo_rest.UI.Views

@@ -20,13 +20,10 @@ using RevitPlugin_Solvivo_rest.UI.SolvivoSettings;
 using RevitPlugin_Solvivo_rest.UI.Helpers;
 using System.Threading;
 using Autodesk.Revit.DB.Analysis;
-using MCPExecutor = CodingWithCalvin.MCPServer.MCP.McpServer;
 using View = Autodesk.Revit.DB.View;
 using RevitPlugin.UI.Views.Samroc.helpers;
 using DataStructure.Calvefen;
 using IxsaVik.Features;
-using DataStructure.Models;
-using IxsaVik.Controllers;
 
 namespace Run
 {

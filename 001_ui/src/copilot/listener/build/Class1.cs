@@ -10,7 +10,6 @@ using Autodesk.Revit.UI;
 using RevitPlugin.UI.Views.Samroc.helpers;
 using RevitPlugin.UI.Views.Samroc;
 using DataStructure.Calvefen;
-using RevitPlugin.Authentication;
 using Cymevio.Core.Api;
 using Cymevio.Core.DTO;
 

@@ -27,7 +27,6 @@ using Application = Autodesk.Revit.ApplicationServices.Application;
 using Autodesk.Revit.DB.Structure;
 using static System.Collections.Specialized.BitVector32;
 using System.Numerics;
-using SOLVIVO_PREDICTION_TOOL_REVIT;
 
 namespace RevitPlugin.commands.DataExtraction
 {

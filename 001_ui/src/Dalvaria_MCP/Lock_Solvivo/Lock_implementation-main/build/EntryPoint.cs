@@ -28,7 +28,6 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Application = Autodesk.Revit.ApplicationServices.Application;
-using Autodesk.Windows;
 using RevitPlugin_Solvivo_rest;
 using RevitPlugin_Solvivo_rest.UI.Views;
 using RevitPlugin_Solvivo_rest.UI.Helpers;

@@ -20,7 +20,6 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Linq;
-using Autodesk.DesignAutomationFramework;
 using Newtonsoft.Json;
 using RevitPlugin_Solvivo_rest.UI.Helpers;
 using RevitPlugin_Solvivo_rest.UI.Views;

@@ -22,7 +22,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using Autodesk.Revit.Exceptions;
 using System.Windows.Forms;
-using Solibri_Navisworks_integeration;
 using Orientation = System.Windows.Controls.Orientation;
 using DashStyle = System.Drawing.Drawing2D.DashStyle;
 using Image = System.Windows.Controls.Image;

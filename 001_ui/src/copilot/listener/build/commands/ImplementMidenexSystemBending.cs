@@ -11,7 +11,6 @@ using System.Net.Sockets;
 using DataStructure;
 using System.Net.Http;
 using Newtonsoft.Json;
-using geometry3Sharp;
 using Newtonsoft.Json.Converters;
 using HtmlAgilityPack;
 using System.Net.Http.Headers;

@@ -29,7 +29,6 @@ using CoreScan = Autodesk.Revit.DB.PointClouds.ScanProject;
 using NetTopologySuite.Index.Quadtree;
 using System.ComponentModel;
 using System.Data;
-using Revit.Async;
 using System.Collections.Concurrent;
 using System.Xml.Linq;
 #endregion

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using DataStructure.Calvefen;
 using Newtonsoft.Json.Linq;
-using RevitPlugin.Core;
 
 namespace RevitPlugin.UI.Views.Samroc.helpers
 {

@@ -1,5 +1,4 @@
 using System;
-using DataStructure.Handling;
 using DataStructure.Calvefen;
 using Autodesk.Revit.DB;
 using Newtonsoft.Json;
@@ -21,10 +20,8 @@ using System.Windows.Threading;
 using Autodesk.Revit.UI;
 using CredentialManagement;
 using Microsoft.Extensions.Configuration;
-using RevitPlugin.Core;
 using RevitPlugin.UI.Views.Samroc.components.secondaryFeatures;
 using RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.LogicalPinning;
-using RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.RequestVisualization;
 using RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.Errorlogs;
 namespace RevitPlugin.UI.Views.Samroc.components;
 

@@ -6,7 +6,6 @@ using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json;
-using ProjectAutomationDemo.classes;
 using System.Windows.Forms;
 
 namespace Run

@@ -3,14 +3,9 @@ using Cymevio.Core.Geometry;
 using DataStructure.Calvefen;
 using MCP;
 using Newtonsoft.Json;
-using RevitPlugin.UI.Views.Samroc.views.convert_screws;
-using RevitPlugin.UI.Views.Samroc.operation;
-using RevitPlugin.UI.Views.Samroc.services;
-using RevitPlugin.UI.Views.Samroc.extensions;
 using System.Text.Json.Serialization;
 using System.Windows.Controls;
 using RevitPlugin_Solvivo_rest.data.dto;
-using RevitPlugin.UI.Views.Samroc.history;
 
 namespace RevitPlugin.UI.Views.Samroc.models
 {

@@ -4,22 +4,12 @@ using Autodesk.Revit.UI;
 using RevitPlugin.commands;
 using ClientWebSocket = System.Net.WebSockets.ClientWebSocket;
 using RevitPlugin.UI.Views.Samroc.components;
-using RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.BranchCollapse;
-using RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.FlowArrows;
 using RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.LogicalPinning;
-using RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.PipeSlopes;
-using RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.ZoneRestrictions;
-using RevitPlugin.util_functions;
-using RevitPlugin.util_functions.Functions;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using static Run.GlobalData;
-using static Run.Out;
-using static Run.secondaryFeatures;
 using MessageBox = System.Windows.Forms.MessageBox;
-using static Run.useful_functions;
-using ElementRow = RevitPlugin.UI.ProjectInfoForm.ElementRow;
 using RevitPlugin.UI.Views.Samroc.helpers;
 
 namespace RevitPlugin.UI.Views.Samroc.helpers

@@ -4,13 +4,10 @@ using System.Net.WebSockets;
 using Newtonsoft.Json;
 using Autodesk.Revit.DB.Mechanical;
 using RevitPlugin.commands;
-using RevitPlugin.util_functions;
-using RevitPlugin.util_functions.Functions;
 using Run;
 using WebSocketMessageType = System.Net.WebSockets.WebSocketMessageType;
 using WebSocketState = System.Net.WebSockets.WebSocketState;
 using Autodesk.Revit.UI;
-using static Run.Out;
 using Run.Services;
 using MessageBox = System.Windows.Forms.MessageBox;
 

@@ -9,7 +9,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using RevitPlugin.Core;
 using RevitPlugin.UI.Views.Samroc.components;
 using Line = Autodesk.Revit.DB.Line;
 using View = Autodesk.Revit.DB.View;

@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using IxsaVik.Features;
 using DataStructure;
-using DataStructure.SOLVIVO;
 using DataStructure.Calvefen;
 using Newtonsoft.Json;
 using RevitPlugin.UI.Views.Samroc.helpers;
