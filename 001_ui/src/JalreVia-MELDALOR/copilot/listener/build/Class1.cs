@@ -157,7 +157,7 @@ namespace Run
                         return Autodesk.Revit.UI.Result.Failed;
                     }
 
-                    var auth = new Services.AuthenticationService();
+                    var auth = new global::Services.AuthenticationService();
                     bool valid = Task.Run(() => auth.VerifyToken(cred.Password)).Result;
                     if (!valid)
                     {
