@@ -401,17 +401,17 @@ namespace RevitPlugin.UI.Views.Calvefen.components.secondaryFeatures.AdvancedSet
 
                 bool moveAirTerminalsWithDucts = Run.GlobalData.MoveAirTerminalsWithDucts;
                 if (!configManager.UpdateClearanceSettings(
-                        ductMinimumSeparation: ductGap,
-                        pipeMinimumSeparation: pipeGap,
-                        trayMinimumSeparation: cableTrayGap,
-                        ductMaxAngle: ductMaximumBendAngle,
-                        pipeMaxAngle: pipeMaximumBendAngle,
-                        trayMaxAngle: cableTrayMaximumBendAngle,
-                        ductMaxTravel: ductMaximumMovement,
-                        pipeMaxTravel: pipeMaximumMovement,
-                        trayMaxTravel: cableTrayMaximumMovement,
+                        ductGap: ductGap,
+                        pipesGap: pipeGap,
+                        cableTrayGap: cableTrayGap,
+                        ductBendAngle: ductMaximumBendAngle,
+                        pipesBendAngle: pipeMaximumBendAngle,
+                        cableTrayBendAngle: cableTrayMaximumBendAngle,
+                        ductMaxMovement: ductMaximumMovement,
+                        pipesMaxMovement: pipeMaximumMovement,
+                        cableTrayMaxMovement: cableTrayMaximumMovement,
                         moveAirTerminalsWithDucts: moveAirTerminalsWithDucts,
-                        mechEquipMinimumSeparation: equipmentGap))
+                        mechanicalEquipmentGap: equipmentGap))
                 {
                     throw new Exception("Failed to persist clearance settings to project config.");
                 }
