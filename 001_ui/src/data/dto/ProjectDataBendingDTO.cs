@@ -4,11 +4,10 @@ using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
-using static RevitPlugin_Solvivo_rest.Run;
+using Run;
 using Autodesk.Revit.UI.Selection;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.DB.Plumbing;
-using geometry3Sharp;
 using RevitPlugin_Solvivo_rest.UI;
 using Autodesk.Revit.UI;
 

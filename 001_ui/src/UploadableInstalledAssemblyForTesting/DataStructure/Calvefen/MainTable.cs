@@ -1,4 +1,3 @@
-using DataStructure.Elements;
 using Run;
 using System;
 using System.Collections.Generic;
@@ -8,11 +7,6 @@ using System.Windows.Documents;
 
 namespace DataStructure.Calvefen
 {
-    public enum Status
-    {
-        UnResolved = 0,
-        Resolved = 1,
-    }
     public class StatusOption
     {
         public Status Value { get; set; }

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using Autodesk.Revit.DB;
 using RevitPlugin_Solvivo_rest.UI.ViewModels;
 using RevitPlugin_Solvivo_rest.UI.Views.Components.WizardSteps;
-using RevitPlugin_Solvivo_rest.UI.Views.Steps;
 using RevitPlugin_Solvivo_rest.UI.Views.Wizard;
 
 namespace RevitPlugin_Solvivo_rest.UI.Views
@@ -515,7 +514,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
                 return;
             }
 
-            if (!_configManager.TryBrowseConfigFiles(allowMultiSelect: true, out var filePaths))
+            if (!_configManager.TryBrowseConfigFiles(allowMultiple: true, out var filePaths))
                 return;
 
             HandleSelectedConfigPaths(filePaths);
@@ -555,7 +554,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
 
         private void ProjectConfig_AddMoreFilesRequested(object sender, EventArgs e)
         {
-            if (!_configManager.TryBrowseConfigFiles(allowMultiSelect: true, out var filePaths))
+            if (!_configManager.TryBrowseConfigFiles(allowMultiple: true, out var filePaths))
                 return;
 
             if (!ProjectConfigStepViewControl.TryAddMergeFiles(filePaths, out var message))

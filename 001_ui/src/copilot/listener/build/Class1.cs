@@ -10,7 +10,6 @@ using Autodesk.Revit.UI;
 using RevitPlugin.UI.Views.Samroc.helpers;
 using RevitPlugin.UI.Views.Samroc;
 using DataStructure.Calvefen;
-using RevitPlugin.Authentication;
 using Cymevio.Core.Api;
 using Cymevio.Core.DTO;
 
@@ -322,7 +321,7 @@ namespace Run
                 CymevioRawClashes = rawClashes ?? new List<(string, string)>();
                 CymevioClashDetails = clashDetails ?? new List<CymevioClashInfo>();
                 globalClashes = CymevioRawClashes.ToList();
-                clashFile = MeldalorHelpers.BuildClashStatusPairs(CymevioRawClashes, Status.UnResolved);
+                clashFile = HubarocHelpers.BuildClashStatusPairs(CymevioRawClashes, Status.UnResolved);
                 _cymevioIsProcessing = false;
                 eventArgs = new CymevioClashResultsEventArgs(CymevioEngineInstance, CymevioClashDetails.ToList(), true, null);
             }

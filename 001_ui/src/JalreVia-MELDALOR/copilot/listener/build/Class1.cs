@@ -24,16 +24,12 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using CredentialManagement;
 using g3;
-using Ifc4x3.TaskResource;
-using Ifc4x3.UtilityResource;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NetTopologySuite.Geometries;
 using RevitPlugin_Solvivo_rest.data;
 using RevitPlugin_Solvivo_rest.data.dto;
 using RevitPlugin_Solvivo_rest.UI.SolvivoSettings;
-using RevitPlugin_Solvivo_rest.UI.Functions;
-using RevitPlugin_Solvivo_rest.UI.Functions.General;
 using RevitPlugin_Solvivo_rest.UI.Helpers;
 using RevitPlugin_Solvivo_rest.UI.Views;
 using Application = Autodesk.Revit.ApplicationServices.Application;
@@ -161,7 +157,7 @@ namespace Run
                         return Autodesk.Revit.UI.Result.Failed;
                     }
 
-                    var auth = new Services.AuthenticationService();
+                    var auth = new global::Services.AuthenticationService();
                     bool valid = Task.Run(() => auth.VerifyToken(cred.Password)).Result;
                     if (!valid)
                     {

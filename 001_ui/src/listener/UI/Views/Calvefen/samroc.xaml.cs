@@ -13,21 +13,13 @@ using System.Windows.Interop;
 using System.Windows.Media.TextFormatting;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
-using SOLVIVOPredictionGenerator_HUBAROC.ClassDocument;
 using DataStructure.Calvefen;
 using Newtonsoft.Json;
 using Run;
-using RevitPlugin.UI.Views.ElementsInfoTab;
 using RevitPlugin.UI.Views.Samroc.components;
 using RevitPlugin.UI.Views.Samroc.EventHandlers;
 using RevitPlugin.UI.Views.Samroc.helpers;
 using RevitPlugin.commands;
-using RevitPlugin.Result;
-using RevitPlugin.Results;
-using RevitPlugin.UI.Views.LinkedFile;
-using RevitPlugin.UI.Views.Messages;
-using RevitPlugin.UI.Views.Samroc.components.levelSmallBox;
-using RevitPlugin.utils;
 using RevitPlugin_Solvivo_rest.UI.Views.Wizard;
 using WebSocketManager = RevitPlugin.UI.Views.Samroc.helpers.HubarocWebSocketManager;
 using WpfWindow = System.Windows.Window;
@@ -38,14 +30,14 @@ namespace RevitPlugin.UI.Views.Samroc
     {
         private HubarocSessionManager _sessionManager;
 
-        private ObservableCollection<SamrocMainRow> _SamrocRows { get; set; }= new();
+        private ObservableCollection<CalvefenMainRow> _SamrocRows { get; set; }= new();
         private ObservableCollection<ElementId> _HighlightedElements { get; set; }= new();
-        public  ObservableCollection<SamrocMainRow> _selectedRows { get; set; } = new ObservableCollection<SamrocMainRow>();
+        public  ObservableCollection<CalvefenMainRow> _selectedRows { get; set; } = new ObservableCollection<CalvefenMainRow>();
         public event PropertyChangedEventHandler PropertyChanged;
         protected void OnPropertyChanged(string name)
             => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 
-        public ObservableCollection<SamrocMainRow> SamrocRows
+        public ObservableCollection<CalvefenMainRow> SamrocRows
         {
             get => _SamrocRows;
             set
@@ -65,7 +57,7 @@ namespace RevitPlugin.UI.Views.Samroc
             }
         }
 
-        public ObservableCollection<SamrocMainRow> SelectedRows
+        public ObservableCollection<CalvefenMainRow> SelectedRows
         {
             get => _selectedRows;
             set
@@ -143,7 +135,7 @@ namespace RevitPlugin.UI.Views.Samroc
             _ = ExternalEvenetManager.revitelementhandler;
             _ = ExternalEvenetManager.NavigateEvent;
             _ = ExternalEvenetManager.DeleteHighlightedElementsEvent;
-            _ = ExternalEvenetManager.HubarocBendingEvent;
+            _ = ExternalEvenetManager.MeldalorBendingEvent;
             _ = ErrorrDiagnosisEventManager.ErrorLogFocusEvent;
             _ = ErrorrDiagnosisEventManager.ErrorLogOpen2DEvent;
             _ = ErrorrDiagnosisEventManager.ErrorLogConnectEvent;
@@ -206,10 +198,10 @@ namespace RevitPlugin.UI.Views.Samroc
                 {
                     snapshot = Run.GlobalData.clashFile?
                         .Select(row => (
-                            row.ClashId,
-                            row.Description,
-                            RevitPlugin.UI.Views.Samroc.helpers.HubarocHelpers.NormalizePersistedClashStatusOption(row.Status),
-                            row.IsLinkedFile))
+                            row.Item1,
+                            row.Item2,
+                            RevitPlugin.UI.Views.Samroc.helpers.HubarocHelpers.NormalizePersistedClashStatusOption(row.Item3),
+                            row.Item4))
                         .ToList();
                 }
 
@@ -744,7 +736,7 @@ namespace RevitPlugin.UI.Views.Samroc
             return IntPtr.Zero;
         }
 
-        private List<SamrocMainRow> LoadInitialRowsAsync()
+        private List<CalvefenMainRow> LoadInitialRowsAsync()
         {
             // Get Clash file from GlobalData under lock
             List<(string ClashId, string Description, StatusOption Status, bool IsLinkedFile)> savedClashData;
@@ -762,9 +754,9 @@ namespace RevitPlugin.UI.Views.Samroc
                     x.Description,
                     HubarocHelpers.NormalizeStatusOption(x.Status),
                     x.IsLinkedFile)).ToList()
-            ) ?? new List<SamrocMainRow>();
+            ) ?? new List<CalvefenMainRow>();
 
-            SamrocRows = new ObservableCollection<SamrocMainRow>(rows);
+            SamrocRows = new ObservableCollection<CalvefenMainRow>(rows);
             return rows;
         }
 

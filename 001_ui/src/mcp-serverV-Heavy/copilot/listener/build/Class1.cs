@@ -3,9 +3,6 @@ using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
 
-using RevitPlugin.UI.Views.Calvefen.API;
-using RevitPlugin.UI.Views.Calvefen.helpers;
-using RevitPlugin.UI.Views.Calvefen.Models;
 
 using Newtonsoft;
 using Newtonsoft.Json;
@@ -32,7 +29,6 @@ using CoreScan = Autodesk.Revit.DB.PointClouds.ScanProject;
 using NetTopologySuite.Index.Quadtree;
 using System.ComponentModel;
 using System.Data;
-using Revit.Async;
 using System.Collections.Concurrent;
 using System.Xml.Linq;
 #endregion
@@ -617,7 +613,7 @@ namespace Run
 
                 if (boundingBox[0] == double.MaxValue) { continue; }
 
-                if (RevitPlugin.UI.Views.Calvefen.helpers.MeldalorHelpers.IsElementOutsideGlobalSectionBox(wallInstance))
+                if (RevitPlugin.UI.Views.Samroc.helpers.HubarocHelpers.IsElementOutsideGlobalSectionBox(wallInstance))
                 {
                     continue;
                 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using DataStructure.Calvefen;
 using Newtonsoft.Json.Linq;
-using RevitPlugin.Core;
 
 namespace RevitPlugin.UI.Views.Samroc.helpers
 {
@@ -35,7 +34,7 @@ namespace RevitPlugin.UI.Views.Samroc.helpers
                 throw new Exception($"Error in IsNodeRooted: {ex.Message}");
             }
         }
-        public HubarocTree(List<SamrocMainRow> originalClashList)
+        public HubarocTree(List<CalvefenMainRow> originalClashList)
         {
             try
             {

@@ -1,5 +1,4 @@
 using System;
-using DataStructure.Handling;
 using DataStructure.Calvefen;
 using Autodesk.Revit.DB;
 using Newtonsoft.Json;
@@ -21,10 +20,8 @@ using System.Windows.Threading;
 using Autodesk.Revit.UI;
 using CredentialManagement;
 using Microsoft.Extensions.Configuration;
-using RevitPlugin.Core;
 using RevitPlugin.UI.Views.Samroc.components.secondaryFeatures;
 using RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.LogicalPinning;
-using RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.RequestVisualization;
 using RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.Errorlogs;
 namespace RevitPlugin.UI.Views.Samroc.components;
 
@@ -107,7 +104,7 @@ public partial class headers : UserControl, INotifyPropertyChanged
         {
             Document doc = SessionManager?.UiApplication?.ActiveUIDocument?.Document
                 ?? Run.GlobalData.HostDoc;
-            ErrorLogStore.RefreshAndPublish(doc, full: true);
+            ErrorLogStore.RefreshAndPublish(doc, reloadFromDisk: true);
         }
         catch (Exception ex)
         {
@@ -128,7 +125,7 @@ public partial class headers : UserControl, INotifyPropertyChanged
     public static readonly DependencyProperty SamrocRowsProperty =
         DependencyProperty.Register(
             "SamrocRows",
-            typeof(ObservableCollection<SamrocMainRow>),
+            typeof(ObservableCollection<CalvefenMainRow>),
             typeof(headers),
             new FrameworkPropertyMetadata(
                 null,
@@ -137,9 +134,9 @@ public partial class headers : UserControl, INotifyPropertyChanged
                 null,
                 true));
 
-    public ObservableCollection<SamrocMainRow> SamrocRows
+    public ObservableCollection<CalvefenMainRow> SamrocRows
     {
-        get => (ObservableCollection<SamrocMainRow>)GetValue(SamrocRowsProperty);
+        get => (ObservableCollection<CalvefenMainRow>)GetValue(SamrocRowsProperty);
         set => SetValue(SamrocRowsProperty, value);
     }
 
@@ -190,7 +187,7 @@ public partial class headers : UserControl, INotifyPropertyChanged
     public static readonly DependencyProperty SelectedRowsProperty =
         DependencyProperty.Register(
             "SelectedRows",
-            typeof(ObservableCollection<SamrocMainRow>),
+            typeof(ObservableCollection<CalvefenMainRow>),
             typeof(headers),
             new FrameworkPropertyMetadata(
                 null,
@@ -199,9 +196,9 @@ public partial class headers : UserControl, INotifyPropertyChanged
                 null,
                 true));
 
-    public ObservableCollection<SamrocMainRow> SelectedRows
+    public ObservableCollection<CalvefenMainRow> SelectedRows
     {
-        get => (ObservableCollection<SamrocMainRow>)GetValue(SelectedRowsProperty);
+        get => (ObservableCollection<CalvefenMainRow>)GetValue(SelectedRowsProperty);
         set => SetValue(SelectedRowsProperty, value);
     }
 
@@ -252,7 +249,7 @@ public partial class headers : UserControl, INotifyPropertyChanged
     public void CloseAndPersistErrorLogs()
     {
         Run.InputOutput.Log("Closing and persisting error logs");
-        ErrorDiagnosisWindow?.Close(persistOnClose: true);
+        ErrorDiagnosisWindow?.Close(callFromSamrocRootWindow: true);
     }
 
     public async Task CloseAndPersistLogicalPinningAsync()

@@ -14,7 +14,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System;
 
-using Run = RevitPlugin.Model.Run;
 
 namespace RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.Errorlogs
 {
@@ -239,7 +238,7 @@ namespace RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.Errorlogs
                 TryPersistErrorLogToProjectConfig(warnIfNoConfig: false);
             }
 
-            var list = ErrorLogStore.Refresh(uiDoc.Document, persist: true, preserveResolveAndDismissState: false);
+            var list = ErrorLogStore.Refresh(uiDoc.Document, reloadFromDisk: false, raiseEvent: true);
             ApplyEntries(list, preserveSelection: false);
         }
         private void ApplyEntries(
@@ -347,7 +346,7 @@ namespace RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.Errorlogs
                     })
                     .ToList();
 
-                ErrorLogStore.ReplaceVisibleEntries(snapshot, persist: true);
+                ErrorLogStore.ReplaceVisibleEntries(snapshot, raiseEvent: true);
             }
             finally
             {
