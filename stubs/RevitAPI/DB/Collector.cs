@@ -23,8 +23,12 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector OfClass(Type type) => Where(type.IsInstanceOfType);
         public FilteredElementCollector OfCategory(BuiltInCategory category) => Where(e => e.Category?.BuiltInCategory == category);
         public FilteredElementCollector OfCategoryId(ElementId categoryId) => Where(e => e.Category?.Id == categoryId);
-        public FilteredElementCollector WhereElementIsNotElementType() => this;
-        public FilteredElementCollector WhereElementIsElementType() => Where(e => false);
+        public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
+        public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
+        public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.Passes);
+        public FilteredElementCollector OfCategory(BuiltInCategory category, bool inverted) => Where(e => (e.Category?.BuiltInCategory == category) != inverted);
+        public FilteredElementCollector UnionWith(FilteredElementCollector other) { _elements = _elements.Union(other._elements).ToList(); return this; }
+        public FilteredElementCollector IntersectWith(FilteredElementCollector other) { _elements = _elements.Intersect(other._elements).ToList(); return this; }
         public FilteredElementCollector Excluding(ICollection<ElementId> ids) => Where(e => !ids.Contains(e.Id));
 
         public IList<Element> ToElements() => _elements.ToList();

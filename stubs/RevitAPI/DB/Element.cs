@@ -34,11 +34,27 @@ namespace Autodesk.Revit.DB
         public ElementId LevelId { get; internal set; } = ElementId.InvalidElementId;
         public Location Location { get; internal set; }
         public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
+        public bool Pinned { get; set; }
+        public bool ViewSpecific => false;
+        public ElementId OwnerViewId => ElementId.InvalidElementId;
+        public WorksetId WorksetId => WorksetId.InvalidWorksetId;
         internal BoundingBoxXYZ Box { get; set; }
+        internal ElementId TypeId = ElementId.InvalidElementId;
+        internal ConnectorManager Connectors;
         internal List<Parameter> ParameterList { get; } = new List<Parameter>();
 
-        public IList<Parameter> Parameters => ParameterList;
+        public ParameterSet Parameters => new ParameterSet(ParameterList);
+        public IList<Parameter> GetOrderedParameters() => ParameterList.ToList();
         public Parameter LookupParameter(string name) => ParameterList.FirstOrDefault(p => p.Definition.Name == name);
+        public Parameter get_Parameter(BuiltInParameter parameter) => ParameterNames.For(parameter).Select(LookupParameter).FirstOrDefault(p => p != null);
+        public IList<Parameter> GetParameters(string name) => ParameterList.Where(p => p.Definition.Name == name).ToList();
+        public ElementId GetTypeId() => TypeId;
+        public ElementId ChangeTypeId(ElementId typeId) { TypeId = typeId; return Id; }
+        public ICollection<ElementId> GetDependentElements(ElementFilter filter) =>
+            Document.Elements.Where(e => e is InsulationLiningBase i && i.HostElementId == Id && (filter == null || filter.Passes(e))).Select(e => e.Id).ToList();
+        public bool CanBeHidden(View view) => true;
+        public bool IsHidden(View view) => false;
+        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => new List<ElementId>();
 
         public BoundingBoxXYZ get_BoundingBox(View view) =>
             Box == null ? null : new BoundingBoxXYZ { Min = Box.Min, Max = Box.Max };
@@ -52,40 +68,39 @@ namespace Autodesk.Revit.DB
             if (Box != null) Box = new BoundingBoxXYZ { Min = Box.Min + translation, Max = Box.Max + translation };
             if (Location is LocationCurve curve) curve.SetCurve(curve.Curve.CreateTransformed(Transform.CreateTranslation(translation)));
             if (Location is LocationPoint point) point.SetPoint(point.Point + translation);
+            if (Connectors != null) foreach (Connector connector in Connectors.List) connector.Origin += translation;
         }
+    }
+
+    public class ElementType : Element
+    {
+        public string FamilyName => LookupParameter("Family Name")?.AsString() ?? Category?.Name ?? "";
     }
 
     public class Level : Element
     {
         public double Elevation { get; internal set; }
         public double ProjectElevation => Elevation;
+        public static Level Create(Document document, double elevation)
+        {
+            Level level = new Level { Elevation = elevation, Name = "Level " + elevation };
+            document.AddNew(level, "Levels");
+            return level;
+        }
     }
 
-    public class View : Element { }
-
-    // A link to another model file; its document is read when first asked for
-    public class RevitLinkInstance : Element
+    public class WorksetId
     {
-        internal string ModelPath;
-        internal XYZ Offset = XYZ.Zero;
-        Document _linked;
-        public Document GetLinkDocument()
-        {
-            if (_linked == null && System.IO.File.Exists(ModelPath))
-            {
-                _linked = ModelFile.Read(ModelPath);
-                _linked.IsLinked = true;
-            }
-            return _linked;
-        }
-        public Transform GetTotalTransform() => Transform.CreateTranslation(Offset);
-        public Transform GetTransform() => GetTotalTransform();
+        public static readonly WorksetId InvalidWorksetId = new WorksetId(-1);
+        public WorksetId(int id) { IntegerValue = id; }
+        public int IntegerValue { get; }
     }
 
     public abstract class Location
     {
         internal Element Owner;
         public bool Move(XYZ translation) { Owner.MoveBy(translation); return true; }
+        public bool Rotate(Line axis, double angle) => false;
     }
 
     public class LocationCurve : Location
@@ -94,16 +109,28 @@ namespace Autodesk.Revit.DB
         public Curve Curve
         {
             get => _curve;
-            // The element follows its new curve (the box moves with the curve's midpoint)
+            // The element follows its new curve: the box keeps its margin round the curve, end connectors follow the ends
             set
             {
-                XYZ shift = Mid(value) - Mid(_curve);
-                if (Owner?.Box != null) Owner.Box = new BoundingBoxXYZ { Min = Owner.Box.Min + shift, Max = Owner.Box.Max + shift };
+                if (Owner?.Box != null && _curve != null) Owner.Box = Margin(value, Owner.Box, _curve);
+                if (Owner?.Connectors != null && _curve != null)
+                    foreach (Connector c in Owner.Connectors.List)
+                        c.Origin = c.Origin.DistanceTo(_curve.GetEndPoint(0)) <= c.Origin.DistanceTo(_curve.GetEndPoint(1)) ? value.GetEndPoint(0) : value.GetEndPoint(1);
                 _curve = value;
             }
         }
         internal void SetCurve(Curve curve) => _curve = curve;
-        static XYZ Mid(Curve c) => (c.GetEndPoint(0) + c.GetEndPoint(1)) / 2;
+        internal static BoundingBoxXYZ Margin(Curve curve, BoundingBoxXYZ oldBox, Curve oldCurve)
+        {
+            XYZ a = oldCurve.GetEndPoint(0), b = oldCurve.GetEndPoint(1), p = curve.GetEndPoint(0), q = curve.GetEndPoint(1);
+            XYZ low = new XYZ(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z)) - oldBox.Min;
+            XYZ high = oldBox.Max - new XYZ(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z));
+            return new BoundingBoxXYZ
+            {
+                Min = new XYZ(Math.Min(p.X, q.X), Math.Min(p.Y, q.Y), Math.Min(p.Z, q.Z)) - low,
+                Max = new XYZ(Math.Max(p.X, q.X), Math.Max(p.Y, q.Y), Math.Max(p.Z, q.Z)) + high,
+            };
+        }
     }
 
     public class LocationPoint : Location
@@ -113,6 +140,8 @@ namespace Autodesk.Revit.DB
         public double Rotation => 0;
         internal void SetPoint(XYZ point) => _point = point;
     }
+
+    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
 
     public class Category
     {
@@ -124,6 +153,15 @@ namespace Autodesk.Revit.DB
             ["Structural Framing"] = BuiltInCategory.OST_StructuralFraming, ["Walls"] = BuiltInCategory.OST_Walls,
             ["Floors"] = BuiltInCategory.OST_Floors, ["Generic Models"] = BuiltInCategory.OST_GenericModel,
             ["Levels"] = BuiltInCategory.OST_Levels, ["RVT Links"] = BuiltInCategory.OST_RvtLinks,
+            ["Cable Tray Fittings"] = BuiltInCategory.OST_CableTrayFitting, ["Conduit Fittings"] = BuiltInCategory.OST_ConduitFitting,
+            ["Ceilings"] = BuiltInCategory.OST_Ceilings, ["Columns"] = BuiltInCategory.OST_Columns,
+            ["Structural Columns"] = BuiltInCategory.OST_StructuralColumns, ["Duct Accessories"] = BuiltInCategory.OST_DuctAccessory,
+            ["Pipe Accessories"] = BuiltInCategory.OST_PipeAccessory, ["Air Terminals"] = BuiltInCategory.OST_DuctTerminal,
+            ["Flex Ducts"] = BuiltInCategory.OST_FlexDuctCurves, ["Flex Pipes"] = BuiltInCategory.OST_FlexPipeCurves,
+            ["Mechanical Equipment"] = BuiltInCategory.OST_MechanicalEquipment, ["Sprinklers"] = BuiltInCategory.OST_Sprinklers,
+            ["Pipe Insulations"] = BuiltInCategory.OST_PipeInsulations, ["Duct Insulations"] = BuiltInCategory.OST_DuctInsulations,
+            ["Plumbing Fixtures"] = BuiltInCategory.OST_PlumbingFixtures, ["Grids"] = BuiltInCategory.OST_Grids,
+            ["Views"] = BuiltInCategory.OST_Views,
         };
         static readonly Dictionary<string, Category> Made = new Dictionary<string, Category>();
 
@@ -132,6 +170,15 @@ namespace Autodesk.Revit.DB
         public string Name { get; }
         public ElementId Id { get; }
         public BuiltInCategory BuiltInCategory { get; }
+        public CategoryType CategoryType => Name == "Views" ? CategoryType.Internal : CategoryType.Model;
+        public Category Parent => null;
+        public bool AllowsBoundParameters => true;
+        public bool IsCuttable => false;
+        public bool HasMaterialQuantities => false;
+        public CategoryNameMap SubCategories => new CategoryNameMap();
+        public static Category GetCategory(Document document, BuiltInCategory category) =>
+            Made.Values.FirstOrDefault(c => c.BuiltInCategory == category) ?? Named(Known.FirstOrDefault(k => k.Value == category).Key ?? category.ToString());
+        public static Category GetCategory(Document document, ElementId categoryId) => GetCategory(document, (BuiltInCategory)categoryId.Value);
 
         internal static Category Named(string name)
         {
@@ -143,49 +190,14 @@ namespace Autodesk.Revit.DB
                 return category;
             }
         }
+        internal static string NameOf(BuiltInCategory category) => Known.FirstOrDefault(k => k.Value == category).Key;
     }
 
-    public enum BuiltInCategory : long
+    public class CategoryNameMap : IEnumerable<Category>
     {
-        INVALID = -1,
-        OST_Walls = -2000011, OST_Floors = -2000032, OST_GenericModel = -2000151, OST_Levels = -2000240,
-        OST_StructuralFraming = -2001320, OST_RvtLinks = -2001352, OST_DuctCurves = -2008000,
-        OST_DuctFitting = -2008010, OST_PipeCurves = -2008044, OST_PipeFitting = -2008049,
-        OST_CableTray = -2008130, OST_Conduit = -2008132,
-    }
-
-    public enum StorageType { None, Integer, Double, String, ElementId }
-
-    public class Definition
-    {
-        internal Definition(string name) { Name = name; }
-        public string Name { get; }
-    }
-
-    public class Parameter
-    {
-        object _value;
-        internal Parameter(string name, object value, StorageType type) { Definition = new Definition(name); _value = value; StorageType = type; }
-
-        public Definition Definition { get; }
-        public StorageType StorageType { get; }
-        public bool IsReadOnly => false;
-        public bool HasValue => _value != null;
-        public double AsDouble() => _value is double d ? d : 0;
-        public int AsInteger() => _value is int i ? i : 0;
-        public string AsString() => _value as string;
-        public ElementId AsElementId() => _value as ElementId ?? ElementId.InvalidElementId;
-        public string AsValueString() => _value is double d ? d.ToString(System.Globalization.CultureInfo.InvariantCulture) : _value?.ToString();
-        public bool Set(double value) => SetValue(StorageType.Double, value);
-        public bool Set(int value) => SetValue(StorageType.Integer, value);
-        public bool Set(string value) => SetValue(StorageType.String, value);
-        public bool Set(ElementId value) => SetValue(StorageType.ElementId, value);
-        bool SetValue(StorageType type, object value)
-        {
-            if (type != StorageType) return false;
-            _value = value;
-            return true;
-        }
+        public int Size => 0;
+        public IEnumerator<Category> GetEnumerator() => Enumerable.Empty<Category>().GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class ElementSet : IEnumerable<Element>
@@ -209,5 +221,28 @@ namespace Autodesk.Revit.DB
         public bool Contains(Category category) => _items.Contains(category);
         public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public enum ElementReferenceType { REFERENCE_TYPE_NONE, REFERENCE_TYPE_LINEAR, REFERENCE_TYPE_SURFACE, REFERENCE_TYPE_FOREIGN, REFERENCE_TYPE_INSTANCE, REFERENCE_TYPE_CUT_EDGE, REFERENCE_TYPE_MESH, REFERENCE_TYPE_SUBELEMENT }
+
+    public class Reference
+    {
+        public Reference(Element element)
+        {
+            ElementId = element.Id;
+            UniqueId = element.UniqueId;
+            GlobalPoint = element.Box == null ? XYZ.Zero : (element.Box.Min + element.Box.Max) / 2;
+        }
+        internal string UniqueId;
+        public ElementId ElementId { get; internal set; }
+        public ElementId LinkedElementId { get; internal set; } = ElementId.InvalidElementId;
+        public XYZ GlobalPoint { get; internal set; }
+        public ElementReferenceType ElementReferenceType => LinkedElementId == ElementId.InvalidElementId ? ElementReferenceType.REFERENCE_TYPE_NONE : ElementReferenceType.REFERENCE_TYPE_INSTANCE;
+        public string ConvertToStableRepresentation(Document document) => UniqueId;
+        public Reference CreateLinkReference(RevitLinkInstance instance) =>
+            new Reference(instance) { LinkedElementId = ElementId, GlobalPoint = instance.GetTotalTransform().OfPoint(GlobalPoint) };
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (RevitAPI.dll), MEP curves and connectors: not Revit.
+// Stand-in for the Revit API (RevitAPI.dll), MEP curves, fittings, connectors and insulation: not Revit.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,17 +7,63 @@ namespace Autodesk.Revit.DB
 {
     public class MEPCurve : Element
     {
-        internal MEPCurve() { ConnectorManager = new ConnectorManager(this); }
-        public ConnectorManager ConnectorManager { get; }
-        public double Diameter => LookupParameter("Diameter")?.AsDouble() ?? 0;
-        public double Width => LookupParameter("Width")?.AsDouble() ?? 0;
-        public double Height => LookupParameter("Height")?.AsDouble() ?? 0;
+        internal MEPCurve() { Connectors = new ConnectorManager(this); }
+        public ConnectorManager ConnectorManager => Connectors;
+        public double Diameter { get => Size("Diameter"); set => LookupParameter("Diameter")?.Set(value); }
+        public double Width { get => Size("Width"); set => LookupParameter("Width")?.Set(value); }
+        public double Height { get => Size("Height"); set => LookupParameter("Height")?.Set(value); }
+        public Level ReferenceLevel => Document?.GetElement(LevelId) as Level;
+        public MEPCurveType MEPCurveType => Document?.GetElement(TypeId) as MEPCurveType;
+        double Size(string name) => LookupParameter(name)?.AsDouble() ?? 0;
 
-        internal override void MoveBy(XYZ translation)
+        internal static T Join<T>(T curve, Connector start, Connector end) where T : MEPCurve
         {
-            base.MoveBy(translation);
-            foreach (Connector connector in ConnectorManager.List) connector.Origin += translation;
+            start?.ConnectTo(curve.Connectors.List[0]);
+            end?.ConnectTo(curve.Connectors.List[1]);
+            return curve;
         }
+
+        // A new straight curve with a connector at each end, boxed tightly round its line
+        internal static T Create<T>(Document document, string category, ElementId typeId, ElementId levelId, XYZ start, XYZ end) where T : MEPCurve, new()
+        {
+            T curve = new T { TypeId = typeId, LevelId = levelId, Name = category };
+            LocationCurve location = new LocationCurve { Owner = curve };
+            location.SetCurve(Line.CreateBound(start, end));
+            curve.Location = location;
+            Outline box = new Outline(start, start);
+            box.AddPoint(end);
+            curve.Box = new BoundingBoxXYZ { Min = box.MinimumPoint, Max = box.MaximumPoint };
+            curve.Connectors.List.Add(new Connector(curve.Connectors, 0, start));
+            curve.Connectors.List.Add(new Connector(curve.Connectors, 1, end));
+            document.AddNew(curve, category);
+            return curve;
+        }
+    }
+
+    public class MEPCurveType : ElementType { }
+
+    public class FamilyInstance : Element
+    {
+        public MEPModel MEPModel => Connectors == null ? null
+            : Category?.Name?.EndsWith("Fittings") == true ? new MechanicalFitting(Connectors) : new MEPModel(Connectors);
+        public Element Host => null;
+        public Element SuperComponent => null;
+        public XYZ FacingOrientation => XYZ.BasisY;
+        public XYZ HandOrientation => XYZ.BasisX;
+        public Transform GetTransform() => Transform.CreateTranslation((Location as LocationPoint)?.Point ?? XYZ.Zero);
+        public ICollection<ElementId> GetSubComponentIds() => new List<ElementId>();
+    }
+
+    public class MEPModel
+    {
+        internal MEPModel(ConnectorManager manager) { ConnectorManager = manager; }
+        public ConnectorManager ConnectorManager { get; }
+    }
+
+    public class MechanicalFitting : MEPModel
+    {
+        internal MechanicalFitting(ConnectorManager manager) : base(manager) { }
+        public PartType PartType => ConnectorManager.List.Count == 2 ? PartType.Elbow : ConnectorManager.List.Count == 3 ? PartType.Tee : PartType.Normal;
     }
 
     public class ConnectorManager
@@ -27,6 +73,7 @@ namespace Autodesk.Revit.DB
         public Element Owner { get; }
         public ConnectorSet Connectors => new ConnectorSet(List);
         public ConnectorSet UnusedConnectors => new ConnectorSet(List.Where(c => !c.IsConnected));
+        public Connector Lookup(int index) => List.FirstOrDefault(c => c.Id == index);
     }
 
     public class Connector
@@ -40,25 +87,124 @@ namespace Autodesk.Revit.DB
         public bool IsConnected => Refs.Count > 0;
         public ConnectorSet AllRefs => new ConnectorSet(Refs);
         public bool IsConnectedTo(Connector other) => Refs.Contains(other);
+        public ConnectorType ConnectorType => ConnectorType.End;
+        public Domain Domain => Owner is Plumbing.Pipe ? Domain.DomainPiping : Owner is Mechanical.Duct ? Domain.DomainHvac
+            : Owner is Electrical.CableTray || Owner is Electrical.Conduit ? Domain.DomainCableTrayConduit : Domain.Undefined;
+        public ConnectorProfileType Shape => Owner.LookupParameter("Diameter") != null || Owner is Plumbing.Pipe ? ConnectorProfileType.Round : ConnectorProfileType.Rectangular;
+        public double Radius => (Owner.LookupParameter("Diameter")?.AsDouble() ?? 0) / 2;
+        public double Width => Owner.LookupParameter("Width")?.AsDouble() ?? 0;
+        public double Height => Owner.LookupParameter("Height")?.AsDouble() ?? 0;
+        // Connectors of a curve point out of its ends
+        public Transform CoordinateSystem
+        {
+            get
+            {
+                XYZ z = XYZ.BasisZ;
+                if (Owner.Location is LocationCurve lc)
+                {
+                    XYZ a = lc.Curve.GetEndPoint(0), b = lc.Curve.GetEndPoint(1);
+                    z = (Origin.DistanceTo(a) <= Origin.DistanceTo(b) ? a - b : b - a).Normalize();
+                }
+                XYZ x = (System.Math.Abs(z.Z) > 0.9 ? XYZ.BasisX : XYZ.BasisZ.CrossProduct(z)).Normalize();
+                return new Transform { Origin = Origin, BasisZ = z, BasisX = x, BasisY = z.CrossProduct(x) };
+            }
+        }
+        public void ConnectTo(Connector other)
+        {
+            if (Refs.Contains(other)) return;
+            Refs.Add(other);
+            other.Refs.Add(this);
+            Owner.Document?.Record("Connected " + Owner.Id + " to " + other.Owner.Id);
+        }
+        public void DisconnectFrom(Connector other) { Refs.Remove(other); other.Refs.Remove(this); }
     }
 
     public class ConnectorSet : IEnumerable<Connector>
     {
         readonly List<Connector> _items;
+        public ConnectorSet() : this(Enumerable.Empty<Connector>()) { }
         internal ConnectorSet(IEnumerable<Connector> items) { _items = items.ToList(); }
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
+        public void Insert(Connector connector) => _items.Add(connector);
         public IEnumerator<Connector> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public abstract class InsulationLiningBase : Element
+    {
+        public ElementId HostElementId { get; internal set; } = ElementId.InvalidElementId;
+        public double Thickness { get => LookupParameter("Thickness")?.AsDouble() ?? 0; set => LookupParameter("Thickness")?.Set(value); }
+        public static ICollection<ElementId> GetInsulationIds(Document document, ElementId hostId) =>
+            document.Elements.OfType<InsulationLiningBase>().Where(i => i.HostElementId == hostId).Select(i => i.Id).ToList();
+
+        // A new insulation element round its host, boxed by the host's box grown by the thickness
+        internal static T Create<T>(Document document, ElementId hostId, ElementId typeId, double thickness, string category) where T : InsulationLiningBase, new()
+        {
+            Element host = document.GetElement(hostId)
+                ?? throw new Autodesk.Revit.Exceptions.ArgumentException("No element " + hostId + " to insulate.");
+            XYZ t = new XYZ(thickness, thickness, thickness);
+            T insulation = new T { HostElementId = hostId, TypeId = typeId, LevelId = host.LevelId, Name = category };
+            if (host.Box != null) insulation.Box = new BoundingBoxXYZ { Min = host.Box.Min - t, Max = host.Box.Max + t };
+            insulation.ParameterList.Add(new Parameter("Thickness", thickness, StorageType.Double));
+            document.AddNew(insulation, category);
+            return insulation;
+        }
     }
 }
 
 namespace Autodesk.Revit.DB.Plumbing
 {
-    public class Pipe : MEPCurve { }
+    public class Pipe : MEPCurve
+    {
+        public static Pipe Create(Document document, ElementId systemTypeId, ElementId pipeTypeId, ElementId levelId, XYZ startPoint, XYZ endPoint) =>
+            MEPCurve.Create<Pipe>(document, "Pipes", pipeTypeId, levelId, startPoint, endPoint);
+        public static Pipe Create(Document document, ElementId pipeTypeId, ElementId levelId, Connector startConnector, Connector endConnector) =>
+            MEPCurve.Join(MEPCurve.Create<Pipe>(document, "Pipes", pipeTypeId, levelId, startConnector.Origin, endConnector.Origin), startConnector, endConnector);
+        public static Pipe Create(Document document, ElementId pipeTypeId, ElementId levelId, Connector startConnector, XYZ endPoint) =>
+            MEPCurve.Join(MEPCurve.Create<Pipe>(document, "Pipes", pipeTypeId, levelId, startConnector.Origin, endPoint), startConnector, null);
+    }
+    public class PipeType : MEPCurveType { }
+    public class PipeInsulationType : ElementType { }
+    public class PipeInsulation : InsulationLiningBase
+    {
+        public static PipeInsulation Create(Document document, ElementId pipeId, ElementId typeId, double thickness) =>
+            Create<PipeInsulation>(document, pipeId, typeId, thickness, "Pipe Insulations");
+    }
 }
 
 namespace Autodesk.Revit.DB.Mechanical
 {
-    public class Duct : MEPCurve { }
+    public class Duct : MEPCurve
+    {
+        public static Duct Create(Document document, ElementId systemTypeId, ElementId ductTypeId, ElementId levelId, XYZ startPoint, XYZ endPoint) =>
+            MEPCurve.Create<Duct>(document, "Ducts", ductTypeId, levelId, startPoint, endPoint);
+        public static Duct Create(Document document, ElementId ductTypeId, ElementId levelId, Connector startConnector, Connector endConnector) =>
+            MEPCurve.Join(MEPCurve.Create<Duct>(document, "Ducts", ductTypeId, levelId, startConnector.Origin, endConnector.Origin), startConnector, endConnector);
+        public static Duct Create(Document document, ElementId ductTypeId, ElementId levelId, Connector startConnector, XYZ endPoint) =>
+            MEPCurve.Join(MEPCurve.Create<Duct>(document, "Ducts", ductTypeId, levelId, startConnector.Origin, endPoint), startConnector, null);
+    }
+    public class DuctType : MEPCurveType { }
+    public class DuctInsulationType : ElementType { }
+    public class DuctInsulation : InsulationLiningBase
+    {
+        public static DuctInsulation Create(Document document, ElementId ductId, ElementId typeId, double thickness) =>
+            Create<DuctInsulation>(document, ductId, typeId, thickness, "Duct Insulations");
+    }
+}
+
+namespace Autodesk.Revit.DB.Electrical
+{
+    public class CableTray : MEPCurve
+    {
+        public static CableTray Create(Document document, ElementId cableTrayTypeId, XYZ startPoint, XYZ endPoint, ElementId levelId) =>
+            MEPCurve.Create<CableTray>(document, "Cable Trays", cableTrayTypeId, levelId, startPoint, endPoint);
+    }
+    public class CableTrayType : MEPCurveType { }
+    public class Conduit : MEPCurve
+    {
+        public static Conduit Create(Document document, ElementId conduitTypeId, XYZ startPoint, XYZ endPoint, ElementId levelId) =>
+            MEPCurve.Create<Conduit>(document, "Conduits", conduitTypeId, levelId, startPoint, endPoint);
+    }
+    public class ConduitType : MEPCurveType { }
 }

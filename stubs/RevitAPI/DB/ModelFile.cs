@@ -6,12 +6,14 @@
 //                   "box": { "min": [x,y,z], "max": [x,y,z] },
 //                   "curve": [[x,y,z],[x,y,z]] or "point": [x,y,z],
 //                   "connectors": [ { "origin": [x,y,z], "to": 1002 } ],
-//                   "parameters": { "Diameter": 0.5, "System Type": "Domestic Cold Water" } } ],
+//                   "parameters": { "Diameter": 0.5, "System Type": "Domestic Cold Water" },
+//                   "host": 1001 (insulation, optional) } ],
 //   "links": [ { "id": 9001, "uniqueId": "...", "name": "...", "model": "other.json", "offset": [x,y,z] } ] }
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 
@@ -47,7 +49,7 @@ namespace Autodesk.Revit.DB
             // A connector joins the nearest connector of the element it names
             foreach ((Connector connector, long to) in wanted)
             {
-                Connector other = (document.GetElement(new ElementId(to)) as MEPCurve)?.ConnectorManager.List
+                Connector other = document.GetElement(new ElementId(to))?.Connectors?.List
                     .OrderBy(c => c.Origin.DistanceTo(connector.Origin)).FirstOrDefault();
                 if (other != null && !connector.Refs.Contains(other)) { connector.Refs.Add(other); other.Refs.Add(connector); }
             }
@@ -61,6 +63,16 @@ namespace Autodesk.Revit.DB
             {
                 "Pipes" => new Pipe(),
                 "Ducts" => new Duct(),
+                "Cable Trays" => new CableTray(),
+                "Conduits" => new Conduit(),
+                "Walls" => new Wall(),
+                "Floors" => new Floor(),
+                "Ceilings" => new Ceiling(),
+                "Pipe Insulations" => new PipeInsulation { HostElementId = Id(item, "host") },
+                "Duct Insulations" => new DuctInsulation { HostElementId = Id(item, "host") },
+                "Pipe Fittings" or "Duct Fittings" or "Cable Tray Fittings" or "Conduit Fittings" or "Pipe Accessories"
+                    or "Duct Accessories" or "Mechanical Equipment" or "Air Terminals" or "Sprinklers" or "Plumbing Fixtures"
+                    or "Structural Framing" or "Structural Columns" or "Columns" => new FamilyInstance(),
                 "Levels" => new Level { Elevation = item.TryGetProperty("elevation", out var z) ? z.GetDouble() : 0 },
                 _ => new Element(),
             };
@@ -87,11 +99,12 @@ namespace Autodesk.Revit.DB
                         JsonValueKind.True or JsonValueKind.False => new Parameter(p.Name, p.Value.GetBoolean() ? 1 : 0, StorageType.Integer),
                         _ => new Parameter(p.Name, p.Value.ToString(), StorageType.String),
                     });
-            if (element is MEPCurve mep)
+            if (element.Connectors == null && item.TryGetProperty("connectors", out _)) element.Connectors = new ConnectorManager(element);
+            if (element.Connectors != null)
                 foreach (JsonElement c in Items(item, "connectors"))
                 {
-                    Connector connector = new Connector(mep.ConnectorManager, mep.ConnectorManager.List.Count, Point(c, "origin"));
-                    mep.ConnectorManager.List.Add(connector);
+                    Connector connector = new Connector(element.Connectors, element.Connectors.List.Count, Point(c, "origin"));
+                    element.Connectors.List.Add(connector);
                     if (c.TryGetProperty("to", out JsonElement to)) wanted.Add((connector, to.GetInt64()));
                 }
             return element;
@@ -104,6 +117,9 @@ namespace Autodesk.Revit.DB
             element.Name = Text(item, "name") ?? "";
             element.Category = Category.Named(category);
         }
+
+        static ElementId Id(JsonElement item, string name) =>
+            item.TryGetProperty(name, out JsonElement value) ? new ElementId(value.GetInt64()) : ElementId.InvalidElementId;
 
         static IEnumerable<JsonElement> Items(JsonElement item, string name) =>
             item.TryGetProperty(name, out JsonElement list) ? list.EnumerateArray() : Enumerable.Empty<JsonElement>();

@@ -11,6 +11,8 @@ namespace Autodesk.Revit.DB
         readonly List<GeometryObject> _objects;
         internal GeometryElement(params GeometryObject[] objects) { _objects = objects.ToList(); }
         public IEnumerator<GeometryObject> GetEnumerator() => _objects.GetEnumerator();
+        public GeometryElement GetTransformed(Transform transform) =>
+            new GeometryElement(_objects.Select(o => o is Solid s ? SolidUtils.CreateTransformed(s, transform) : o is Curve c ? c.CreateTransformed(transform) : o).ToArray());
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
@@ -18,8 +20,12 @@ namespace Autodesk.Revit.DB
     {
         readonly List<Face> _faces;
         Solid(List<Face> faces, double volume) { _faces = faces; Volume = volume; }
+        internal XYZ Min, Max;
 
         public FaceArray Faces => new FaceArray(_faces);
+        public EdgeArray Edges => new EdgeArray(_faces.SelectMany(f => f.Loop()).GroupBy(e => e.Key).Select(g => g.First()));
+        public XYZ ComputeCentroid() => Min == null ? XYZ.Zero : (Min + Max) / 2;
+        public BoundingBoxXYZ GetBoundingBox() => new BoundingBoxXYZ { Min = Min ?? XYZ.Zero, Max = Max ?? XYZ.Zero };
         public double Volume { get; }
         public double SurfaceArea => _faces.Sum(face => face.Area);
 
@@ -36,7 +42,7 @@ namespace Autodesk.Revit.DB
                 new PlanarFace(XYZ.BasisZ, P(0, 0, 1), P(1, 0, 1), P(1, 1, 1), P(0, 1, 1)),
             };
             XYZ size = max - min;
-            return new Solid(faces, size.X * size.Y * size.Z);
+            return new Solid(faces, size.X * size.Y * size.Z) { Min = min, Max = max };
         }
     }
 
@@ -46,13 +52,86 @@ namespace Autodesk.Revit.DB
         protected Face(XYZ[] corners) { Corners = corners; }
         public double Area => (Corners[1] - Corners[0]).CrossProduct(Corners[3] - Corners[0]).GetLength();
         public Mesh Triangulate() => new Mesh(Corners.ToList(), new[] { 0, 1, 2, 0, 2, 3 });
+        public Mesh Triangulate(double levelOfDetail) => Triangulate();
+        public EdgeArrayArray EdgeLoops => new EdgeArrayArray(new[] { new EdgeArray(Loop()) });
+        public BoundingBoxUV GetBoundingBox() => new BoundingBoxUV(0, 0, (Corners[1] - Corners[0]).GetLength(), (Corners[3] - Corners[0]).GetLength());
+        // The point at (u, v) along the first two sides
+        public XYZ Evaluate(UV uv) => Corners[0] + (Corners[1] - Corners[0]).Normalize() * uv.U + (Corners[3] - Corners[0]).Normalize() * uv.V;
+        public abstract XYZ ComputeNormal(UV uv);
+        internal IEnumerable<Edge> Loop() => Enumerable.Range(0, Corners.Length).Select(i => new Edge(Corners[i], Corners[(i + 1) % Corners.Length]));
     }
 
     public class PlanarFace : Face
     {
         internal PlanarFace(XYZ normal, params XYZ[] corners) : base(corners) { FaceNormal = normal; }
         public XYZ FaceNormal { get; }
+        public override XYZ ComputeNormal(UV uv) => FaceNormal;
         public XYZ Origin => Corners[0];
+    }
+
+    public class CylindricalFace : Face
+    {
+        internal CylindricalFace(params XYZ[] corners) : base(corners) { }
+        public XYZ Axis => XYZ.BasisZ;
+        public XYZ Origin => Corners[0];
+        public override XYZ ComputeNormal(UV uv) => XYZ.BasisX;
+    }
+
+    public class Edge : GeometryObject
+    {
+        readonly XYZ _a, _b;
+        internal Edge(XYZ a, XYZ b) { _a = a; _b = b; }
+        internal string Key => string.Join("|", new[] { _a.ToString(), _b.ToString() }.OrderBy(x => x));
+        public Curve AsCurve() => Line.CreateBound(_a, _b);
+        public double ApproximateLength => _a.DistanceTo(_b);
+        public IList<XYZ> Tessellate() => new List<XYZ> { _a, _b };
+        public XYZ Evaluate(double parameter) => _a + (_b - _a) * parameter;
+    }
+
+    public class EdgeArray : IEnumerable<Edge>
+    {
+        readonly List<Edge> _edges;
+        internal EdgeArray(IEnumerable<Edge> edges) { _edges = edges.ToList(); }
+        public int Size => _edges.Count;
+        public bool IsEmpty => _edges.Count == 0;
+        public Edge get_Item(int index) => _edges[index];
+        public IEnumerator<Edge> GetEnumerator() => _edges.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class EdgeArrayArray : IEnumerable<EdgeArray>
+    {
+        readonly List<EdgeArray> _loops;
+        internal EdgeArrayArray(IEnumerable<EdgeArray> loops) { _loops = loops.ToList(); }
+        public int Size => _loops.Count;
+        public bool IsEmpty => _loops.Count == 0;
+        public EdgeArray get_Item(int index) => _loops[index];
+        public IEnumerator<EdgeArray> GetEnumerator() => _loops.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    // Family geometry placed by a transform (the stand-in's elements are not made of these)
+    public class GeometryInstance : GeometryObject
+    {
+        readonly GeometryElement _symbol;
+        internal GeometryInstance(GeometryElement symbol, Transform transform) { _symbol = symbol; Transform = transform; }
+        public Transform Transform { get; }
+        public GeometryElement GetSymbolGeometry() => _symbol;
+        public GeometryElement GetInstanceGeometry() => _symbol;
+        public GeometryElement GetInstanceGeometry(Transform transform) => _symbol;
+    }
+
+    public static class SolidUtils
+    {
+        // The box round the moved corners
+        public static Solid CreateTransformed(Solid solid, Transform transform)
+        {
+            if (solid.Min == null) return solid;
+            XYZ a = transform.OfPoint(solid.Min), b = transform.OfPoint(solid.Max);
+            Outline o = new Outline(a, a);
+            foreach (XYZ p in new[] { b, transform.OfPoint(new XYZ(solid.Min.X, solid.Max.Y, solid.Min.Z)), transform.OfPoint(new XYZ(solid.Max.X, solid.Min.Y, solid.Max.Z)) }) o.AddPoint(p);
+            return Solid.Box(o.MinimumPoint, o.MaximumPoint);
+        }
     }
 
     public class FaceArray : IEnumerable<Face>

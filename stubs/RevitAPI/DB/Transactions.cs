@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
 
     public abstract class TransactionBase : IDisposable
     {
-        readonly Document _document;
+        protected readonly Document _document;
         readonly string _kind;
         TransactionStatus _status = TransactionStatus.Uninitialized;
 
@@ -33,7 +33,7 @@ namespace Autodesk.Revit.DB
         }
 
         public TransactionStatus Start(string name) { Name = name; return Start(); }
-        public TransactionStatus Commit() => End(TransactionStatus.Committed, "committed");
+        public virtual TransactionStatus Commit() => End(TransactionStatus.Committed, "committed");
         public TransactionStatus RollBack() => End(TransactionStatus.RolledBack, "rolled back");
 
         protected TransactionStatus End(TransactionStatus status, string what)
@@ -48,10 +48,68 @@ namespace Autodesk.Revit.DB
         public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
     }
 
+    // A committed transaction runs its failures preprocessor (there are no failures here) and reports its changes
     public class Transaction : TransactionBase
     {
+        FailureHandlingOptions _failureOptions = new FailureHandlingOptions();
         public Transaction(Document document) : base(document, "", "Transaction") { }
         public Transaction(Document document, string name) : base(document, name, "Transaction") { }
+        public FailureHandlingOptions GetFailureHandlingOptions() => _failureOptions;
+        public void SetFailureHandlingOptions(FailureHandlingOptions options) => _failureOptions = options;
+        public override TransactionStatus Commit()
+        {
+            if (GetStatus() == TransactionStatus.Started && _failureOptions.Preprocessor?.PreprocessFailures(new FailuresAccessor(_document)) == FailureProcessingResult.ProceedWithRollBack)
+                return RollBack();
+            TransactionStatus status = base.Commit();
+            _document.ReportChanges(Name);
+            return status;
+        }
+    }
+
+    public class SubTransaction : TransactionBase
+    {
+        public SubTransaction(Document document) : base(document, "", "Sub-transaction") { }
+    }
+
+    public interface IFailuresPreprocessor
+    {
+        FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor);
+    }
+
+    public class FailureHandlingOptions
+    {
+        internal IFailuresPreprocessor Preprocessor;
+        public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
+        public FailureHandlingOptions SetClearAfterRollback(bool clear) => this;
+        public FailureHandlingOptions SetForcedModalHandling(bool forced) => this;
+        public FailureHandlingOptions SetDelayedMiniWarnings(bool delayed) => this;
+    }
+
+    public class FailuresAccessor
+    {
+        readonly Document _document;
+        internal FailuresAccessor(Document document) { _document = document; }
+        public Document GetDocument() => _document;
+        public IList<FailureMessageAccessor> GetFailureMessages() => new List<FailureMessageAccessor>();
+        public IList<FailureMessageAccessor> GetFailureMessages(FailureSeverity severity) => new List<FailureMessageAccessor>();
+        public FailureSeverity GetSeverity() => FailureSeverity.None;
+        public void DeleteWarning(FailureMessageAccessor failure) { }
+        public void DeleteAllWarnings() { }
+        public void ResolveFailure(FailureMessageAccessor failure) { }
+        public string GetTransactionName() => "";
+    }
+
+    public class FailureMessageAccessor
+    {
+        internal FailureMessageAccessor() { }
+        public FailureSeverity GetSeverity() => FailureSeverity.Warning;
+        public string GetDescriptionText() => "";
+        public ICollection<ElementId> GetFailingElementIds() => new List<ElementId>();
+        public bool HasResolutions() => false;
+        public int GetNumberOfResolutions() => 0;
+        public bool HasResolutionOfType(FailureResolutionType type) => false;
+        public void SetCurrentResolutionType(FailureResolutionType type) { }
+        public FailureResolutionType GetCurrentResolutionType() => FailureResolutionType.Invalid;
     }
 
     public class TransactionGroup : TransactionBase
@@ -68,6 +126,7 @@ namespace Autodesk.Revit.DB
             Element element = document.GetElement(elementId)
                 ?? throw new Autodesk.Revit.Exceptions.ArgumentException("No element " + elementId + " in the document.");
             element.MoveBy(translation);
+            document.Changed(elementId);
             document.Record("Moved " + elementId + " by " + translation);
         }
 

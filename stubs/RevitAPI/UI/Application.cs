@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI.Events;
 
 namespace Autodesk.Revit.UI
 {
@@ -33,13 +34,24 @@ namespace Autodesk.Revit.UI
 
     public class UIApplication
     {
-        public ApplicationServices.Application Application { get; } = new ApplicationServices.Application();
+        static EventHandler<IdlingEventArgs> _idling;
+        static EventHandler<DialogBoxShowingEventArgs> _dialogBoxShowing;
+        internal static event EventHandler<IdlingEventArgs> IdlingShared { add => _idling += value; remove => _idling -= value; }
+        internal static event EventHandler<DialogBoxShowingEventArgs> DialogShared { add => _dialogBoxShowing += value; remove => _dialogBoxShowing -= value; }
+
+        public ApplicationServices.Application Application => ApplicationServices.Application.Shared;
         public UIDocument ActiveUIDocument { get; private set; }
         public IntPtr MainWindowHandle => IntPtr.Zero;
+        public event EventHandler<IdlingEventArgs> Idling { add => _idling += value; remove => _idling -= value; }
+        public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing { add => _dialogBoxShowing += value; remove => _dialogBoxShowing -= value; }
+        internal void RaiseIdling() => _idling?.Invoke(this, new IdlingEventArgs());
+
+        public void PostCommand(RevitCommandId commandId) => Console.WriteLine("Posted command " + commandId.Name);
+        public bool CanPostCommand(RevitCommandId commandId) => true;
 
         public UIDocument OpenAndActivateDocument(string modelPath)
         {
-            ActiveUIDocument = new UIDocument(ModelFile.Read(modelPath));
+            ActiveUIDocument = new UIDocument(ModelFile.Read(modelPath)) { Application = this };
             Console.WriteLine("Opened " + ActiveUIDocument.Document.PathName);
             return ActiveUIDocument;
         }
@@ -49,6 +61,8 @@ namespace Autodesk.Revit.UI
     {
         readonly List<RibbonPanel> _panels = new List<RibbonPanel>();
         public ApplicationServices.ControlledApplication ControlledApplication { get; } = new ApplicationServices.ControlledApplication();
+        public event EventHandler<IdlingEventArgs> Idling { add => UIApplication.IdlingShared += value; remove => UIApplication.IdlingShared -= value; }
+        public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing { add => UIApplication.DialogShared += value; remove => UIApplication.DialogShared -= value; }
 
         public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel("Add-Ins", panelName);
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
@@ -60,5 +74,13 @@ namespace Autodesk.Revit.UI
         }
         public void CreateRibbonTab(string tabName) { }
         public List<RibbonPanel> GetRibbonPanels() => new List<RibbonPanel>(_panels);
+    }
+
+    public class RevitCommandId
+    {
+        RevitCommandId(string name) { Name = name; }
+        public string Name { get; }
+        public static RevitCommandId LookupPostableCommandId(PostableCommand command) => new RevitCommandId("ID_" + command.ToString().ToUpperInvariant());
+        public static RevitCommandId LookupCommandId(string name) => new RevitCommandId(name);
     }
 }

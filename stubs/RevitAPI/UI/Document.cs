@@ -9,9 +9,13 @@ namespace Autodesk.Revit.UI
 {
     public class UIDocument
     {
-        public UIDocument(Document document) { Document = document; }
+        public UIDocument(Document document) { Document = document; Selection = new Selection.Selection { Document = document }; }
         public Document Document { get; }
-        public Selection.Selection Selection { get; } = new Selection.Selection();
+        public Selection.Selection Selection { get; }
+        public UIApplication Application { get; internal set; }
+        public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
+        public View ActiveGraphicalView => Document.ActiveView;
+        public IList<UIView> GetOpenUIViews() => new List<UIView> { new UIView(Document.ActiveView) };
 
         // Stand-in only: the elements last shown
         public List<ElementId> Shown { get; private set; } = new List<ElementId>();
@@ -24,19 +28,17 @@ namespace Autodesk.Revit.UI
         public void ShowElements(ElementId elementId) => ShowElements(new List<ElementId> { elementId });
         public void ShowElements(Element element) => ShowElements(element.Id);
         public void RefreshActiveView() { }
+        public void RequestViewChange(View view) => ActiveView = view;
+        public bool SaveAndClose() => Document.Close(true);
     }
-}
 
-namespace Autodesk.Revit.UI.Selection
-{
-    public class Selection
+    public class UIView
     {
-        List<ElementId> _ids = new List<ElementId>();
-        public ICollection<ElementId> GetElementIds() => _ids.ToList();
-        public void SetElementIds(ICollection<ElementId> elementIds)
-        {
-            _ids = elementIds.ToList();
-            Console.WriteLine("Selected: " + string.Join(", ", _ids));
-        }
+        readonly View _view;
+        internal UIView(View view) { _view = view; }
+        public ElementId ViewId => _view.Id;
+        public void ZoomToFit() { }
+        public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) { }
+        public IList<XYZ> GetZoomCorners() => new List<XYZ> { XYZ.Zero, XYZ.Zero };
     }
 }

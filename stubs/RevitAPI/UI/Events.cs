@@ -42,6 +42,7 @@ namespace Autodesk.Revit.UI
         public static int RaisePending(UIApplication app)
         {
             int count = 0;
+            app.RaiseIdling();
             while (Queue.TryDequeue(out ExternalEvent raised))
             {
                 Interlocked.Exchange(ref raised._pending, 0);
@@ -52,5 +53,33 @@ namespace Autodesk.Revit.UI
             }
             return count;
         }
+    }
+}
+
+namespace Autodesk.Revit.UI.Events
+{
+    public class RevitAPIPreEventArgs : EventArgs
+    {
+        public bool Cancellable => false;
+    }
+
+    // The host raises Idling from its idle loop
+    public class IdlingEventArgs : EventArgs
+    {
+        public void SetRaiseWithoutDelay() { }
+    }
+
+    public class DialogBoxShowingEventArgs : RevitAPIPreEventArgs
+    {
+        internal DialogBoxShowingEventArgs(string dialogId) { DialogId = dialogId; }
+        public string DialogId { get; }
+        public int OverrideResult(int resultCode) { Result = resultCode; return resultCode; }
+        internal int Result;
+    }
+
+    public class TaskDialogShowingEventArgs : DialogBoxShowingEventArgs
+    {
+        internal TaskDialogShowingEventArgs(string dialogId, string message) : base(dialogId) { Message = message; }
+        public string Message { get; }
     }
 }

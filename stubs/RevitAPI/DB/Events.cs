@@ -1,0 +1,27 @@
+// Stand-in for the Revit API (RevitAPI.dll), document events: not Revit. A committed transaction
+// raises DocumentChanged with the ids it added, changed and deleted.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB.Events
+{
+    public enum UndoOperation { TransactionCommitted, TransactionUndone, TransactionRedone, TransactionRolledBack, TransactionGroupRolledBack }
+
+    public class DocumentChangedEventArgs : EventArgs
+    {
+        readonly Document _document;
+        readonly List<ElementId> _added, _modified, _deleted;
+        internal DocumentChangedEventArgs(Document document, IEnumerable<ElementId> added, IEnumerable<ElementId> modified, IEnumerable<ElementId> deleted, IList<string> names)
+        {
+            _document = document; _added = added.ToList(); _modified = modified.ToList(); _deleted = deleted.ToList(); TransactionNames = names;
+        }
+        internal IList<string> TransactionNames;
+        public Document GetDocument() => _document;
+        public ICollection<ElementId> GetAddedElementIds() => _added.ToList();
+        public ICollection<ElementId> GetModifiedElementIds() => _modified.ToList();
+        public ICollection<ElementId> GetDeletedElementIds() => _deleted.ToList();
+        public IList<string> GetTransactionNames() => TransactionNames.ToList();
+        public UndoOperation Operation => UndoOperation.TransactionCommitted;
+    }
+}
