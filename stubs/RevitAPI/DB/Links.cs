@@ -20,13 +20,32 @@ namespace Autodesk.Revit.DB
         }
         public Transform GetTotalTransform() => Transform.CreateTranslation(Offset);
         public Transform GetTransform() => GetTotalTransform();
+        public static RevitLinkInstance Create(Document document, ElementId revitLinkTypeId)
+        {
+            RevitLinkType type = document.GetElement(revitLinkTypeId) as RevitLinkType
+                ?? throw new Autodesk.Revit.Exceptions.ArgumentException("No link type " + revitLinkTypeId + " in the document.");
+            RevitLinkInstance link = new RevitLinkInstance { ModelPath = type.ModelPath, Name = type.Name, TypeId = type.Id };
+            LocationPoint point = new LocationPoint { Owner = link };
+            point.SetPoint(XYZ.Zero);
+            link.Location = point;
+            document.AddNew(link, "RVT Links");
+            return link;
+        }
+        internal override void MoveBy(XYZ translation) { base.MoveBy(translation); Offset += translation; }
     }
 
     public class RevitLinkType : ElementType
     {
         internal string ModelPath;
-        public static LinkLoadResult Create(Document document, ModelPath path, RevitLinkOptions options) =>
-            new LinkLoadResult { ElementId = ElementId.InvalidElementId, LoadResult = LinkLoadResultType.LinkNotFound };
+        // A link type names a model file that exists
+        public static LinkLoadResult Create(Document document, ModelPath path, RevitLinkOptions options)
+        {
+            string file = ModelPathUtils.ConvertModelPathToUserVisiblePath(path);
+            if (!File.Exists(file)) return new LinkLoadResult { ElementId = ElementId.InvalidElementId, LoadResult = LinkLoadResultType.LinkNotFound };
+            RevitLinkType type = new RevitLinkType { ModelPath = Path.GetFullPath(file), Name = Path.GetFileName(file) };
+            document.AddNew(type, "RVT Links");
+            return new LinkLoadResult { ElementId = type.Id, LoadResult = LinkLoadResultType.LinkLoaded };
+        }
         public LinkedFileStatus GetLinkedFileStatus() => File.Exists(ModelPath) ? LinkedFileStatus.Loaded : LinkedFileStatus.NotFound;
         public ExternalFileReference GetExternalFileReference() => new ExternalFileReference(ModelPath);
         public bool IsNestedLink => false;

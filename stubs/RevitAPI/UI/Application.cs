@@ -49,6 +49,9 @@ namespace Autodesk.Revit.UI
         public void PostCommand(RevitCommandId commandId) => Console.WriteLine("Posted command " + commandId.Name);
         public bool CanPostCommand(RevitCommandId commandId) => true;
 
+        public UIDocument OpenAndActivateDocument(ModelPath modelPath, OpenOptions openOptions, bool detachAndPrompt) =>
+            OpenAndActivateDocument(ModelPathUtils.ConvertModelPathToUserVisiblePath(modelPath));
+
         public UIDocument OpenAndActivateDocument(string modelPath)
         {
             ActiveUIDocument = new UIDocument(ModelFile.Read(modelPath)) { Application = this };
