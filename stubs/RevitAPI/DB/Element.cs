@@ -99,7 +99,7 @@ namespace Autodesk.Revit.DB
     public abstract class Location
     {
         internal Element Owner;
-        public bool Move(XYZ translation) { Owner.MoveBy(translation); return true; }
+        public bool Move(XYZ translation) { Owner.MoveBy(translation); Owner.Document?.Changed(Owner.Id); return true; }
         public bool Rotate(Line axis, double angle) => false;
     }
 
@@ -117,6 +117,7 @@ namespace Autodesk.Revit.DB
                     foreach (Connector c in Owner.Connectors.List)
                         c.Origin = c.Origin.DistanceTo(_curve.GetEndPoint(0)) <= c.Origin.DistanceTo(_curve.GetEndPoint(1)) ? value.GetEndPoint(0) : value.GetEndPoint(1);
                 _curve = value;
+                Owner?.Document?.Changed(Owner.Id);
             }
         }
         internal void SetCurve(Curve curve) => _curve = curve;
