@@ -16,6 +16,8 @@ namespace Autodesk.Revit.DB
     public class Floor : CeilingAndFloor { }
     public class Ceiling : CeilingAndFloor { }
     public class FabricationPart : Element { }
+    public class Grid : Element { }
+    public class Area : Element { }
 
     // A direct shape's box is the box round the solids it is given
     public class DirectShape : Element
@@ -46,5 +48,6 @@ namespace Autodesk.Revit.DB
 namespace Autodesk.Revit.DB.Structure
 {
     public enum StructuralWallUsage { NonBearing, Bearing, Shear, Combined }
+    public enum CellType { NotDefined, Ineditable, ParamCell, ComboBox, CheckBox, CalculatedValue }
     public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
 }
