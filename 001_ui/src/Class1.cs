@@ -480,6 +480,21 @@ namespace Run
             return result;
         }
 
+        /// <summary>
+        /// Axis along which a curve-based element runs in its own model.
+        /// </summary>
+        public static ElementOrientation GetOrientation(Element element)
+        {
+            switch (GetOrientation(element, Transform.Identity))
+            {
+                case "X": return ElementOrientation.X;
+                case "Y": return ElementOrientation.Y;
+                case "Z": return ElementOrientation.Z;
+                case null: return ElementOrientation.Unknown;
+                default: return ElementOrientation.PointBased;
+            }
+        }
+
         //Orientation Check
         public static string GetOrientation(Element element, Transform transform)
         {

@@ -506,6 +506,18 @@ namespace Run
             }
         }
 
+        /// <summary>
+        /// Insulation thickness in millimetres from the built-in parameters that carry it:
+        /// the host's "Insulation Thickness" and the insulation element's own thickness.
+        /// </summary>
+        public static double GetInsulationThicknessFromKnownParameters(Element element)
+        {
+            return GetInsulationThicknessFromParameters(element,
+                BuiltInParameter.RBS_REFERENCE_INSULATION_THICKNESS,
+                BuiltInParameter.RBS_INSULATION_THICKNESS_FOR_PIPE,
+                BuiltInParameter.RBS_INSULATION_THICKNESS_FOR_DUCT);
+        }
+
         private static double GetInsulationThicknessFromParameters(Element element, params BuiltInParameter[] parameterIds)
         {
             if (element == null || parameterIds == null) { return 0; }
