@@ -601,7 +601,7 @@ namespace Run;
         }
     }
 
-    private static bool ConnectAnyPair(Document doc, Element a, Element b)
+    internal static bool ConnectAnyPair(Document doc, Element a, Element b)
     {
         try
         {
