@@ -12,14 +12,12 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB.Structure;
 using IxsaVik;
-using IxsaVik.Utils;
 using CredentialManagement;
 using MCP;
 using Newtonsoft.Json;
 using Run;
 using Run.CymevioRevit;
 using System.Net.Http;
-using RevitPlugin_Solvivo_rest.Utils;
 using RevitPlugin_Solvivo_rest.UI.Views;
 using RevitPlugin_Solvivo_rest.UI.Views.Wizard;
 using Cymevio.Core.Api;
@@ -29,7 +27,6 @@ using Cymevio.Core.Geometry;
 using BoundingBox = Cymevio.Core.Geometry.BoundingBox;
 using DataStructure.Calvefen;
 using NetTopologySuite.Geometries;
-using RevitPlugin.Features;
 using RevitPlugin.UI.Views.Samroc.helpers;
 using IxsaVik.Features;
 
@@ -218,7 +215,7 @@ namespace RevitPlugin.features
 
                     // STEP 2: NOW run SOLVIVO (has all transforms available)
                     InputOutput.Log("BeforeAllElements");
-                    RotateTransform = Command.AllElements(activeDoc, boundingBoxFilter, cancellationToken, out needSwitchToPerformanceMode);
+                    RotateTransform = Command.AllElements(activeDoc, boundingBoxFilter, cancellationToken, ref needSwitchToPerformanceMode);
 
                     if (needSwitchToPerformanceMode)
                     {
@@ -251,7 +248,7 @@ namespace RevitPlugin.features
                         progressCallback.Invoke("Simulating element geometry...", 85);
 
                     InputOutput.Log("[Debug] before removal of unwanted category");
-                    HubarocVirtualModelFilter.Apply();
+                    MeldalorVirtualModelFilter.Apply();
                     InputOutput.Log("[Debug] after removal of unwanted category");
 
                     Command.RebuiltElementDsu();
@@ -299,7 +296,7 @@ namespace RevitPlugin.features
                     if (progressCallback != null)
                         progressCallback.Invoke("Simulating element geometry...", 85);
 
-                    HubarocVirtualModelFilter.Apply();
+                    MeldalorVirtualModelFilter.Apply();
                     Command.RebuiltElementDsu();
 
                     // Final data population (after HubarocVirtualModelFilter)
@@ -963,7 +960,7 @@ namespace RevitPlugin.features
             InputOutput.Log("PopulateGlobalDataFromConfig: Starting GlobalData population from config");
 
             // Populate clash pair list - Prioritize processed clash data (live results)
-            configManager.EnsureClearanceSettingsAndSyncGlobalData(createIfMissing: true);
+            configManager.EnsureClearanceSettingsAndSyncGlobalData(saveIfDefaultsAdded: true);
 
             var storedClashPairsWithStatus = configManager.HasClashData()
                 ? configManager.GetClashPairsAsStringTuplesWithStatus()
@@ -993,7 +990,7 @@ namespace RevitPlugin.features
                 // Last resort: Load from config and convert int tuples to string tuples
                 var clashPairsInt = configManager.GetClashPairsAsIntTuples();
                 GlobalData.clashFile = HubarocHelpers.BuildClashStatusPairs(
-                    clashPairsInt.Select(p => (p.element1Id.ToString(), p.element2Id.ToString())).ToList(),
+                    clashPairsInt.Select(p => (p.Item1.ToString(), p.Item2.ToString())).ToList(),
                     DataStructure.Calvefen.Status.UnResolved);
                 InputOutput.Log($"PopulateGlobalDataFromConfig: Loaded {clashPairsInt.Count} raw pairs from config (converted)");
             }

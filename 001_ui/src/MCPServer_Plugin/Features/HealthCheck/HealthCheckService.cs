@@ -368,7 +368,7 @@ namespace Run
                 },
                 new ConnectionRule { 
                     CategoryA = BuiltInCategory.OST_PipeCurves, 
-                    CategoryB = BuiltInCategory.OST_Sprinkler, 
+                    CategoryB = BuiltInCategory.OST_Sprinklers, 
                     SystemType = "Fire Protection",
                     Description = "Pipe to Sprinkler"
                 },
@@ -386,7 +386,7 @@ namespace Run
                 },
                 new ConnectionRule { 
                     CategoryA = BuiltInCategory.OST_PipeFitting, 
-                    CategoryB = BuiltInCategory.OST_Sprinkler, 
+                    CategoryB = BuiltInCategory.OST_Sprinklers, 
                     SystemType = "Fire Protection",
                     Description = "Pipe Fitting to Sprinkler"
                 },

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Numerics;
 using Run;
+using Vector3 = System.Numerics.Vector3;
 
 namespace RevitPlugin.commands.DataExtraction;
 

@@ -10,6 +10,7 @@ using MCP;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Run;
+using Vector3 = System.Numerics.Vector3;
 
 namespace RevitPlugin.commands.DataExtraction;
 

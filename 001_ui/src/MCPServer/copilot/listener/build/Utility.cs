@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
+using TaskDialog = Autodesk.Revit.UI.TaskDialog;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using System.IO;

@@ -7,6 +7,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.IFC;
 using Autodesk.Revit.DB.Plumbing;
 using System.Windows.Forms;
+using TaskDialog = Autodesk.Revit.UI.TaskDialog;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.Attributes;
 using DataStructure;

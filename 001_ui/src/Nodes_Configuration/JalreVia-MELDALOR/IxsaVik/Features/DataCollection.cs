@@ -938,7 +938,7 @@ namespace IxsaVik.Features
             private bool CheckTriangleIntersections(TriangleMeshDTO mesh1, TriangleMeshDTO mesh2)
             {
                 // Use BVH Tree for spatial indexing to accelerate triangle culling
-                var bvhTree = new DataStructure.BvhTree(mesh2.getTriangle3ds());
+                var bvhTree = new global::DataStructure.BvhTree(mesh2.getTriangle3ds());
 
                 for (int i1 = 0; i1 < mesh1.Indices.Count; i1++)
                 {

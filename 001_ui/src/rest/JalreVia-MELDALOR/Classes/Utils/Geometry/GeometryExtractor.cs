@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Cymevio.Core.Api;
 using Cymevio.Core.Geometry;
-using Cymevio.Plugin.Common;
 using System.Collections.Generic;
 using System.Linq;
 
