@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SyraVio = global::SyraVio.UI.Views.SyraVio;
+using SyraVioViews = global::SyraVio.UI.Views.SyraVio;
 using Cymevio.Core.Api;
 using Cymevio.Core.DTO;
 
@@ -120,9 +120,9 @@ namespace RevitPlugin_Solvivo_rest.UI.Views.Wizard
             return true;
         }
 
-        public SyraVio.CYMEVIO CreateWindow(CymevioUiPayload payload)
+        public SyraVioViews.CYMEVIO CreateWindow(CymevioUiPayload payload)
         {
-            return new SyraVio.CYMEVIO(
+            return new SyraVioViews.CYMEVIO(
                 payload.AllClashList,
                 payload.Files,
                 payload.BaseFiles,

@@ -399,5 +399,5 @@ public class UidToCategoryConverter : IValueConverter
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        => Binding.DoNothing;
+        => System.Windows.Data.Binding.DoNothing;
 }
