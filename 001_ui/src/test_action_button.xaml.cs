@@ -2,13 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Controls;
-using Autodesk.Revit.DB;
-using SyraVio.Infrastructure.RevitContext;
-using BIM.Utility.RulesManagement.Utility;
-using BIM.Utility.RulesManagement.Utility.Settings.Model;
 using Run;
 
 namespace SyraVio.UI.Views.SyraVio

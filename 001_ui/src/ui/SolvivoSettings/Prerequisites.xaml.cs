@@ -18,7 +18,7 @@ namespace RevitPlugin_Solvivo_rest.UI.SolvivoSettings
             {
                 if (stream != null)
                 {
-                    BitmapDecoder decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.BitmapCacheOnLoad, BitmapCacheOption.OnLoad);
+                    BitmapDecoder decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                     Icon = decoder.Frames[0];
                 }
             }

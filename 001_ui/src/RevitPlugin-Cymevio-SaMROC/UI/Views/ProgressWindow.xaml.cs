@@ -2,12 +2,14 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace RevitPlugin_Solvivo_rest.UI.Views
 {
     public partial class ProgressWindow : Window
     {
         CancellationTokenSource _cts;
+        private volatile bool _closed;
 
         public CancellationToken Token => _cts.Token;
 
@@ -31,6 +33,33 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
             }
 
             _cts = new CancellationTokenSource();
+            Closed += (s, e) => _closed = true;
+        }
+
+        /// <summary>
+        /// Shows the elapsed time in the title, once a second, until the window is closed or cancelled.
+        /// </summary>
+        public async Task RunTimerAsync()
+        {
+            var started = System.DateTime.Now;
+            string baseTitle = Dispatcher.Invoke(() => Title);
+            while (!_closed && !_cts.IsCancellationRequested)
+            {
+                var elapsed = System.DateTime.Now - started;
+                Dispatcher.Invoke(() =>
+                {
+                    if (!_closed)
+                        Title = $"{baseTitle} ({(int)elapsed.TotalMinutes:00}:{elapsed.Seconds:00})";
+                });
+                try
+                {
+                    await Task.Delay(1000, _cts.Token);
+                }
+                catch (TaskCanceledException)
+                {
+                    break;
+                }
+            }
         }
 
         public void UpdateProgress(int processed, int total)

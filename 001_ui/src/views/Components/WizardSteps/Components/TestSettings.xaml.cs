@@ -29,6 +29,8 @@ namespace SyraVio.UI.Views.SyraVio
         public List<SelectedThingsFinally> FilterGroup1 { get; set; } = new List<SelectedThingsFinally>();
         public List<SelectedThingsFinally> FilterGroup2 { get; set; } = new List<SelectedThingsFinally>();
 
+        private CategorySelection CategorySelectionControl => CategorySelectionHost?.Content as CategorySelection;
+
         public TestSettings()
         {
             InitializeComponent();

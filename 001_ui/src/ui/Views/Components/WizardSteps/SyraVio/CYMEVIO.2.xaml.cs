@@ -6,7 +6,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows.Threading;
 using WinForms = System.Windows.Forms;
-using static RevitPlugin.UI.Views.Samroc.EventHandlers;
+using RevitPlugin.UI.Views.Samroc.EventHandlers;
 using SyraVio.UI.Views.SyraVio; 
 using System.Windows.Input;
 using System.Windows.Shell;

@@ -1,16 +1,11 @@
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using Autodesk.Revit.DB;
 using System.Windows;
 using System.Collections.Generic;
 using System.Windows.Controls;
 using Run;
-using SyraVio.UI.Views.Components.WizardSteps.SyraVio;
 using System.Windows.Input;
-using static SyraVio.UI.Views.SyraVio.CYMEVIO;
-using System.Diagnostics.CodeAnalysis;
-using Newtonsoft.Json.Linq;
 
 namespace SyraVio.UI.Views.SyraVio
 {
