@@ -38,6 +38,36 @@ namespace Autodesk.Revit.DB
             document.AddNew(curve, category);
             return curve;
         }
+
+        // A new unconnected curve of the same kind, type, level, values and margin between two points
+        internal MEPCurve CopyBetween(XYZ start, XYZ end)
+        {
+            MEPCurve copy = (MEPCurve)System.Activator.CreateInstance(GetType(), true);
+            copy.TypeId = TypeId; copy.LevelId = LevelId; copy.Name = Name;
+            LocationCurve location = new LocationCurve { Owner = copy };
+            location.SetCurve(Line.CreateBound(start, end));
+            copy.Location = location;
+            if (Box != null && Location is LocationCurve own) copy.Box = LocationCurve.Margin(location.Curve, Box, own.Curve);
+            copy.Connectors.List.Add(new Connector(copy.Connectors, 0, start));
+            copy.Connectors.List.Add(new Connector(copy.Connectors, 1, end));
+            copy.ParameterList.AddRange(ParameterList.Select(p => p.Copy()));
+            Document.AddNew(copy, Category?.Name ?? Name);
+            return copy;
+        }
+
+        // BreakCurve: the curve keeps [start, point]; a new one takes [point, end] and the connections at the end
+        internal static ElementId Break(Document document, ElementId curveId, XYZ point)
+        {
+            MEPCurve curve = document.GetElement(curveId) as MEPCurve;
+            if (curve?.Location is not LocationCurve location)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("No MEP curve " + curveId + " to break.");
+            XYZ start = location.Curve.GetEndPoint(0), end = location.Curve.GetEndPoint(1);
+            MEPCurve part = curve.CopyBetween(point, end);
+            foreach (Connector c in curve.Connectors.List.Where(c => c.Origin.DistanceTo(end) < c.Origin.DistanceTo(start)))
+                foreach (Connector other in c.Refs.ToList()) { c.DisconnectFrom(other); part.Connectors.List[1].ConnectTo(other); }
+            location.Curve = Line.CreateBound(start, point);
+            return part.Id;
+        }
     }
 
     public class MEPCurveType : ElementType { }
@@ -164,6 +194,10 @@ namespace Autodesk.Revit.DB.Plumbing
         public static Pipe Create(Document document, ElementId pipeTypeId, ElementId levelId, Connector startConnector, XYZ endPoint) =>
             MEPCurve.Join(MEPCurve.Create<Pipe>(document, "Pipes", pipeTypeId, levelId, startConnector.Origin, endPoint), startConnector, null);
     }
+    public static class PlumbingUtils
+    {
+        public static ElementId BreakCurve(Document document, ElementId pipeId, XYZ ptBreak) => MEPCurve.Break(document, pipeId, ptBreak);
+    }
     public class PipeType : MEPCurveType { }
     public class PipeInsulationType : ElementType { }
     public class PipeInsulation : InsulationLiningBase
@@ -183,6 +217,10 @@ namespace Autodesk.Revit.DB.Mechanical
             MEPCurve.Join(MEPCurve.Create<Duct>(document, "Ducts", ductTypeId, levelId, startConnector.Origin, endConnector.Origin), startConnector, endConnector);
         public static Duct Create(Document document, ElementId ductTypeId, ElementId levelId, Connector startConnector, XYZ endPoint) =>
             MEPCurve.Join(MEPCurve.Create<Duct>(document, "Ducts", ductTypeId, levelId, startConnector.Origin, endPoint), startConnector, null);
+    }
+    public static class MechanicalUtils
+    {
+        public static ElementId BreakCurve(Document document, ElementId ductId, XYZ ptBreak) => MEPCurve.Break(document, ductId, ptBreak);
     }
     public class DuctType : MEPCurveType { }
     public class DuctInsulationType : ElementType { }

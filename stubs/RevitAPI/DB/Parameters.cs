@@ -21,6 +21,7 @@ namespace Autodesk.Revit.DB
 
         public Definition Definition { get; }
         public StorageType StorageType { get; }
+        internal Parameter Copy() => new Parameter(Definition.Name, _value, StorageType);
         public ElementId Id => ElementId.InvalidElementId;
         public bool IsReadOnly => false;
         public bool IsShared => false;
@@ -71,6 +72,9 @@ namespace Autodesk.Revit.DB
             [BuiltInParameter.RBS_PIPE_SLOPE] = new[] { "Slope" },
             [BuiltInParameter.RBS_SYSTEM_CLASSIFICATION_PARAM] = new[] { "System Classification" },
             [BuiltInParameter.WALL_USER_HEIGHT_PARAM] = new[] { "Unconnected Height" },
+            [BuiltInParameter.RBS_REFERENCE_INSULATION_THICKNESS] = new[] { "Insulation Thickness" },
+            [BuiltInParameter.RBS_INSULATION_THICKNESS_FOR_PIPE] = new[] { "Thickness" },
+            [BuiltInParameter.RBS_INSULATION_THICKNESS_FOR_DUCT] = new[] { "Thickness" },
         };
         internal static string[] For(BuiltInParameter parameter) => Names.TryGetValue(parameter, out string[] names) ? names : new string[0];
     }

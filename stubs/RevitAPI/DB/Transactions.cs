@@ -134,5 +134,13 @@ namespace Autodesk.Revit.DB
         {
             foreach (ElementId id in elementIds) MoveElement(document, id, translation);
         }
+
+        // MEP curves are copied; other elements are not
+        public static ICollection<ElementId> CopyElement(Document document, ElementId elementToCopy, XYZ translation)
+        {
+            if (document.GetElement(elementToCopy) is not MEPCurve curve || curve.Location is not LocationCurve location)
+                return new List<ElementId>();
+            return new List<ElementId> { curve.CopyBetween(location.Curve.GetEndPoint(0) + translation, location.Curve.GetEndPoint(1) + translation).Id };
+        }
     }
 }

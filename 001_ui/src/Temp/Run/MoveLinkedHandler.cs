@@ -13,7 +13,6 @@ using System.Threading;
 using System.Diagnostics;
 using Autodesk.Revit.ApplicationServices;
 using System.Xml.Schema;
-using Autodesk.Revit.DB.Analysis;
 using Newtonsoft.Json.Linq;
 using System.Diagnostics.Eventing.Reader;
 using System.IO;

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using g3;

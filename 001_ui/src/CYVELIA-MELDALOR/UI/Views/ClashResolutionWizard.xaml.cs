@@ -10,8 +10,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.DirectContext3D;
-using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;

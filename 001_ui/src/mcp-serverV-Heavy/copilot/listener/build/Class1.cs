@@ -18,14 +18,10 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.PointClouds;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.ApplicationServices;
-using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.DB.Analysis;
 
 using Forms = System.Windows.Forms;
-using CoreScan = Autodesk.Revit.DB.PointClouds.ScanProject;
 using NetTopologySuite.Index.Quadtree;
 using System.ComponentModel;
 using System.Data;
