@@ -169,7 +169,7 @@ namespace Run
         }
 
 
-        public static string BaseUrl = "http://203.0.113.10:5199";
+        public static string BaseUrl = Services.ConfigManager.ReadSetting("BaseUrl") ?? "http://203.0.113.10:5199";
         private static MoveLinkedHandler moveLinkedHandler = new MoveLinkedHandler();
         private static DeleteElementsHandler deleteHandler = new DeleteElementsHandler();
         private static SectionBoxHandler SetSectionBoxHandler = new SectionBoxHandler();
