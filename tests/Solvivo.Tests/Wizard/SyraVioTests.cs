@@ -33,8 +33,9 @@ namespace Solvivo.Tests.Wizard
             CymevioEngine.ResetCymevioEngine();
             CymevioEngine engine = CymevioEngine.GetInstance(0, _ => null);
             engine.ElementCreated(data);
-            List<CymevioClashInfo> infos = engine.CymevioClashInfoList(0,
-                WizardIntegration.IsMEPCategoryElement, WizardIntegration.IsRelevantCategoryElement);
+            // background detection (RunDataExtraction's validators), then the wizard's refresh before KlashBIM opens
+            engine.ClashList(0, WizardIntegration.IsMEPCategoryElement, WizardIntegration.IsRelevantCategoryElement);
+            List<CymevioClashInfo> infos = engine.CymevioClashInfoList(GlobalData.CymevioClashSeverityMm, _ => true, _ => true);
 
             var type = typeof(WizardIntegration).Assembly.GetType("RevitPlugin_Solvivo_rest.UI.Views.Wizard.CymevioUIIntegration");
             object[] args = { infos, doc.Title, null, null, engine, null };
@@ -54,7 +55,7 @@ namespace Solvivo.Tests.Wizard
             var row = Assert.Single(table.ClashList);
             Assert.Equal("Clash 1", row.Name);
             Assert.Equal(new[] { 1001L, 2001L }, new[] { row.ElementToDisplay1, row.ElementToDisplay2 }.OrderBy(i => i));
-            Assert.True(row.Severity > 0);
+            Assert.True(row.Severity >= GlobalData.CymevioClashSeverityMm);
             Assert.Equal(ClashStatus.Active, row.Status);
         }
 
