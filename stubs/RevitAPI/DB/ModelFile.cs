@@ -7,7 +7,7 @@
 //                   "curve": [[x,y,z],[x,y,z]] or "point": [x,y,z],
 //                   "connectors": [ { "origin": [x,y,z], "to": 1002 } ],
 //                   "parameters": { "Diameter": 0.5, "System Type": "Domestic Cold Water" },
-//                   "host": 1001 (insulation, optional) } ],
+//                   "host": 1001 (insulation, optional), "type": 5001 (its type element, optional) } ],
 //   "links": [ { "id": 9001, "uniqueId": "...", "name": "...", "model": "other.json", "offset": [x,y,z] } ] }
 using System.Collections.Generic;
 using System.IO;
@@ -73,10 +73,13 @@ namespace Autodesk.Revit.DB
                 "Pipe Fittings" or "Duct Fittings" or "Cable Tray Fittings" or "Conduit Fittings" or "Pipe Accessories"
                     or "Duct Accessories" or "Mechanical Equipment" or "Air Terminals" or "Sprinklers" or "Plumbing Fixtures"
                     or "Structural Framing" or "Structural Columns" or "Columns" => new FamilyInstance(),
+                "Pipe Insulation Types" => new PipeInsulationType(),
+                "Duct Insulation Types" => new DuctInsulationType(),
                 "Levels" => new Level { Elevation = item.TryGetProperty("elevation", out var z) ? z.GetDouble() : 0 },
                 _ => new Element(),
             };
             Identify(element, item, category);
+            element.TypeId = Id(item, "type");
             if (item.TryGetProperty("box", out JsonElement box))
                 element.Box = new BoundingBoxXYZ { Min = Point(box, "min"), Max = Point(box, "max") };
             if (item.TryGetProperty("curve", out JsonElement curve))
