@@ -33,8 +33,8 @@ public class ConnectorJobTests
         Assert.Equal(200, status);
         Assert.True(body["success"].GetValue<bool>());
         Assert.Equal("WelneLia", body["host"].GetValue<string>());
-        Assert.StartsWith("not loaded", body["applyDll"].GetValue<string>());
-        Assert.StartsWith("not there yet", body["listener"].GetValue<string>());
+        Assert.StartsWith("loaded", body["applyDll"].GetValue<string>());
+        Assert.StartsWith("running", body["listener"].GetValue<string>());
         Assert.Equal(System.Environment.ProcessId, body["pid"].GetValue<int>());
         Assert.NotNull(body["service"]);
     }

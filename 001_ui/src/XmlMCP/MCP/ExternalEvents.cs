@@ -153,7 +153,7 @@ namespace MCP
             if (element == null)
                 throw new InvalidOperationException($"Element not found: {payload.ElementUniqueId}");
 
-            bool moved = Run.Move.MoveElement(doc, element.Id, payload.X, payload.Y, payload.Z);
+            bool moved = Run.Move.MoveElement(doc, element.Id, payload.X * 304.8, payload.Y * 304.8, payload.Z * 304.8);
 
             if (!moved)
                 throw new InvalidOperationException("MoveElement transaction failed or was rolled back.");
