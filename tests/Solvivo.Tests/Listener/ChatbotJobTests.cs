@@ -136,8 +136,8 @@ public class ChatbotJobTests
     // into its window (Login form, wizard, Samroc panel), which cannot open here
     [Theory]
     [InlineData("Run.Login", "at Run.Login.Execute")]
-    [InlineData("RevitPlugin.features.ClashResolution", "at RevitPlugin.features.ClashResolution.Execute")]
-    [InlineData("RevitPlugin.features.ProjectConfiguration", "at RevitPlugin.features.WizardIntegration.LaunchProjectConfigOnlyWizard")]
+    [InlineData("RevitPlugin.features.ClashResolutionCommand", "at RevitPlugin.features.ClashResolutionCommand.Execute")]
+    [InlineData("RevitPlugin.features.ProjectConfigurationCommand", "at RevitPlugin.features.WizardIntegration.LaunchProjectConfigOnlyWizard")]
     public void The_manifest_commands_run_from_the_host(string command, string reached)
     {
         using HostRun run = new HostRun();
