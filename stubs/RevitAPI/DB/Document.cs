@@ -37,13 +37,14 @@ namespace Autodesk.Revit.DB
         public void Regenerate() { }
         public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
 
-        // Deleting an element deletes its insulation and unhooks its connectors
+        // Deleting an element deletes its insulation (a link type its instances) and unhooks its connectors
         public ICollection<ElementId> Delete(ElementId elementId)
         {
             Element element = GetElement(elementId)
                 ?? throw new Autodesk.Revit.Exceptions.ArgumentException("No element " + elementId + " in the document.");
             List<ElementId> deleted = new List<ElementId>();
             foreach (ElementId dependent in InsulationLiningBase.GetInsulationIds(this, elementId)) deleted.AddRange(Delete(dependent));
+            foreach (RevitLinkInstance instance in _elements.OfType<RevitLinkInstance>().Where(i => i.TypeId == elementId).ToList()) deleted.AddRange(Delete(instance.Id));
             if (element.Connectors != null)
                 foreach (Connector c in element.Connectors.List) foreach (Connector other in c.Refs.ToList()) c.DisconnectFrom(other);
             _elements.Remove(element);

@@ -8,7 +8,7 @@
 //                   "connectors": [ { "origin": [x,y,z], "to": 1002 } ],
 //                   "parameters": { "Diameter": 0.5, "System Type": "Domestic Cold Water" },
 //                   "host": 1001 (insulation, optional) } ],
-//   "links": [ { "id": 9001, "uniqueId": "...", "name": "...", "model": "other.json", "offset": [x,y,z] } ] }
+//   "links": [ { "id": 9001, "uniqueId": "...", "name": "...", "model": "other.json", "offset": [x,y,z], "typeId": 9002 } ] }
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -40,6 +40,12 @@ namespace Autodesk.Revit.DB
                 };
                 Identify(link, item, "RVT Links");
                 document.Add(link);
+                // Its link type names the same model file (id "typeId", else the link's id + 1)
+                RevitLinkType type = new RevitLinkType { ModelPath = link.ModelPath, Name = Path.GetFileName(link.ModelPath),
+                    Id = Id(item, "typeId") is { Value: > 0 } typeId ? typeId : new ElementId(link.Id.Value + 1),
+                    UniqueId = link.UniqueId + "-type", Category = link.Category };
+                link.TypeId = type.Id;
+                document.Add(type);
             }
             Dictionary<string, Level> levels = document.Elements.OfType<Level>().GroupBy(l => l.Name)
                 .ToDictionary(g => g.Key, g => g.First());

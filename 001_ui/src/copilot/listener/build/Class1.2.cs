@@ -104,6 +104,7 @@ namespace Run
                         throw new InvalidOperationException("Active view is not a 3D view.");
                     //Get Chosen Section box
                     var originalBbox = view3D.GetSectionBox(); // Get the original section box
+                    GlobalData.SectionBoxInstance = originalBbox;
                     //Get Bounding Box Filter
                     BoundingBoxIntersectsFilter filter = new BoundingBoxIntersectsFilter(ProjectRotation.GetTransformedOutline(originalBbox));
                     // Initial Filter
@@ -384,6 +385,7 @@ namespace Run
 
                     if (!(doc.ActiveView is View3D view3D))
                         throw new InvalidOperationException("Active view is not a 3D view.");
+                    GlobalData.SectionBoxInstance = view3D.GetSectionBox();
                     //Get Bounding Box Filter
                     BoundingBoxIntersectsFilter filter = new BoundingBoxIntersectsFilter(ProjectRotation.GetTransformedOutline(view3D.GetSectionBox()));
                     // Initial Filter

@@ -1,0 +1,67 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Run;
+using Xunit;
+using static Resolution;
+
+// The move path of Run.Command: extraction, clash report, predictions CSV, predictions applied to the link
+public class MoveTests
+{
+    [Fact]
+    public void Extraction_fills_GlobalData_with_the_linked_elements_in_the_section_box_in_host_mm()
+    {
+        using Written written = new Written();
+        Extract();
+
+        Assert.Equal(new[] { 30480, 1447.8, 2971.8, 42672, 1600.2, 3124.2 }, Rounded(GlobalData.Coordinates["svc-pipe-1001"]));
+        Assert.DoesNotContain("svc-pipe-1003", GlobalData.Coordinates.Keys);          // outside the section box
+        Assert.Equal(("Pipes", "Ducts"), (GlobalData.Categories["svc-pipe-1001"], GlobalData.Categories["svc-duct-2001"]));
+        Assert.Equal(("X", "Y", "Y"), (GlobalData.Orientation["svc-pipe-1001"], GlobalData.Orientation["svc-pipe-1002"], GlobalData.Orientation["svc-duct-2001"]));
+        Assert.Equal("svc-pipe-1002", GlobalData.ConnectedElements["svc-pipe-1001"]);
+        ConnectorDto connector = GlobalData.ElementConnectors["svc-pipe-1001"].Single();
+        Assert.Equal(new List<double> { 1, 0, 0 }, connector.Direction);
+        Assert.Equal("svc-pipe-1002", connector.ConnectedElementIds.Single());
+        Assert.DoesNotContain("svc-duct-2001", GlobalData.ElementConnectors.Keys);      // no connected connector
+        Assert.Equal(new List<double> { 36576, 1524, 3048 }, GlobalData.ElementOBBs["svc-pipe-1001"].Center);
+        Assert.Equal("MaxY", GlobalData.ExternalWalls["svc-wall-3001"]);
+        Assert.Equal((0.0, "svc-floor-3002"), (GlobalData.floors1.Single().MaxZ, GlobalData.floors1.Single().id));
+        Assert.Equal(3352.8, GlobalData.ceilings1.Single().MinZ, 6);
+        Assert.Equal(new double[] { 27432, -1524, -1524, 45720, 12192, 6096 }, Rounded(GlobalData.SectionBoxBbox));
+    }
+
+    [Fact]
+    public void Clash_report_keeps_each_overlapping_pair_of_extracted_elements_once_sorted()
+    {
+        using Written written = new Written();
+        Document doc = Extract();
+        // ExecuteAsync after ReadCSV (rows S.No.,Id1,Id2; read behind an OpenFileDialog)
+        var clashF = new List<(long, long)> { (2001, 1001), (1001, 2001), (1002, 2001), (1001, 311), (1001, 1003), (3002, 3003) };
+
+        var clash = Command.ConvertClashFile(doc, clashF, GlobalData.Coordinates, GlobalData.relevantCategories);
+        GlobalData.clashFile = RevitPlugin.UI.Views.Samroc.helpers.HubarocHelpers.BuildClashStatusPairs(clash, DataStructure.Calvefen.Status.UnResolved);
+
+        // 1002 is away from the duct; a level is no relevant category; 1003 is outside the section box;
+        // the floor (top at 0) and the ceiling (bottom at 11 ft) are apart
+        Assert.Equal(new[] { ("svc-duct-2001", "svc-pipe-1001") }, GlobalData.clashFile.Select(c => (c.Item1, c.Item2)));
+        Assert.False(GlobalData.clashFile.Single().Item4);
+    }
+
+    [Fact]
+    public void Predictions_csv_holds_the_moved_elements_in_the_link_frame()
+    {
+        using Written written = new Written();
+        Document doc = Extract();
+        var predicted = new CoordinatesDto();
+        foreach (var pair in GlobalData.Coordinates) predicted.Coordinates[pair.Key] = new Dictionary<string, double>(pair.Value);
+        foreach (string key in new[] { "MinZ", "MaxZ" }) predicted.Coordinates["svc-pipe-1001"][key] += 304.8;
+        predicted.Coordinates["svc-duct-2001"]["MaxY"] += 100;      // only the minimum corner counts as a move
+
+        Command.SaveDict(GlobalData.Instances, predicted, doc.Title);
+
+        Assert.StartsWith(Path.Combine(Written.Downloads, "Prediction_SOLVIVO_Host__"), GlobalData.MovementPath);
+        Assert.Equal(new[] { "Id,MinX,MinY,MinZ,MaxX,MaxY,MaxZ,ElementId", "svc-pipe-1001,0,1447.8,3276.6,12192,1600.2,3429" },
+            File.ReadAllLines(GlobalData.MovementPath).Select(l => string.Join(",", l.Split(',').Select(v => double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d) ? System.Math.Round(d, 3).ToString(System.Globalization.CultureInfo.InvariantCulture) : v))));
+    }
+}
