@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using Run;
 using Xunit;
 using static Resolution;
@@ -63,5 +64,43 @@ public class MoveTests
         Assert.StartsWith(Path.Combine(Written.Downloads, "Prediction_SOLVIVO_Host__"), GlobalData.MovementPath);
         Assert.Equal(new[] { "Id,MinX,MinY,MinZ,MaxX,MaxY,MaxZ,ElementId", "svc-pipe-1001,0,1447.8,3276.6,12192,1600.2,3429" },
             File.ReadAllLines(GlobalData.MovementPath).Select(l => string.Join(",", l.Split(',').Select(v => double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d) ? System.Math.Round(d, 3).ToString(System.Globalization.CultureInfo.InvariantCulture) : v))));
+    }
+
+    [Fact]
+    public void Predictions_are_applied_to_the_linked_model_opened_on_its_own_and_the_link_is_made_again()
+    {
+        using Written written = new Written();
+        UIApplication uiApp = new UIApplication();
+        Document doc = Extract(uiApp.OpenAndActivateDocument(Path.Combine(Folder, "host.json")).Document);
+        GlobalData.FinalMovement = new CoordinatesDto();
+        foreach (var pair in GlobalData.Coordinates) GlobalData.FinalMovement.Coordinates[pair.Key] = new Dictionary<string, double>(pair.Value);
+        foreach (string key in new[] { "MinZ", "MaxZ" }) GlobalData.FinalMovement.Coordinates["svc-pipe-1001"][key] += 304.8;
+        var handler = new MoveLinkedHandler { Doc = doc, CommandData = new ExternalCommandData(uiApp), Mode = MoveLinkedHandler.HandlerMode.Movement };
+
+        // MoveLinked (its ProgressForm needs System.Windows.Forms): the loaded links, unloaded and deleted ...
+        LinkedFile link = handler.GetAndUnloadAndDeleteLinkedFilePaths(doc).Single();
+        Assert.Equal((Path.Combine(Folder, "services.json"), 100.0), (link.filePath, link.Transform.Origin.X));
+        Assert.Empty(new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_RvtLinks));
+        // ... each opened on its own, where Move applies the predictions ...
+        Document linked = uiApp.OpenAndActivateDocument(link.ModelPath, new OpenOptions(), false).Document;
+        string message = "";
+        Assert.Equal(Result.Succeeded, new Move { flag = false }.Execute(handler.CommandData, ref message, new ElementSet()));
+        Assert.Equal((10.75, 9.75), (linked.GetElement("svc-pipe-1001").get_BoundingBox(null).Min.Z, linked.GetElement("svc-pipe-1002").get_BoundingBox(null).Min.Z));
+        Assert.Single(linked.Journal, e => e.StartsWith("Moved"));
+        // ... and linked again where the link was
+        handler.AddRevitLink(doc, new List<LinkedFile> { link });
+        RevitLinkInstance relinked = new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>().Single();
+        Assert.Equal(100.0, relinked.GetTotalTransform().Origin.X);
+        Assert.Equal(linked.PathName, relinked.GetLinkDocument().PathName);
+    }
+
+    [Fact]
+    public void A_link_whose_file_is_missing_is_neither_collected_nor_deleted()
+    {
+        using Written written = new Written();
+        Document doc = Open("missing_link.json");
+
+        Assert.Empty(new MoveLinkedHandler().GetAndUnloadAndDeleteLinkedFilePaths(doc));
+        Assert.Equal(2, new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_RvtLinks).GetElementCount());
     }
 }

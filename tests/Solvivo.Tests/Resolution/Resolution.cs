@@ -24,12 +24,12 @@ static class Resolution
 
     // ExecuteAsync up to GetAllElements, then GetAllElements up to its progress window: walls, sloped
     // pipes, floors, ceilings and the elements of each link inside the section box
-    public static Document Extract()
+    public static Document Extract(Document doc = null)
     {
         Command.BaseUrl = Server.Url;
         GlobalData.ResetExtractionData();
         Command.RotateTransform = GlobalData.RotateTransform = null;
-        Document doc = Open("host.json");
+        doc ??= Open("host.json");
         View3D view3D = (View3D)doc.ActiveView;
         view3D.SetSectionBox(new BoundingBoxXYZ { Min = new XYZ(90, -5, -5), Max = new XYZ(150, 40, 20) });
 
@@ -94,7 +94,7 @@ sealed class Written : IDisposable
         Directory.CreateDirectory(Downloads);
         foreach (string folder in new[] { Downloads, SolnetroAI }.Where(Directory.Exists))
             foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
-                _before[file] = folder == SolnetroAI && !file.Contains(Path.DirectorySeparatorChar + "log") ? File.ReadAllBytes(file) : null;
+                _before[file] = folder == SolnetroAI ? File.ReadAllBytes(file) : null;
     }
 
     public void Dispose()
