@@ -15,6 +15,7 @@ namespace Solvivo.Tests.Wizard
         static Document Extract(string model)
         {
             Document doc = ModelFile.Read(Path.Combine(HostRun.Root, "tests", "Solvivo.Tests", "Wizard", model));
+            GlobalData.Reset();
             GlobalData.InitializeSessionDefaults(doc);
             foreach (Element e in new FilteredElementCollector(doc).WhereElementIsNotElementType())
             {
