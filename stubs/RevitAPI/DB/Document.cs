@@ -137,8 +137,11 @@ namespace Autodesk.Revit.Creation
         readonly DB.Document _document;
         internal Document(DB.Document document) { _document = document; }
 
-        // A fitting joins two connectors where the first one is
-        public FamilyInstance NewElbowFitting(Connector first, Connector second) => NewFitting("Elbow", first, second);
+        // A fitting joins two connectors where the first one is; an elbow needs connectors at an angle
+        public FamilyInstance NewElbowFitting(Connector first, Connector second) =>
+            Math.Abs(first.CoordinateSystem.BasisZ.DotProduct(second.CoordinateSystem.BasisZ)) > 0.9999
+                ? throw new Autodesk.Revit.Exceptions.InvalidOperationException("An elbow cannot join parallel connectors.")
+                : NewFitting("Elbow", first, second);
         public FamilyInstance NewUnionFitting(Connector first, Connector second) => NewFitting("Union", first, second);
         public FamilyInstance NewTransitionFitting(Connector first, Connector second) => NewFitting("Transition", first, second);
 

@@ -119,12 +119,16 @@ namespace Autodesk.Revit.DB
         public bool IsConnectedTo(Connector other) => Refs.Contains(other);
         public ConnectorType ConnectorType => ConnectorType.End;
         public Domain Domain => Owner is Plumbing.Pipe ? Domain.DomainPiping : Owner is Mechanical.Duct ? Domain.DomainHvac
-            : Owner is Electrical.CableTray || Owner is Electrical.Conduit ? Domain.DomainCableTrayConduit : Domain.Undefined;
+            : Owner is Electrical.CableTray || Owner is Electrical.Conduit ? Domain.DomainCableTrayConduit
+            : Owner is MEPCurve || Owner.Category?.Name is not string c ? Domain.Undefined
+            : c.StartsWith("Pipe") || c == "Sprinklers" || c == "Plumbing Fixtures" ? Domain.DomainPiping
+            : c.StartsWith("Duct") || c == "Air Terminals" ? Domain.DomainHvac
+            : c.StartsWith("Cable Tray") || c.StartsWith("Conduit") ? Domain.DomainCableTrayConduit : Domain.Undefined;
         public ConnectorProfileType Shape => Owner.LookupParameter("Diameter") != null || Owner is Plumbing.Pipe ? ConnectorProfileType.Round : ConnectorProfileType.Rectangular;
         public double Radius => (Owner.LookupParameter("Diameter")?.AsDouble() ?? 0) / 2;
         public double Width => Owner.LookupParameter("Width")?.AsDouble() ?? 0;
         public double Height => Owner.LookupParameter("Height")?.AsDouble() ?? 0;
-        // Connectors of a curve point out of its ends
+        // Connectors of a curve point out of its ends, those of a fitting away from its point
         public Transform CoordinateSystem
         {
             get
@@ -135,6 +139,8 @@ namespace Autodesk.Revit.DB
                     XYZ a = lc.Curve.GetEndPoint(0), b = lc.Curve.GetEndPoint(1);
                     z = (Origin.DistanceTo(a) <= Origin.DistanceTo(b) ? a - b : b - a).Normalize();
                 }
+                else if (Owner.Location is LocationPoint lp && lp.Point.DistanceTo(Origin) > 1e-9)
+                    z = (Origin - lp.Point).Normalize();
                 XYZ x = (System.Math.Abs(z.Z) > 0.9 ? XYZ.BasisX : XYZ.BasisZ.CrossProduct(z)).Normalize();
                 return new Transform { Origin = Origin, BasisZ = z, BasisX = x, BasisY = z.CrossProduct(x) };
             }
