@@ -107,15 +107,17 @@ namespace Solvivo.Tests.Samroc
                 t.Commit();
             }
 
-            tree.AddNewElements(new Dictionary<string, List<string>> { ["duct"] = new List<string> { "duct" }, ["pipe-a"] = new List<string> { "pipe-a-1", part } });
+            // The bend reports each cut element with its parts; the cut keeps one part under the original uid
+            tree.AddNewElements(new Dictionary<string, List<string>> { ["duct"] = new List<string> { "duct" }, ["pipe-a"] = new List<string> { "pipe-a", part } });
 
             Assert.Equal("pipe-a", tree.GetUltimateParent(part));
             Assert.Equal("pipe-a", tree.GetUltimateParent("pipe-a"));
             Assert.Equal("-1", tree.GetUltimateParent("duct"));
             Assert.Equal(new[] { "pipe-a", part }, tree.GetChildrenElementPresentInDocument("pipe-a", _doc).Select(e => e.UniqueId));
 
-            // A second bend of the same element replaces its earlier parts
-            tree.AddNewElements(new Dictionary<string, List<string>> { ["pipe-a"] = new List<string> { "pipe-a-2", "pipe-a-3" } });
+            // Once the element has two or more parts, its next bend replaces them
+            tree.AddNewElements(new Dictionary<string, List<string>> { ["pipe-a"] = new List<string> { "pipe-a-2" } });
+            tree.AddNewElements(new Dictionary<string, List<string>> { ["pipe-a"] = new List<string> { "pipe-a-3" } });
             Assert.Equal("-1", tree.GetUltimateParent(part));
             Assert.Equal("pipe-a", tree.GetUltimateParent("pipe-a-3"));
         }

@@ -163,7 +163,7 @@ namespace RevitPlugin.UI.Views.Samroc.helpers
                     }
                     foreach (var child in children)
                     {
-                        if (child != null)
+                        if (child != null && child != parent)
                         {
                             if (!Parent.TryGetValue(child, out string Value))
                             {
