@@ -18,6 +18,7 @@ namespace RevitHost
         readonly List<IExternalApplication> _applications = new List<IExternalApplication>();
         readonly Dictionary<string, Type> _commands = new Dictionary<string, Type>();
         readonly Dictionary<string, Assembly> _assemblies = new Dictionary<string, Assembly>();
+        readonly AddInContext _context = new AddInContext();
 
         public UIApplication Application { get; } = new UIApplication();
         public UIControlledApplication Controlled { get; } = new UIControlledApplication();
@@ -102,29 +103,37 @@ namespace RevitHost
         {
             path = Path.GetFullPath(path);
             if (!_assemblies.TryGetValue(path, out Assembly assembly))
-                _assemblies[path] = assembly = new AddInContext(path).LoadFromAssemblyPath(path);
+                _assemblies[path] = assembly = _context.Add(path);
             return assembly;
         }
 
-        // Each add-in assembly loads with its own folder as the resolving path; the Revit API
-        // (and the framework) come from the host, so there is one RevitAPI for all
+        // All add-ins load into one context, as in Revit, each resolving its dependencies from its own
+        // folder; the Revit API (and the framework) come from the host, so there is one RevitAPI for all
         sealed class AddInContext : AssemblyLoadContext
         {
-            readonly AssemblyDependencyResolver _resolver;
-            readonly string _folder;
+            readonly List<(AssemblyDependencyResolver Resolver, string Folder)> _folders = new List<(AssemblyDependencyResolver, string)>();
 
-            public AddInContext(string path) : base(Path.GetFileName(path))
+            public AddInContext() : base("AddIns") { }
+
+            public Assembly Add(string path)
             {
-                _folder = Path.GetDirectoryName(path);
-                try { _resolver = new AssemblyDependencyResolver(path); }
+                AssemblyDependencyResolver resolver = null;
+                try { resolver = new AssemblyDependencyResolver(path); }
                 catch (Exception) { /* no .deps.json: the folder alone */ }
+                _folders.Add((resolver, Path.GetDirectoryName(path)));
+                string name = AssemblyName.GetAssemblyName(path).Name;
+                return Assemblies.FirstOrDefault(a => a.GetName().Name == name) ?? LoadFromAssemblyPath(path);
             }
 
             protected override Assembly Load(AssemblyName name)
             {
                 if (name.Name == "RevitAPI" || name.Name == "RevitAPIUI") return null;
-                string path = _resolver?.ResolveAssemblyToPath(name) ?? Path.Combine(_folder, name.Name + ".dll");
-                return File.Exists(path) ? LoadFromAssemblyPath(path) : null;
+                foreach (var (resolver, folder) in _folders)
+                {
+                    string path = resolver?.ResolveAssemblyToPath(name) ?? Path.Combine(folder, name.Name + ".dll");
+                    if (File.Exists(path)) return LoadFromAssemblyPath(path);
+                }
+                return null;
             }
         }
     }

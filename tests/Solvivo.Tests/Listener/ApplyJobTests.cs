@@ -64,6 +64,7 @@ public class ApplyJobTests
     [Theory]
     [InlineData("{\"action\":\"twist\"}", "Unknown action \"twist\": a plan is \"move\" or \"bend\".")]
     [InlineData("{\"action\":\"move\",\"Coordinates\":{}}", "The move plan has no Coordinates.")]
+    [InlineData("{\"action\":\"move\",\"Coordinates\":{\"no-such-uid\":{\"MinX\":0,\"MinY\":0,\"MinZ\":0,\"MaxX\":1,\"MaxY\":1,\"MaxZ\":1}}}", "None of the plan's elements is in the active model.")]
     [InlineData("{\"action\":\"bend\",\"BendingSystems\":[]}", "The bend plan needs BendingSystems and a RotateTransform.")]
     public void A_plan_that_cannot_apply_is_answered_with_the_reason(string plan, string reason)
     {

@@ -86,7 +86,6 @@ sealed class Written : IDisposable
 {
     public static readonly string Downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
     public static readonly string SolnetroAI = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SolnetroAI");
-    readonly bool _hadDownloads = Directory.Exists(Downloads), _hadSolnetroAI = Directory.Exists(SolnetroAI);
     readonly Dictionary<string, byte[]> _before = new Dictionary<string, byte[]>();
 
     public Written()
@@ -103,7 +102,5 @@ sealed class Written : IDisposable
             foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
                 if (!_before.ContainsKey(file)) File.Delete(file);
         foreach (var kept in _before.Where(k => k.Value != null)) File.WriteAllBytes(kept.Key, kept.Value);
-        if (!_hadDownloads) Directory.Delete(Downloads, true);
-        if (!_hadSolnetroAI && Directory.Exists(SolnetroAI)) Directory.Delete(SolnetroAI, true);
     }
 }

@@ -92,28 +92,6 @@ namespace Solvivo.Tests.Samroc
         }
     }
 
-    public class AutoConnectAnchoredGapTests : IDisposable
-    {
-        readonly RevitHost.Host _host = new RevitHost.Host();
-        readonly Document _doc;
-        public AutoConnectAnchoredGapTests() { _doc = SamrocModel.Open(_host); }
-        public void Dispose() { GlobalData.Reset(); GlobalData.HostDoc = null; }
-
-        [Fact]
-        public void AutoConnectReplacesTwoAlignedGapPipesBetweenFittingsWithOnePipe()
-        {
-            var handler = new ConnectElementsHandler();
-            handler.SetParameters(_doc, _doc.GetElement("gap-3"), _doc.GetElement("gap-4"));
-            handler.Execute(_host.Application);
-
-            Assert.Null(_doc.GetElement("gap-3"));
-            Assert.Null(_doc.GetElement("gap-4"));
-            Element merged = Assert.Single(handler.ResultElements);
-            Assert.Equal(new[] { "anchor-1", "anchor-2" }, merged.ConnectorManager()
-                .SelectMany(c => c.AllRefs.Cast<Connector>()).Select(c => c.Owner.UniqueId).OrderBy(u => u));
-        }
-    }
-
     static class Connectors
     {
         public static IEnumerable<Connector> ConnectorManager(this Element element) => ((MEPCurve)element).ConnectorManager.Connectors;

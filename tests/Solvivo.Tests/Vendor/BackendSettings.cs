@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using Newtonsoft.Json.Linq;
 
-// Writes %ProgramData%/SolnetroAI/backend_settings.json for one test and puts back what was there.
+// Sets one key of %ProgramData%/SolnetroAI/backend_settings.json for one test and puts back what was there.
 sealed class BackendSettings : IDisposable
 {
     readonly string _path = Run.Services.ConfigManager.SettingsPath;
@@ -12,7 +12,9 @@ sealed class BackendSettings : IDisposable
     {
         _before = File.Exists(_path) ? File.ReadAllText(_path) : null;
         Directory.CreateDirectory(Path.GetDirectoryName(_path));
-        File.WriteAllText(_path, new JObject { [key] = value }.ToString());
+        JObject settings = string.IsNullOrWhiteSpace(_before) ? new JObject() : JObject.Parse(_before);
+        settings[key] = value;
+        File.WriteAllText(_path, settings.ToString());
     }
 
     public void Dispose()

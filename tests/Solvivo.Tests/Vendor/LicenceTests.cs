@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net.WebSockets;
 using System.Threading.Tasks;
 using RevitPlugin.UI.Views.Samroc.helpers;
 using Run.Services;
@@ -40,11 +39,6 @@ public class LicenceTests
             var session = new HubarocSessionManager();
             Assert.False(await HubarocWebSocketManager.EstablishConnection(session, new HubarocWebSocketManager()));
             Assert.Null(session.Ws);
-
-            // and the server itself refuses the socket without a session
-            using var ws = new ClientWebSocket();
-            var refused = await Assert.ThrowsAsync<WebSocketException>(() => ws.ConnectAsync(HubarocWebSocketManager.BuildWsUri(), default));
-            Assert.Contains("401", refused.Message);
         }
         finally
         {

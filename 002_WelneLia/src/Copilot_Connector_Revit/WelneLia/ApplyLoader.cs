@@ -36,6 +36,9 @@ namespace BelmeBex
             global::Run.CoordinatesDto plan = JsonConvert.DeserializeObject<global::Run.CoordinatesDto>(body);
             if (plan?.Coordinates == null || plan.Coordinates.Count == 0)
                 return Error("The move plan has no Coordinates.");
+            List<object> found = plan.Coordinates.Keys.Where(uid => document.GetElement(uid) != null).ToList<object>();
+            if (found.Count == 0)
+                return Error("None of the plan's elements is in the active model.");
             bool applied;
             using (TransactionGroup group = new TransactionGroup(document, "SOLVIVO AI move"))
             {
@@ -44,7 +47,7 @@ namespace BelmeBex
                 if (applied) group.Assimilate();
                 else group.RollBack();
             }
-            return applied ? Applied("move", new List<object>(plan.Coordinates.Keys))
+            return applied ? Applied("move", found)
                 : Error("The move could not be applied; nothing was changed.");
         }
 
@@ -71,13 +74,17 @@ namespace BelmeBex
                 cutPoints = system.CutPoints.Select(item => (item.Item1, item.Item2, item.Item3)).ToList(),
                 clashesResolved = system.ClashesResolved,
             }).ToList();
+            List<object> found = systems.SelectMany(system => system.cutPoints.Select(cut => cut.Item3))
+                .Distinct().Where(uid => document.GetElement(uid) != null).ToList<object>();
+            if (found.Count == 0)
+                return Error("None of the plan's elements is in the active model.");
             using (TransactionGroup group = new TransactionGroup(document, "SOLVIVO AI bend"))
             {
                 group.Start();
                 new global::Run.ImplementMidenexSystemBending().SystemBend3(systems, document);
                 group.Assimilate();
             }
-            return Applied("bend", systems.SelectMany(system => system.elements.Keys).ToList<object>());
+            return Applied("bend", found);
         }
 
         static Dictionary<string, object> Applied(string action, List<object> elements) => new Dictionary<string, object>

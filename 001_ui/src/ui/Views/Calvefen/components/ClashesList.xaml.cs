@@ -1,4 +1,7 @@
 using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Collections.ObjectModel;
 using RevitPlugin.UI.Views.Samroc.models;
 
 namespace RevitPlugin.UI.Views.Samroc.components
@@ -32,7 +35,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
     }
 
     /// <summary>
-    /// Carries the clash row a clash navigation request refers to.
+    /// Carries the clash row a navigation request within <see cref="ClashesList"/> refers to.
     /// </summary>
     public class ClashNavigationEventArgs : EventArgs
     {
@@ -40,5 +43,37 @@ namespace RevitPlugin.UI.Views.Samroc.components
         /// The clash row to navigate to.
         /// </summary>
         public IClashRow ClashRow { get; set; }
+    }
+
+    public partial class ClashesList : UserControl
+    {
+        public static readonly DependencyProperty CymevioClashRowsProperty = DependencyProperty.Register(
+            nameof(CymevioClashRows),
+            typeof(ObservableCollection<CymevioClashRow>),
+            typeof(ClashesList),
+            new PropertyMetadata(null));
+
+        public static readonly DependencyProperty StatusTextProperty = DependencyProperty.Register(
+            nameof(StatusText),
+            typeof(string),
+            typeof(ClashesList),
+            new PropertyMetadata("KlashBIM clashes are not available yet."));
+
+        public ClashesList()
+        {
+            InitializeComponent();
+        }
+
+        public ObservableCollection<CymevioClashRow> CymevioClashRows
+        {
+            get => (ObservableCollection<CymevioClashRow>)this.GetValue(CymevioClashRowsProperty);
+            set => this.SetValue(CymevioClashRowsProperty, value);
+        }
+
+        public string StatusText
+        {
+            get => (string)this.GetValue(StatusTextProperty);
+            set => this.SetValue(StatusTextProperty, value);
+        }
     }
 }
