@@ -26,7 +26,7 @@ namespace Solvivo.Tests.Cymevio
             engine.ClashList(severityMm, _ => true, _ => true);
 
         [Fact]
-        public void OverlappingElementsClashWithTheComputedSeverityAndAreNotListedAboveIt()
+        public void Overlapping_elements_clash_with_the_computed_severity_and_are_not_listed_above_it()
         {
             ElementData a = A(), b = B(50);
             Assert.True(ClashDetection.ComputeClash(a.TriangleList, b.TriangleList, a.Faces, b.Faces,
@@ -40,14 +40,14 @@ namespace Solvivo.Tests.Cymevio
         }
 
         [Fact]
-        public void TouchingAndConnectedElementsDoNotClash()
+        public void Touching_and_connected_elements_do_not_clash()
         {
             Assert.Empty(Clashes(NewEngine(A(), B(100))));
             Assert.Empty(Clashes(NewEngine(A("B"), B(50, "A"))));
         }
 
         [Fact]
-        public void UpdatedOrDeletedElementChangesTheNextClashList()
+        public void Updated_or_deleted_element_changes_the_next_clash_list()
         {
             var engine = NewEngine(A(), B(50));
             Assert.Single(Clashes(engine));

@@ -12,7 +12,7 @@ namespace Solvivo.Tests.Cymevio
     public class RTreeTests
     {
         [Fact]
-        public void RTreesFindExactlyTheBoxesThatIntersectAQuery()
+        public void R_trees_find_exactly_the_boxes_that_intersect_a_query()
         {
             var random = new Random(7);
             double Next(double max) => random.NextDouble() * max;

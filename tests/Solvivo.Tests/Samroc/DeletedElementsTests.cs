@@ -37,7 +37,7 @@ namespace Solvivo.Tests.Samroc
         }
 
         [Fact]
-        public void TheErrorLogTabShowsTheOpenRowsOfTheProjectFileAndSavesTheirResolution()
+        public void The_error_log_tab_shows_the_open_rows_of_the_project_file_and_saves_their_resolution()
         {
             var published = new List<string>();
             EventHandler<ErrorLogUpdatedEventArgs> listen = (s, e) => published.Add(string.Join(",", e.Entries.Select(r => r.DeletedElement + ":" + r.IsResolved)));
@@ -63,7 +63,7 @@ namespace Solvivo.Tests.Samroc
         }
 
         [Fact]
-        public void RefreshReadsTheProjectFileAgainOnlyWhenAskedAndShowsNothingWithoutOne()
+        public void Refresh_reads_the_project_file_again_only_when_asked_and_shows_nothing_without_one()
         {
             File.WriteAllText(_file, File.ReadAllText(_file).Replace("\"pipe-a\", \"not-in-model\"", "\"pipe-a\", \"pipe-d\""));
 
@@ -75,7 +75,7 @@ namespace Solvivo.Tests.Samroc
         }
 
         [Fact]
-        public void AutoConnectJoinsTheOpenEndsOfTwoCollinearPipesWithANewPipe()
+        public void Auto_connect_joins_the_open_ends_of_two_collinear_pipes_with_a_new_pipe()
         {
             Element first = _doc.GetElement("gap-1"), second = _doc.GetElement("gap-2");
 

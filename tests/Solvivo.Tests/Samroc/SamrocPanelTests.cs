@@ -38,7 +38,7 @@ namespace Solvivo.Tests.Samroc
         }
 
         [Fact]
-        public void OpeningThePanelBuildsARowPerClashOfTheModelAndATreeOfItsElements()
+        public void Opening_the_panel_builds_a_row_per_clash_of_the_model_and_a_tree_of_its_elements()
         {
             GlobalData.clashFile = HubarocHelpers.BuildClashStatusPairs(
                 new List<(string, string)> { ("pipe-a", "duct"), ("pipe-b", "duct"), ("pipe-a", "not-in-model") });
@@ -55,7 +55,7 @@ namespace Solvivo.Tests.Samroc
         }
 
         [Fact]
-        public void RowsSkipPairsOutsideTheBaseModelAndHiddenDeletedPairsAndKeepStoredStatuses()
+        public void Rows_skip_pairs_outside_the_base_model_and_hidden_deleted_pairs_and_keep_stored_statuses()
         {
             GlobalData.BaseModelElements.Remove("pipe-c");
             GlobalData.BaseModelElements.Remove("pipe-d");
@@ -77,7 +77,7 @@ namespace Solvivo.Tests.Samroc
         }
 
         [Fact]
-        public void EachStatusFilterKeepsOnlyItsRows()
+        public void Each_status_filter_keeps_only_its_rows()
         {
             var statuses = new[] { Status.UnResolved, Status.Approved, Status.Resolved, Status.NewClash, Status.Deleted, Status.Manual };
             var rows = statuses.Select(s => new CalvefenMainRow().ChangeStatus(HubarocHelpers.FindStatusOption(s))).ToList();
@@ -95,7 +95,7 @@ namespace Solvivo.Tests.Samroc
         }
 
         [Fact]
-        public void TheTreeFollowsSplitElementsToTheirOriginalClashElement()
+        public void The_tree_follows_split_elements_to_their_original_clash_element()
         {
             GlobalData.clashFile = HubarocHelpers.BuildClashStatusPairs(new List<(string, string)> { ("pipe-a", "duct") });
             var tree = new HubarocTree(OpenPanelRows());
@@ -160,7 +160,7 @@ namespace Solvivo.Tests.Samroc
         }
 
         [Fact]
-        public void ACommittedEditBecomesTheUpdationSetsAndAModelChangedEvent()
+        public void A_committed_edit_becomes_the_updation_sets_and_a_model_changed_event()
         {
             new HubarocHelpers().UpdatingGlobalDataForHubaroc();
             string added = null;
@@ -178,7 +178,7 @@ namespace Solvivo.Tests.Samroc
         }
 
         [Fact]
-        public void EditsWhileSuppressedRaiseOneModelChangedWhenTheSuppressionEnds()
+        public void Edits_while_suppressed_raise_one_model_changed_when_the_suppression_ends()
         {
             new HubarocHelpers().UpdatingGlobalDataForHubaroc();
             GlobalData.Coordinates.Remove("pipe-a");

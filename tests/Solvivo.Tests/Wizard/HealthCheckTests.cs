@@ -37,7 +37,7 @@ namespace Solvivo.Tests.Wizard
         }
 
         [Fact]
-        public void DisconnectedPipeRunIsReportedAsOneError()
+        public void Disconnected_pipe_run_is_reported_as_one_error()
         {
             // a-b connected, 15 mm gap b|c, 152 mm gap c|d, duct end 15 mm from pipe a (no pipe-duct rule)
             HealthCheckState state = Run(30);
@@ -50,7 +50,7 @@ namespace Solvivo.Tests.Wizard
         }
 
         [Fact]
-        public void GapWiderThanTheProximityRangeIsNotReported()
+        public void Gap_wider_than_the_proximity_range_is_not_reported()
         {
             // adaptive tolerance is capped at 1.5 x the range: 15 mm gap > 1.5 x 9 mm
             Assert.Empty(Run(9).Errors);

@@ -34,7 +34,7 @@ namespace Solvivo.Tests.Wizard
         }
 
         [Fact]
-        public void NewConfigurationKeepsEveryUpdateThroughSaveAndLoad()
+        public void New_configuration_keeps_every_update_through_save_and_load()
         {
             string path = Path.Combine(_dir, "Model_project_config.json");
             var manager = new ProjectConfigurationManager();
@@ -64,7 +64,7 @@ namespace Solvivo.Tests.Wizard
         }
 
         [Fact]
-        public void MergeTakesSettingsFromTheClearanceSourceGroupsFromTheChosenFilesAndDropsDuplicates()
+        public void Merge_takes_settings_from_the_clearance_source_groups_from_the_chosen_files_and_drops_duplicates()
         {
             Assert.True(ProjectConfigurationMerger.TryReadSources(new[] { Copy("config_a.json"), Copy("config_b.json") },
                 out var sources, out _));
@@ -82,7 +82,7 @@ namespace Solvivo.Tests.Wizard
         }
 
         [Fact]
-        public void PopulateGlobalDataFillsClashesGroupsAcceptedConnectionsAndClearance()
+        public void Populate_global_data_fills_clashes_groups_accepted_connections_and_clearance()
         {
             var manager = Load("config_a.json");
 
@@ -99,7 +99,7 @@ namespace Solvivo.Tests.Wizard
         }
 
         [Fact]
-        public void LiveWizardClashesTakeStoredStatusesAndNewOnesStartUnresolved()
+        public void Live_wizard_clashes_take_stored_statuses_and_new_ones_start_unresolved()
         {
             new WizardIntegration(null).PopulateGlobalDataFromConfig(Load("config_a.json"),
                 new List<(string, string)> { ("u2", "u1"), ("u4", "u3"), ("u9", "u10") });
@@ -109,7 +109,7 @@ namespace Solvivo.Tests.Wizard
         }
 
         [Fact]
-        public void FreshMhatRunKeepsAcceptedPairsInEitherOrderAndArchivesTheLastRun()
+        public void Fresh_mhat_run_keeps_accepted_pairs_in_either_order_and_archives_the_last_run()
         {
             var manager = Load("config_a.json");
 
@@ -125,7 +125,7 @@ namespace Solvivo.Tests.Wizard
         }
 
         [Fact]
-        public void ClashLedgerUnionsPairsInEitherOrderAndSessionStatusesWin()
+        public void Clash_ledger_unions_pairs_in_either_order_and_session_statuses_win()
         {
             var manager = Load("config_a.json");
 
@@ -137,7 +137,7 @@ namespace Solvivo.Tests.Wizard
         }
 
         [Fact]
-        public void UnreadableFileIsReportedAndLeavesTheLoadedConfiguration()
+        public void Unreadable_file_is_reported_and_leaves_the_loaded_configuration()
         {
             var manager = Load("config_a.json");
             string bad = Path.Combine(_dir, "bad.json");

@@ -46,7 +46,7 @@ namespace Solvivo.Tests.Wizard
         }
 
         [Fact]
-        public void ClashOfTheSampleModelIsARowOfTheTestTableWithRevitIds()
+        public void Clash_of_the_sample_model_is_a_row_of_the_test_table_with_Revit_ids()
         {
             var (clashes, conversion) = Payload();
             // RunTest with all files selected: every clash, none verified
@@ -60,7 +60,7 @@ namespace Solvivo.Tests.Wizard
         }
 
         [Fact]
-        public void TableKeepsClashesAtOrAboveTheToleranceAndMarksVerifiedOnes()
+        public void Table_keeps_clashes_at_or_above_the_tolerance_and_marks_verified_ones()
         {
             var conversion = new Dictionary<string, long> { ["a"] = 1, ["b"] = 2, ["c"] = 3 };
             var clashes = new Dictionary<(string, string), (double, bool)>
