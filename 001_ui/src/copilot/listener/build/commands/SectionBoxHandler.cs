@@ -5,16 +5,11 @@ using Autodesk.Revit.UI;
 namespace Run
 {
     /// <summary>
-    /// Turns on the section box of the active 3D view and sets it to <see cref="SectionBox"/>
-    /// (raised through an ExternalEvent).
+    /// Turns on the section box of the active 3D view and sets it to the section box saved in
+    /// <see cref="GlobalData.SectionBoxInstance"/> (raised through an ExternalEvent).
     /// </summary>
     public class SectionBoxHandler : IExternalEventHandler
     {
-        /// <summary>
-        /// The box to set, in the coordinates of the active document (feet).
-        /// </summary>
-        public BoundingBoxXYZ SectionBox { get; set; }
-
         public void Execute(UIApplication app)
         {
             Document doc = app?.ActiveUIDocument?.Document;
@@ -23,7 +18,8 @@ namespace Run
                 TaskDialog.Show("Section Box", "Please open a 3D view.");
                 return;
             }
-            if (SectionBox == null)
+            BoundingBoxXYZ sectionBox = GlobalData.SectionBoxInstance;
+            if (sectionBox == null)
             {
                 InputOutput.Log("SectionBoxHandler: no section box to set.");
                 return;
@@ -35,7 +31,7 @@ namespace Run
                 {
                     t.Start();
                     view3D.IsSectionBoxActive = true;
-                    view3D.SetSectionBox(SectionBox);
+                    view3D.SetSectionBox(sectionBox);
                     t.Commit();
                 }
                 catch (Exception ex)
