@@ -307,7 +307,7 @@ namespace Run
             if (doc == null || e1 == null || e2 == null || !e1.IsValidObject || !e2.IsValidObject || e1.Id == e2.Id)
                 return false;
 
-            if (AreConnected(e1, e2))
+            if (MepConnectorUtils.GetConnectedOwnerElements(e1).Any(owner => owner.Id == e2.Id))
                 return true;
 
             bool connected;
@@ -333,27 +333,6 @@ namespace Run
         public static void SetupFailureHandling(Transaction transaction, Document doc)
         {
             ConnectElementsHandler.SetupFailureHandling(transaction, doc);
-        }
-
-        private static bool AreConnected(Element e1, Element e2)
-        {
-            foreach (Connector c in GetConnectors(e1))
-            {
-                if (!c.IsConnected) continue;
-                foreach (Connector other in c.AllRefs)
-                {
-                    if (other?.Owner != null && other.Owner.Id == e2.Id) return true;
-                }
-            }
-            return false;
-        }
-
-        private static IEnumerable<Connector> GetConnectors(Element element)
-        {
-            ConnectorManager manager = element is MEPCurve mep
-                ? mep.ConnectorManager
-                : (element as FamilyInstance)?.MEPModel?.ConnectorManager;
-            return manager?.Connectors?.Cast<Connector>() ?? Enumerable.Empty<Connector>();
         }
 
         /// <summary>
