@@ -40,17 +40,11 @@ namespace Run
             this.Controls.Add(stageList);
         }
 
-        /// <summary>
-        /// Adds a stage row at the end.
-        /// </summary>
         public void AddStage(string stage, string status)
         {
             OnFormThread(() => stageList.Items.Add(new ListViewItem(new[] { stage, status })));
         }
 
-        /// <summary>
-        /// Changes the name and status of the stage at <paramref name="index"/>.
-        /// </summary>
         public void EditStage(int index, string stage, string status)
         {
             OnFormThread(() =>
@@ -61,9 +55,6 @@ namespace Run
             });
         }
 
-        /// <summary>
-        /// Changes the status of the stage at <paramref name="index"/>.
-        /// </summary>
         public void UpdateStage(int index, string status)
         {
             OnFormThread(() =>
