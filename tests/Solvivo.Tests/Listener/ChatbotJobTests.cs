@@ -132,6 +132,17 @@ public class ChatbotJobTests
         Assert.ThrowsAny<SocketException>(() => client.Connect("127.0.0.1", 5055));
     }
 
+    [Fact]
+    public void The_chatbot_command_finds_the_server_the_connector_started()
+    {
+        using HostRun run = new HostRun();
+        Autodesk.Revit.UI.Result result = default;
+        string printed = Printed(() => result = run.Host.RunCommand("MCP.chatbot"), "MCP.chatbot: ");
+        Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, result);
+        Assert.Contains("TaskDialog [SOLVIVO] Chatbot server is already running.", printed);
+        Assert.Equal(200, Chat("GetData").Status);
+    }
+
     // The manifest beside WelneLia.addin registers the listener's commands: each is found and runs
     // into its window (Login form, wizard, Samroc panel), which cannot open here
     [Theory]

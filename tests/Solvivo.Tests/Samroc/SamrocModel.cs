@@ -16,9 +16,8 @@ namespace Solvivo.Tests.Samroc
 
         public static Document Open(RevitHost.Host host)
         {
-            Document doc = host.Open(Path("samroc.json")).Document;
             GlobalData.Reset();
-            GlobalData.InitializeSessionDefaults(doc);
+            Document doc = WizardSession.Start(host, Path("samroc.json"));
             View3D view = (View3D)doc.ActiveView;
             view.SetSectionBox(new BoundingBoxXYZ { Min = new XYZ(-5, -5, 0), Max = new XYZ(50, 70, 20) });
             GlobalData.SectionBoxInstance = view.GetSectionBox();

@@ -1,6 +1,9 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
+using RevitPlugin.features;
+using RevitPlugin_Solvivo_rest.UI.Views.Wizard;
 using Run;
 using Xunit;
 
@@ -14,9 +17,8 @@ namespace Solvivo.Tests.Wizard
     {
         static Document Extract(string model)
         {
-            Document doc = ModelFile.Read(Path.Combine(HostRun.Root, "tests", "Solvivo.Tests", "Wizard", model));
             GlobalData.Reset();
-            GlobalData.InitializeSessionDefaults(doc);
+            Document doc = WizardSession.Start(new RevitHost.Host(), Path.Combine(HostRun.Root, "tests", "Solvivo.Tests", "Wizard", model));
             foreach (Element e in new FilteredElementCollector(doc).WhereElementIsNotElementType())
             {
                 if (e.Category == null || !GlobalData.relevantCategories.Contains(e.Category.Name)) continue;
@@ -56,11 +58,41 @@ namespace Solvivo.Tests.Wizard
             Assert.Empty(Run(9).Errors);
         }
 
+        [Fact]
+        public void The_wizard_command_starts_the_session_on_the_active_document()
+        {
+            GlobalData.Reset();
+            var host = new RevitHost.Host();
+            WizardSession.Start(host, Path.Combine(HostRun.Root, "stubs", "models", "sample.json"));
+            Assert.Same(host.Application.ActiveUIDocument.Document, GlobalData.HostDoc);
+            Assert.Contains("Pipes", GlobalData.relevantCategories);
+        }
+
+        [Fact]
+        public void Accepted_error_connects_its_pair_when_the_wizard_populates_global_data()
+        {
+            var error = Assert.Single(Run(30).Errors);
+            Assert.DoesNotContain("pipe-c", GlobalData.ConnectedElements["pipe-b"].Split(';'));
+            var manager = new ProjectConfigurationManager();
+            manager.CreateNewConfiguration();
+            // saved as the wizard saves an MHAT run, then accepted as the diagnosis window's button does
+            manager.SaveMHATResults(new List<MHATErrorEntry> { new MHATErrorEntry { ElementId = error.ElementId,
+                ConnectedElements = error.ConnectedElements, ConnectedElementIdsInt = error.ConnectedElementIdsInt,
+                Category = error.Category, Conversion = error.Conversion } }, 30);
+            manager.UpdateMHATError((int)error.ElementId, error.ConnectedElements, false, true);
+
+            new WizardIntegration(null).PopulateGlobalDataFromConfig(manager);
+
+            Assert.Contains("pipe-c", GlobalData.ConnectedElements["pipe-b"].Split(';'));
+        }
+
         public void Dispose()
         {
             GlobalData.ResetExtractionData();
             GlobalData.Reset();
             GlobalData.HostDoc = null;
+            GlobalData.configManager = null;
+            GlobalData.LogicalConnection.Clear();
         }
     }
 }

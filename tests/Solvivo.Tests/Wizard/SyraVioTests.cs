@@ -21,8 +21,7 @@ namespace Solvivo.Tests.Wizard
         // The wizard's KlashBIM path: payload of the engine's clashes (CymevioUIIntegration is internal)
         static (Dictionary<(string, string), double> Clashes, Dictionary<string, long> Conversion) Payload()
         {
-            Document doc = ModelFile.Read(Path.Combine(HostRun.Root, "stubs", "models", "sample.json"));
-            GlobalData.InitializeSessionDefaults(doc);
+            Document doc = WizardSession.Start(new RevitHost.Host(), Path.Combine(HostRun.Root, "stubs", "models", "sample.json"));
             var data = new List<ElementData>();
             foreach (Element e in new FilteredElementCollector(doc).WhereElementIsNotElementType())
             {

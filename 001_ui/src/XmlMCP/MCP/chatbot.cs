@@ -18,7 +18,7 @@ namespace MCP
     {
         private static ExternalEvent _externalEvent;
         private static ChatbotExternalEventHandler _handler;
-        private static ChatbotServer _server;
+        internal static ChatbotServer _server;
         public Result Execute(
             ExternalCommandData commandData,
             ref string message,

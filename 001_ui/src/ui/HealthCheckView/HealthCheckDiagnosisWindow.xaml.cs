@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitPlugin_Solvivo_rest.UI.Views.Wizard;
 
@@ -8,11 +10,15 @@ namespace RevitPlugin_Solvivo_rest.UI.HealthCheckView
 {
     /// <summary>
     /// Lists the MHAT errors: either those of a run that has just finished, or those saved in the project
-    /// configuration. The document and the configuration manager are taken for the callers' sake; the list
-    /// only shows the errors.
+    /// configuration. The chosen error's elements are selected and shown in the document; an error is marked
+    /// resolved or its connectivity accepted in the configuration (UpdateMHATError).
     /// </summary>
     public partial class HealthCheckDiagnosisWindow : Window
     {
+        private readonly UIDocument _uiDocument;
+        private readonly ProjectConfigurationManager _configManager;
+        private readonly string _source;
+
         public List<HealthCheckErrorItem> Errors { get; }
 
         /// <summary>The errors of the run that has just finished.</summary>
@@ -42,6 +48,9 @@ namespace RevitPlugin_Solvivo_rest.UI.HealthCheckView
             string source)
         {
             InitializeComponent();
+            _uiDocument = uiDocument;
+            _configManager = configManager;
+            _source = source;
 
             Errors = errors
                 .Select((e, i) => new HealthCheckErrorItem
@@ -58,8 +67,50 @@ namespace RevitPlugin_Solvivo_rest.UI.HealthCheckView
                 .ToList();
 
             ErrorsListBox.ItemsSource = Errors;
+            UpdateSummary();
+        }
+
+        private void UpdateSummary()
+        {
             int resolved = Errors.Count(e => e.IsResolved);
-            SummaryText.Text = $"{Errors.Count} error(s), {resolved} resolved ({source}).";
+            SummaryText.Text = $"{Errors.Count} error(s), {resolved} resolved ({_source}).";
+        }
+
+        private void ErrorsListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (_uiDocument == null || !(ErrorsListBox.SelectedItem is HealthCheckErrorItem item))
+                return;
+
+            var elementIds = item.ConnectedElementIdsInt
+                .Select(id => new ElementId(id))
+                .Where(id => _uiDocument.Document.GetElement(id) != null)
+                .ToList();
+            if (elementIds.Count == 0)
+                return;
+
+            _uiDocument.Selection.SetElementIds(elementIds);
+            _uiDocument.ShowElements(elementIds);
+        }
+
+        private void ResolveButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (ErrorsListBox.SelectedItem is HealthCheckErrorItem item)
+                UpdateError(item, true, item.AcceptConnectivity);
+        }
+
+        private void AcceptButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (ErrorsListBox.SelectedItem is HealthCheckErrorItem item)
+                UpdateError(item, item.IsResolved, true);
+        }
+
+        private void UpdateError(HealthCheckErrorItem item, bool isResolved, bool acceptConnectivity)
+        {
+            item.IsResolved = isResolved;
+            item.AcceptConnectivity = acceptConnectivity;
+            _configManager?.UpdateMHATError((int)item.ElementId, item.ConnectedElements, isResolved, acceptConnectivity);
+            ErrorsListBox.Items.Refresh();
+            UpdateSummary();
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)

@@ -14,14 +14,13 @@ namespace BelmeBex
 {
     // Starts and stops the listener (the 001_ui build in the listener folder beside
     // the add-in): its chatbot server on localhost:5055, as the MCP.chatbot command
-    // starts it, and its licence session. Status is read from any thread.
+    // starts it and as that command's own server, and its licence session. Status is read from any thread.
     internal static class ListenerHost
     {
         public const string AssemblyName = "RevitPlugin_Solvivo_rest.dll";
 
         static volatile string _status = "not started";
         static string _folder;
-        static IDisposable _server;
         static IDisposable _event;
 
         public static string Status => _status;
@@ -58,12 +57,11 @@ namespace BelmeBex
         {
             try
             {
-                _server?.Dispose();
+                if (Listener != null) StopServer();
                 _event?.Dispose();
                 if (Listener != null) StopLicence();
             }
             catch (Exception error) { MoveApplyService.Log("Listener: stop: " + error.Message); }
-            _server = null;
             _event = null;
             _status = "stopped";
         }
@@ -98,8 +96,15 @@ namespace BelmeBex
                 externalEvent.Dispose();
                 throw;
             }
-            _server = server;
+            chatbot._server = server;
             _event = externalEvent;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void StopServer()
+        {
+            chatbot._server?.Dispose();
+            chatbot._server = null;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

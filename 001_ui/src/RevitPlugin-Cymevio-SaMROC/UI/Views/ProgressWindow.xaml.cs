@@ -37,20 +37,27 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
         }
 
         /// <summary>
-        /// Shows the elapsed time in the title, once a second, until the window is closed or cancelled.
+        /// Runs the progress bar from 0 to 100 % over <paramref name="durationSeconds"/>, showing the elapsed time
+        /// in the title, once a second; ends at 100 %, or early when the window is closed or cancelled.
         /// </summary>
-        public async Task RunTimerAsync()
+        public async Task RunTimerAsync(int durationSeconds = 30)
         {
             var started = System.DateTime.Now;
             string baseTitle = Dispatcher.Invoke(() => Title);
             while (!_closed && !_cts.IsCancellationRequested)
             {
                 var elapsed = System.DateTime.Now - started;
+                int percent = (int)System.Math.Min(100, elapsed.TotalSeconds * 100 / durationSeconds);
                 Dispatcher.Invoke(() =>
                 {
-                    if (!_closed)
-                        Title = $"{baseTitle} ({(int)elapsed.TotalMinutes:00}:{elapsed.Seconds:00})";
+                    if (_closed)
+                        return;
+                    Title = $"{baseTitle} ({(int)elapsed.TotalMinutes:00}:{elapsed.Seconds:00})";
+                    ProgressBar.Maximum = 100;
+                    ProgressBar.Value = percent;
                 });
+                if (percent >= 100)
+                    break;
                 try
                 {
                     await Task.Delay(1000, _cts.Token);
