@@ -10,7 +10,7 @@ namespace CredentialManagement
 {
     public enum CredentialType { Generic }
 
-    public enum PersistanceType { LocalComputer, Session, Enterprise }
+    public enum PersistanceType { LocalComputer }
 
     public class Credential : IDisposable
     {

@@ -3,7 +3,6 @@ namespace Autodesk.Revit.Exceptions
 {
     public class ApplicationException : System.ApplicationException
     {
-        public ApplicationException() { }
         public ApplicationException(string message) : base(message) { }
     }
 
@@ -17,20 +16,9 @@ namespace Autodesk.Revit.Exceptions
         public ArgumentException(string message) : base(message) { }
     }
 
-    public class ArgumentNullException : ArgumentException
-    {
-        public ArgumentNullException(string message) : base(message) { }
-    }
-
-    public class InvalidObjectException : InvalidOperationException
-    {
-        public InvalidObjectException(string message) : base(message) { }
-    }
-
     // What a pick throws when the user cancels it
     public class OperationCanceledException : ApplicationException
     {
-        public OperationCanceledException() { }
         public OperationCanceledException(string message) : base(message) { }
     }
 }

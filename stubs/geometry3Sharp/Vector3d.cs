@@ -1,6 +1,5 @@
 // Stand-in for geometry3Sharp (g3.Vector3d only): not the real library.
-// Only the members that 001_ui calls are here. The namespace geometry3Sharp exists because some
-// files name it in usings and aliases; it has no Transform type, so Revit's Transform stays unambiguous.
+// Only the members that 001_ui calls are here.
 using System;
 
 namespace g3
@@ -31,16 +30,4 @@ namespace g3
 
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z);
     }
-}
-
-namespace geometry3Sharp
-{
-    public struct Vector3d { }
-    public struct Quaterniond { }
-}
-
-namespace geometry3Sharp.Transform
-{
-    // Keeps `using diffTransform = geometry3Sharp.Transform;` valid: a namespace, not a type.
-    internal static class NamespaceMarker { }
 }

@@ -8,8 +8,6 @@ namespace Autodesk.Revit.DB
     public class Wall : HostObject
     {
         public double Width => LookupParameter("Width")?.AsDouble() ?? 0;
-        public bool Flipped => false;
-        public XYZ Orientation => XYZ.BasisY;
         public Structure.StructuralWallUsage StructuralUsage { get; set; } = Structure.StructuralWallUsage.NonBearing;
     }
     public class CeilingAndFloor : HostObject { }
@@ -40,14 +38,11 @@ namespace Autodesk.Revit.DB
             foreach (XYZ p in points) outline.AddPoint(p);
             Box = new BoundingBoxXYZ { Min = outline.MinimumPoint, Max = outline.MaximumPoint };
         }
-        public void SetShape(GeometryElement shape) => SetShape(shape.ToList());
-        public void SetName(string name) => Name = name;
     }
 }
 
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum StructuralWallUsage { NonBearing, Bearing, Shear, Combined }
-    public enum CellType { NotDefined, Ineditable, ParamCell, ComboBox, CheckBox, CalculatedValue }
-    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
+    public enum StructuralWallUsage { NonBearing }
+    public enum CellType { }
 }

@@ -26,16 +26,12 @@ namespace Autodesk.Revit.DB
         public bool IsLinked { get; internal set; }
         public bool IsFamilyDocument => false;
         public bool IsReadOnly => false;
-        public bool IsModifiable => OpenTransactions > 0;
         public bool IsWorkshared => false;
         public bool IsValidObject => true;
         public bool IsModified { get; internal set; }
         public Creation.Document Create { get; }
         public View ActiveView { get; internal set; }
         public ApplicationServices.Application Application => ApplicationServices.Application.Shared;
-        public Settings Settings => new Settings(this);
-        public void Regenerate() { }
-        public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
 
         // Deleting an element deletes its insulation (a link type its instances) and unhooks its connectors
         public ICollection<ElementId> Delete(ElementId elementId)
@@ -59,11 +55,8 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> Delete(ICollection<ElementId> elementIds) =>
             elementIds.ToList().Where(id => GetElement(id) != null).SelectMany(Delete).ToList();
 
-        public void Save() => Record("Saved");
         public void SaveAs(string path) => Record("Saved as " + path);
         public void SaveAs(string path, SaveAsOptions options) => SaveAs(path);
-        public void SaveAs(ModelPath path, SaveAsOptions options) => SaveAs(ModelPathUtils.ConvertModelPathToUserVisiblePath(path));
-        public bool Close() => Close(false);
         public bool Close(bool saveModified) { Record("Closed"); return true; }
 
         // Stand-in only: transactions, groups and moves, in the order they happened
@@ -113,20 +106,6 @@ namespace Autodesk.Revit.DB
             Console.WriteLine("[" + Title + "] " + entry);
         }
     }
-
-    public class Settings
-    {
-        readonly Document _document;
-        internal Settings(Document document) { _document = document; }
-        public Categories Categories => new Categories(_document);
-    }
-
-    public class Categories
-    {
-        readonly Document _document;
-        internal Categories(Document document) { _document = document; }
-        public Category get_Item(BuiltInCategory category) => Category.GetCategory(_document, category);
-    }
 }
 
 namespace Autodesk.Revit.Creation
@@ -143,8 +122,6 @@ namespace Autodesk.Revit.Creation
             Math.Abs(first.CoordinateSystem.BasisZ.DotProduct(second.CoordinateSystem.BasisZ)) > 0.9999
                 ? throw new Autodesk.Revit.Exceptions.InvalidOperationException("An elbow cannot join parallel connectors.")
                 : NewFitting("Elbow", first, second);
-        public FamilyInstance NewUnionFitting(Connector first, Connector second) => NewFitting("Union", first, second);
-        public FamilyInstance NewTransitionFitting(Connector first, Connector second) => NewFitting("Transition", first, second);
 
         FamilyInstance NewFitting(string kind, Connector first, Connector second)
         {

@@ -35,26 +35,15 @@ namespace Autodesk.Revit.DB
         public Location Location { get; internal set; }
         public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
         public bool Pinned { get; set; }
-        public bool ViewSpecific => false;
-        public ElementId OwnerViewId => ElementId.InvalidElementId;
-        public WorksetId WorksetId => WorksetId.InvalidWorksetId;
         internal BoundingBoxXYZ Box { get; set; }
         internal ElementId TypeId = ElementId.InvalidElementId;
         internal ConnectorManager Connectors;
         internal List<Parameter> ParameterList { get; } = new List<Parameter>();
 
         public ParameterSet Parameters => new ParameterSet(ParameterList);
-        public IList<Parameter> GetOrderedParameters() => ParameterList.ToList();
         public Parameter LookupParameter(string name) => ParameterList.FirstOrDefault(p => p.Definition.Name == name);
         public Parameter get_Parameter(BuiltInParameter parameter) => ParameterNames.For(parameter).Select(LookupParameter).FirstOrDefault(p => p != null);
-        public IList<Parameter> GetParameters(string name) => ParameterList.Where(p => p.Definition.Name == name).ToList();
         public ElementId GetTypeId() => TypeId;
-        public ElementId ChangeTypeId(ElementId typeId) { TypeId = typeId; return Id; }
-        public ICollection<ElementId> GetDependentElements(ElementFilter filter) =>
-            Document.Elements.Where(e => e is InsulationLiningBase i && i.HostElementId == Id && (filter == null || filter.Passes(e))).Select(e => e.Id).ToList();
-        public bool CanBeHidden(View view) => true;
-        public bool IsHidden(View view) => false;
-        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => new List<ElementId>();
 
         public BoundingBoxXYZ get_BoundingBox(View view) =>
             Box == null ? null : new BoundingBoxXYZ { Min = Box.Min, Max = Box.Max };
@@ -72,15 +61,11 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ElementType : Element
-    {
-        public string FamilyName => LookupParameter("Family Name")?.AsString() ?? Category?.Name ?? "";
-    }
+    public class ElementType : Element { }
 
     public class Level : Element
     {
         public double Elevation { get; internal set; }
-        public double ProjectElevation => Elevation;
         public static Level Create(Document document, double elevation)
         {
             Level level = new Level { Elevation = elevation, Name = "Level " + elevation };
@@ -89,18 +74,10 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class WorksetId
-    {
-        public static readonly WorksetId InvalidWorksetId = new WorksetId(-1);
-        public WorksetId(int id) { IntegerValue = id; }
-        public int IntegerValue { get; }
-    }
-
     public abstract class Location
     {
         internal Element Owner;
         public bool Move(XYZ translation) { Owner.MoveBy(translation); Owner.Document?.Changed(Owner.Id); return true; }
-        public bool Rotate(Line axis, double angle) => false;
     }
 
     public class LocationCurve : Location
@@ -138,11 +115,10 @@ namespace Autodesk.Revit.DB
     {
         XYZ _point;
         public XYZ Point { get => _point; set => Move(value - _point); }
-        public double Rotation => 0;
         internal void SetPoint(XYZ point) => _point = point;
     }
 
-    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
+    public enum CategoryType { Model = 1, Internal = 3 }
 
     public class Category
     {
@@ -172,14 +148,8 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public BuiltInCategory BuiltInCategory { get; }
         public CategoryType CategoryType => Name == "Views" ? CategoryType.Internal : CategoryType.Model;
-        public Category Parent => null;
-        public bool AllowsBoundParameters => true;
-        public bool IsCuttable => false;
-        public bool HasMaterialQuantities => false;
-        public CategoryNameMap SubCategories => new CategoryNameMap();
         public static Category GetCategory(Document document, BuiltInCategory category) =>
             Made.Values.FirstOrDefault(c => c.BuiltInCategory == category) ?? Named(Known.FirstOrDefault(k => k.Value == category).Key ?? category.ToString());
-        public static Category GetCategory(Document document, ElementId categoryId) => GetCategory(document, (BuiltInCategory)categoryId.Value);
 
         internal static Category Named(string name)
         {
@@ -194,21 +164,9 @@ namespace Autodesk.Revit.DB
         internal static string NameOf(BuiltInCategory category) => Known.FirstOrDefault(k => k.Value == category).Key;
     }
 
-    public class CategoryNameMap : IEnumerable<Category>
-    {
-        public int Size => 0;
-        public IEnumerator<Category> GetEnumerator() => Enumerable.Empty<Category>().GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
     public class ElementSet : IEnumerable<Element>
     {
         readonly List<Element> _items = new List<Element>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Element element) { if (_items.Contains(element)) return false; _items.Add(element); return true; }
-        public bool Contains(Element element) => _items.Contains(element);
-        public void Clear() => _items.Clear();
         public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -216,10 +174,6 @@ namespace Autodesk.Revit.DB
     public class CategorySet : IEnumerable<Category>
     {
         readonly List<Category> _items = new List<Category>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Category category) { if (_items.Contains(category)) return false; _items.Add(category); return true; }
-        public bool Contains(Category category) => _items.Contains(category);
         public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -227,8 +181,6 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB
 {
-    public enum ElementReferenceType { REFERENCE_TYPE_NONE, REFERENCE_TYPE_LINEAR, REFERENCE_TYPE_SURFACE, REFERENCE_TYPE_FOREIGN, REFERENCE_TYPE_INSTANCE, REFERENCE_TYPE_CUT_EDGE, REFERENCE_TYPE_MESH, REFERENCE_TYPE_SUBELEMENT }
-
     public class Reference
     {
         public Reference(Element element)
@@ -241,9 +193,5 @@ namespace Autodesk.Revit.DB
         public ElementId ElementId { get; internal set; }
         public ElementId LinkedElementId { get; internal set; } = ElementId.InvalidElementId;
         public XYZ GlobalPoint { get; internal set; }
-        public ElementReferenceType ElementReferenceType => LinkedElementId == ElementId.InvalidElementId ? ElementReferenceType.REFERENCE_TYPE_NONE : ElementReferenceType.REFERENCE_TYPE_INSTANCE;
-        public string ConvertToStableRepresentation(Document document) => UniqueId;
-        public Reference CreateLinkReference(RevitLinkInstance instance) =>
-            new Reference(instance) { LinkedElementId = ElementId, GlobalPoint = instance.GetTotalTransform().OfPoint(GlobalPoint) };
     }
 }

@@ -17,7 +17,6 @@ namespace Autodesk.Revit.DB
 
     public enum BuiltInParameter : long
     {
-        INVALID = -1,
         RBS_CURVE_DIAMETER_PARAM = -1114102, RBS_CURVE_WIDTH_PARAM = -1114132, RBS_CURVE_HEIGHT_PARAM = -1114133,
         RBS_PIPE_OUTER_DIAMETER = -1140306, PIPE_INSIDE_DIAMETER = -1140230, RBS_CABLETRAY_WIDTH_PARAM = -1140167,
         RBS_CABLETRAY_HEIGHT_PARAM = -1140168, RBS_DUCT_SLOPE = -1140172, RBS_PIPE_SLOPE = -1140159,
@@ -27,21 +26,20 @@ namespace Autodesk.Revit.DB
         RBS_REFERENCE_INSULATION_THICKNESS, RBS_INSULATION_THICKNESS_FOR_PIPE, RBS_INSULATION_THICKNESS_FOR_DUCT,
     }
 
-    public enum StorageType { None, Integer, Double, String, ElementId }
-    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
-    public enum ViewType { Undefined = 0, FloorPlan = 1, EngineeringPlan = 115, AreaPlan = 116, CeilingPlan = 2, Elevation = 3, Section = 117, Detail = 118, ThreeD = 4, Schedule = 5, DrawingSheet = 6, Legend = 11 }
-    public enum Domain { Undefined, DomainHvac, DomainElectrical, DomainPiping, DomainCableTrayConduit, DomainStructuralAnalytical }
-    public enum ConnectorType { Invalid = 0, End = 1, Curve = 2, Physical = 19, Reference = 252, MasterSurface = 4, NodeReference = 128, Logical = 64, AnyEnd = 129, BlankEnd = 257 }
-    public enum ConnectorProfileType { Invalid = -1, Round = 0, Rectangular = 1, Oval = 2 }
-    public enum PartType { Undefined, Normal, Elbow, Tee, Cross, Transition, Union, Cap, MultiPort }
-    public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
-    public enum FailureProcessingResult { Continue, ProceedWithCommit, ProceedWithRollBack, WaitForUserInput }
-    public enum DetachFromCentralOption { DoNotDetach, DetachAndPreserveWorksets, DetachAndDiscardWorksets, ClearTransmittedSaveAsNewCentral }
-    public enum WorksetConfigurationOption { OpenAllWorksets, CloseAllWorksets, OpenLastViewed }
-    public enum LinkedFileStatus { Invalid, Loaded, Unloaded, NotFound, InClosedWorkset, LocallyUnloaded, NotAddedToProject }
-    public enum ExternalFileReferenceType { CADLink, DWFMarkup, Decal, RevitLink, KeynoteTable, AssemblyCodeTable }
-    public enum SetComparisonResult { Overlap = 8, Disjoint = 4, Subset = 2, Superset = 16, Equal = 64 }
-    public enum FailureResolutionType { Invalid = -1, Default, CreateElements, DeleteElements, SkipElements, MoveElements, FixElements, DetachElements, QuitEditMode, UnlockConstraints, SetValue, SaveDocument, ShowElements, Others }
-    public enum TemporaryViewMode { TemporaryHideIsolate, WorksharingDisplay, RevealHiddenElements, RevealConstraints, TemporaryViewProperties }
-    public enum PostableCommand { Close = 32807, Undo = 32808 }
+    public enum StorageType { Integer = 1, Double, String }
+    public enum ViewDetailLevel { Coarse = 1, Fine = 3 }
+    public enum ViewType { Undefined = 0, FloorPlan = 1, Elevation = 3, Section = 117, ThreeD = 4 }
+    public enum Domain { Undefined, DomainHvac, DomainPiping = 3, DomainCableTrayConduit }
+    public enum ConnectorType { Invalid = 0, End = 1, Curve = 2, Physical = 19, Reference = 252, MasterSurface = 4, NodeReference = 128, Logical = 64 }
+    public enum ConnectorProfileType { Round = 0, Rectangular = 1, Oval = 2 }
+    public enum PartType { Normal = 1, Elbow, Tee }
+    public enum FailureSeverity { Warning = 1, Error }
+    public enum FailureProcessingResult { Continue, ProceedWithCommit, ProceedWithRollBack }
+    public enum DetachFromCentralOption { DetachAndPreserveWorksets = 1 }
+    public enum WorksetConfigurationOption { OpenAllWorksets }
+    public enum LinkedFileStatus { Loaded = 1, NotFound = 3 }
+    public enum ExternalFileReferenceType { RevitLink = 3 }
+    public enum FailureResolutionType { Invalid = -1, DeleteElements = 2, DetachElements = 6 }
+    public enum TemporaryViewMode { TemporaryHideIsolate }
+    public enum PostableCommand { Close = 32807 }
 }

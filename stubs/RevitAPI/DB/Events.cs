@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB.Events
 {
-    public enum UndoOperation { TransactionCommitted, TransactionUndone, TransactionRedone, TransactionRolledBack, TransactionGroupRolledBack }
+    public enum UndoOperation { TransactionCommitted, TransactionUndone, TransactionRedone }
 
     public class DocumentChangedEventArgs : EventArgs
     {
@@ -21,7 +21,6 @@ namespace Autodesk.Revit.DB.Events
         public ICollection<ElementId> GetAddedElementIds() => _added.ToList();
         public ICollection<ElementId> GetModifiedElementIds() => _modified.ToList();
         public ICollection<ElementId> GetDeletedElementIds() => _deleted.ToList();
-        public IList<string> GetTransactionNames() => TransactionNames.ToList();
         public UndoOperation Operation => UndoOperation.TransactionCommitted;
     }
 }

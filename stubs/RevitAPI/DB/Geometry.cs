@@ -11,13 +11,11 @@ namespace Autodesk.Revit.DB
         public static readonly XYZ BasisY = new XYZ(0, 1, 0);
         public static readonly XYZ BasisZ = new XYZ(0, 0, 1);
 
-        public XYZ() { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public double this[int index] => index == 0 ? X : index == 1 ? Y : Z;
 
         public XYZ Add(XYZ other) => new XYZ(X + other.X, Y + other.Y, Z + other.Z);
         public XYZ Subtract(XYZ other) => new XYZ(X - other.X, Y - other.Y, Z - other.Z);
@@ -66,8 +64,6 @@ namespace Autodesk.Revit.DB
             t.Origin = origin - t.OfVector(origin);
             return t;
         }
-        public double Scale => BasisX.GetLength();
-        public bool IsConformal => true;
         public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
         public Transform Multiply(Transform right) => new Transform
@@ -75,7 +71,6 @@ namespace Autodesk.Revit.DB
             Origin = OfPoint(right.Origin),
             BasisX = OfVector(right.BasisX), BasisY = OfVector(right.BasisY), BasisZ = OfVector(right.BasisZ),
         };
-        public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
 
         // Rigid transforms only: the inverse rotation is the transpose
         public Transform Inverse
@@ -107,10 +102,6 @@ namespace Autodesk.Revit.DB
         public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
         public XYZ MinimumPoint { get; set; }
         public XYZ MaximumPoint { get; set; }
-        public bool IsEmpty => MinimumPoint.X > MaximumPoint.X || MinimumPoint.Y > MaximumPoint.Y || MinimumPoint.Z > MaximumPoint.Z;
-        public bool Contains(XYZ p, double tolerance) =>
-            p.X >= MinimumPoint.X - tolerance && p.X <= MaximumPoint.X + tolerance && p.Y >= MinimumPoint.Y - tolerance
-            && p.Y <= MaximumPoint.Y + tolerance && p.Z >= MinimumPoint.Z - tolerance && p.Z <= MaximumPoint.Z + tolerance;
         public void AddPoint(XYZ p)
         {
             MinimumPoint = new XYZ(Math.Min(MinimumPoint.X, p.X), Math.Min(MinimumPoint.Y, p.Y), Math.Min(MinimumPoint.Z, p.Z));
@@ -122,25 +113,15 @@ namespace Autodesk.Revit.DB
             && MinimumPoint.Z <= other.MaximumPoint.Z + tolerance && other.MinimumPoint.Z <= MaximumPoint.Z + tolerance;
     }
 
-    public abstract class GeometryObject
-    {
-        public ElementId GraphicsStyleId => ElementId.InvalidElementId;
-        public bool IsElementGeometry => true;
-    }
+    public abstract class GeometryObject { }
 
     public abstract class Curve : GeometryObject
     {
         public abstract XYZ GetEndPoint(int index);
         public abstract double Length { get; }
         public abstract Curve CreateTransformed(Transform transform);
-        public virtual bool IsBound => true;
-        public virtual XYZ Evaluate(double parameter, bool normalized) =>
-            GetEndPoint(0) + (GetEndPoint(1) - GetEndPoint(0)) * (normalized ? parameter : parameter / Math.Max(Length, 1e-12));
         public virtual IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
-        public double GetEndParameter(int index) => index == 0 ? 0 : Length;
         public double ComputeNormalizedParameter(double rawParameter) => rawParameter / Math.Max(Length, 1e-12);
-        public double ComputeRawParameter(double normalizedParameter) => normalizedParameter * Length;
-        public double Distance(XYZ point) => Project(point).Distance;
         // The nearest point of the chord between the ends
         public virtual IntersectionResult Project(XYZ point)
         {
@@ -149,27 +130,22 @@ namespace Autodesk.Revit.DB
             XYZ p = a + d * t;
             return new IntersectionResult { XYZPoint = p, Parameter = t * Length, Distance = p.DistanceTo(point) };
         }
-        public Curve Clone() => CreateTransformed(Transform.Identity);
     }
 
     public class IntersectionResult
     {
         public XYZ XYZPoint { get; internal set; }
-        public UV UVPoint { get; internal set; }
         public double Parameter { get; internal set; }
         public double Distance { get; internal set; }
     }
 
     public class UV
     {
-        public static readonly UV Zero = new UV(0, 0);
         public UV(double u, double v) { U = u; V = v; }
         public double U { get; }
         public double V { get; }
         public static UV operator +(UV a, UV b) => new UV(a.U + b.U, a.V + b.V);
-        public static UV operator -(UV a, UV b) => new UV(a.U - b.U, a.V - b.V);
         public static UV operator /(UV a, double f) => new UV(a.U / f, a.V / f);
-        public static UV operator *(UV a, double f) => new UV(a.U * f, a.V * f);
     }
 
     public class BoundingBoxUV
@@ -184,33 +160,24 @@ namespace Autodesk.Revit.DB
     {
         readonly XYZ _start, _end, _mid;
         Arc(XYZ start, XYZ end, XYZ mid) { _start = start; _end = end; _mid = mid; }
-        public static Arc Create(XYZ end0, XYZ end1, XYZ pointOnArc) => new Arc(end0, end1, pointOnArc);
         public override XYZ GetEndPoint(int index) => index == 0 ? _start : _end;
         public override double Length => _start.DistanceTo(_mid) + _mid.DistanceTo(_end);
         public override Curve CreateTransformed(Transform t) => new Arc(t.OfPoint(_start), t.OfPoint(_end), t.OfPoint(_mid));
         public XYZ Center => (_start + _end) / 2;
         public double Radius => Center.DistanceTo(_mid);
-        public XYZ Normal => (_start - _mid).CrossProduct(_end - _mid).Normalize();
         public XYZ XDirection => (_start - Center).Normalize();
-        public XYZ YDirection => Normal.CrossProduct(XDirection);
         public override IList<XYZ> Tessellate() => new List<XYZ> { _start, _mid, _end };
     }
 
     public class Point : GeometryObject
     {
-        Point(XYZ coord) { Coord = coord; }
-        public static Point Create(XYZ coord) => new Point(coord);
         public XYZ Coord { get; }
     }
 
     public class PolyLine : GeometryObject
     {
         readonly List<XYZ> _points;
-        PolyLine(IEnumerable<XYZ> points) { _points = new List<XYZ>(points); }
-        public static PolyLine Create(IList<XYZ> points) => new PolyLine(points);
-        public int NumberOfCoordinates => _points.Count;
         public IList<XYZ> GetCoordinates() => new List<XYZ>(_points);
-        public XYZ GetCoordinate(int index) => _points[index];
     }
 
     public class Line : Curve
@@ -221,9 +188,6 @@ namespace Autodesk.Revit.DB
         public static Line CreateBound(XYZ start, XYZ end) => new Line(start, end);
         public override XYZ GetEndPoint(int index) => index == 0 ? _start : _end;
         public override double Length => _start.DistanceTo(_end);
-        public XYZ Origin => _start;
-        public XYZ Direction => (_end - _start).Normalize();
-        public static Line CreateUnbound(XYZ origin, XYZ direction) => new Line(origin, origin + direction);
         public override Curve CreateTransformed(Transform transform) =>
             new Line(transform.OfPoint(_start), transform.OfPoint(_end));
     }

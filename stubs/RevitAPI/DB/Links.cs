@@ -19,7 +19,6 @@ namespace Autodesk.Revit.DB
             return _linked;
         }
         public Transform GetTotalTransform() => Transform.CreateTranslation(Offset);
-        public Transform GetTransform() => GetTotalTransform();
         public static RevitLinkInstance Create(Document document, ElementId revitLinkTypeId)
         {
             RevitLinkType type = document.GetElement(revitLinkTypeId) as RevitLinkType
@@ -48,20 +47,17 @@ namespace Autodesk.Revit.DB
         }
         public LinkedFileStatus GetLinkedFileStatus() => File.Exists(ModelPath) ? LinkedFileStatus.Loaded : LinkedFileStatus.NotFound;
         public ExternalFileReference GetExternalFileReference() => new ExternalFileReference(ModelPath);
-        public bool IsNestedLink => false;
         public void Unload(ISaveSharedCoordinatesCallback callback) => Document?.Record("Unloaded link type " + Name);
-        public void Load() => Document?.Record("Loaded link type " + Name);
     }
 
     public interface ISaveSharedCoordinatesCallback { }
 
-    public enum LinkLoadResultType { LinkLoaded, LinkNotFound, LinkNotOpenable, LinkOpenedButUnloaded }
+    public enum LinkLoadResultType { LinkLoaded, LinkNotFound }
 
     public class LinkLoadResult
     {
         public ElementId ElementId { get; internal set; }
         public LinkLoadResultType LoadResult { get; internal set; }
-        public static bool IsCodeSuccess(LinkLoadResultType result) => result == LinkLoadResultType.LinkLoaded;
     }
 
     public class RevitLinkOptions
@@ -76,28 +72,18 @@ namespace Autodesk.Revit.DB
         internal ExternalFileReference(string path) { _path = path; }
         public ExternalFileReferenceType ExternalFileReferenceType => ExternalFileReferenceType.RevitLink;
         public ModelPath GetPath() => new ModelPath(_path);
-        public ModelPath GetAbsolutePath() => new ModelPath(_path);
     }
 
     public class ModelPath
     {
         internal ModelPath(string path) { Path = path; }
         internal string Path { get; }
-        public bool Empty => string.IsNullOrEmpty(Path);
-        public bool ServerPath => false;
-        public string CentralServerPath => "";
-    }
-
-    public class FilePath : ModelPath
-    {
-        public FilePath(string path) : base(path) { }
     }
 
     public static class ModelPathUtils
     {
         public static ModelPath ConvertUserVisiblePathToModelPath(string path) => new ModelPath(path);
         public static string ConvertModelPathToUserVisiblePath(ModelPath path) => path?.Path ?? "";
-        public static bool IsValidUserVisibleFullServerPath(string path) => false;
     }
 
     public class WorksetConfiguration
@@ -113,26 +99,18 @@ namespace Autodesk.Revit.DB
         public bool Audit { get; set; }
         public bool AllowOpeningLocalByWrongUser { get; set; }
         WorksetConfiguration _worksets = new WorksetConfiguration();
-        public WorksetConfiguration GetWorksetConfiguration() => _worksets;
         public void SetOpenWorksetsConfiguration(WorksetConfiguration configuration) => _worksets = configuration;
     }
 
     public class WorksharingSaveAsOptions
     {
         public bool SaveAsCentral { get; set; }
-        public bool ClearTransmitted { get; set; }
-        public SimpleWorksetConfiguration OpenWorksetsDefault { get; set; }
     }
-
-    public enum SimpleWorksetConfiguration { AllEditable, AllWorksets, LastViewed, AskUserToSpecify }
 
     public class SaveAsOptions
     {
         WorksharingSaveAsOptions _worksharing;
         public bool OverwriteExistingFile { get; set; }
-        public bool Compact { get; set; }
-        public int MaximumBackups { get; set; } = 3;
-        public WorksharingSaveAsOptions GetWorksharingOptions() => _worksharing;
         public void SetWorksharingOptions(WorksharingSaveAsOptions options) => _worksharing = options;
     }
 }

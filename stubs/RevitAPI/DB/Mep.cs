@@ -10,10 +10,6 @@ namespace Autodesk.Revit.DB
         internal MEPCurve() { Connectors = new ConnectorManager(this); }
         public ConnectorManager ConnectorManager => Connectors;
         public double Diameter { get => Size("Diameter"); set => LookupParameter("Diameter")?.Set(value); }
-        public double Width { get => Size("Width"); set => LookupParameter("Width")?.Set(value); }
-        public double Height { get => Size("Height"); set => LookupParameter("Height")?.Set(value); }
-        public Level ReferenceLevel => Document?.GetElement(LevelId) as Level;
-        public MEPCurveType MEPCurveType => Document?.GetElement(TypeId) as MEPCurveType;
         double Size(string name) => LookupParameter(name)?.AsDouble() ?? 0;
 
         internal static T Join<T>(T curve, Connector start, Connector end) where T : MEPCurve
@@ -76,12 +72,7 @@ namespace Autodesk.Revit.DB
     {
         public MEPModel MEPModel => Connectors == null ? null
             : Category?.Name?.EndsWith("Fittings") == true ? new MechanicalFitting(Connectors) : new MEPModel(Connectors);
-        public Element Host => null;
-        public Element SuperComponent => null;
-        public XYZ FacingOrientation => XYZ.BasisY;
-        public XYZ HandOrientation => XYZ.BasisX;
         public Transform GetTransform() => Transform.CreateTranslation((Location as LocationPoint)?.Point ?? XYZ.Zero);
-        public ICollection<ElementId> GetSubComponentIds() => new List<ElementId>();
     }
 
     public class MEPModel
@@ -102,8 +93,6 @@ namespace Autodesk.Revit.DB
         internal ConnectorManager(Element owner) { Owner = owner; }
         public Element Owner { get; }
         public ConnectorSet Connectors => new ConnectorSet(List);
-        public ConnectorSet UnusedConnectors => new ConnectorSet(List.Where(c => !c.IsConnected));
-        public Connector Lookup(int index) => List.FirstOrDefault(c => c.Id == index);
     }
 
     public class Connector
@@ -116,7 +105,6 @@ namespace Autodesk.Revit.DB
         public Element Owner => ConnectorManager.Owner;
         public bool IsConnected => Refs.Count > 0;
         public ConnectorSet AllRefs => new ConnectorSet(Refs);
-        public bool IsConnectedTo(Connector other) => Refs.Contains(other);
         public ConnectorType ConnectorType => ConnectorType.End;
         public Domain Domain => Owner is Plumbing.Pipe ? Domain.DomainPiping : Owner is Mechanical.Duct ? Domain.DomainHvac
             : Owner is Electrical.CableTray || Owner is Electrical.Conduit ? Domain.DomainCableTrayConduit
@@ -158,11 +146,9 @@ namespace Autodesk.Revit.DB
     public class ConnectorSet : IEnumerable<Connector>
     {
         readonly List<Connector> _items;
-        public ConnectorSet() : this(Enumerable.Empty<Connector>()) { }
         internal ConnectorSet(IEnumerable<Connector> items) { _items = items.ToList(); }
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
-        public void Insert(Connector connector) => _items.Add(connector);
         public IEnumerator<Connector> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -197,8 +183,6 @@ namespace Autodesk.Revit.DB.Plumbing
             MEPCurve.Create<Pipe>(document, "Pipes", pipeTypeId, levelId, startPoint, endPoint);
         public static Pipe Create(Document document, ElementId pipeTypeId, ElementId levelId, Connector startConnector, Connector endConnector) =>
             MEPCurve.Join(MEPCurve.Create<Pipe>(document, "Pipes", pipeTypeId, levelId, startConnector.Origin, endConnector.Origin), startConnector, endConnector);
-        public static Pipe Create(Document document, ElementId pipeTypeId, ElementId levelId, Connector startConnector, XYZ endPoint) =>
-            MEPCurve.Join(MEPCurve.Create<Pipe>(document, "Pipes", pipeTypeId, levelId, startConnector.Origin, endPoint), startConnector, null);
     }
     public static class PlumbingUtils
     {
@@ -217,12 +201,8 @@ namespace Autodesk.Revit.DB.Mechanical
 {
     public class Duct : MEPCurve
     {
-        public static Duct Create(Document document, ElementId systemTypeId, ElementId ductTypeId, ElementId levelId, XYZ startPoint, XYZ endPoint) =>
-            MEPCurve.Create<Duct>(document, "Ducts", ductTypeId, levelId, startPoint, endPoint);
         public static Duct Create(Document document, ElementId ductTypeId, ElementId levelId, Connector startConnector, Connector endConnector) =>
             MEPCurve.Join(MEPCurve.Create<Duct>(document, "Ducts", ductTypeId, levelId, startConnector.Origin, endConnector.Origin), startConnector, endConnector);
-        public static Duct Create(Document document, ElementId ductTypeId, ElementId levelId, Connector startConnector, XYZ endPoint) =>
-            MEPCurve.Join(MEPCurve.Create<Duct>(document, "Ducts", ductTypeId, levelId, startConnector.Origin, endPoint), startConnector, null);
     }
     public static class MechanicalUtils
     {
@@ -245,10 +225,5 @@ namespace Autodesk.Revit.DB.Electrical
             MEPCurve.Create<CableTray>(document, "Cable Trays", cableTrayTypeId, levelId, startPoint, endPoint);
     }
     public class CableTrayType : MEPCurveType { }
-    public class Conduit : MEPCurve
-    {
-        public static Conduit Create(Document document, ElementId conduitTypeId, XYZ startPoint, XYZ endPoint, ElementId levelId) =>
-            MEPCurve.Create<Conduit>(document, "Conduits", conduitTypeId, levelId, startPoint, endPoint);
-    }
-    public class ConduitType : MEPCurveType { }
+    public class Conduit : MEPCurve { }
 }

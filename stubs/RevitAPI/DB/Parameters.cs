@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
     {
         internal Definition(string name) { Name = name; }
         public string Name { get; }
-        public ForgeTypeId GetDataType() => new ForgeTypeId("");
     }
 
     public class Parameter
@@ -22,21 +21,13 @@ namespace Autodesk.Revit.DB
         public Definition Definition { get; }
         public StorageType StorageType { get; }
         internal Parameter Copy() => new Parameter(Definition.Name, _value, StorageType);
-        public ElementId Id => ElementId.InvalidElementId;
         public bool IsReadOnly => false;
-        public bool IsShared => false;
         public bool HasValue => _value != null;
         public double AsDouble() => _value is double d ? d : _value is int i ? i : 0;
         public int AsInteger() => _value is int i ? i : 0;
         public string AsString() => _value as string;
-        public ElementId AsElementId() => _value as ElementId ?? ElementId.InvalidElementId;
         public string AsValueString() => _value is double d ? d.ToString(CultureInfo.InvariantCulture) : _value?.ToString();
         public bool Set(double value) => SetValue(StorageType.Double, value);
-        public bool Set(int value) => SetValue(StorageType.Integer, value);
-        public bool Set(string value) => SetValue(StorageType.String, value);
-        public bool Set(ElementId value) => SetValue(StorageType.ElementId, value);
-        public bool SetValueString(string text) =>
-            StorageType == StorageType.Double && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? Set(d) : Set(text);
         bool SetValue(StorageType type, object value)
         {
             if (type != StorageType) return false;
@@ -49,8 +40,6 @@ namespace Autodesk.Revit.DB
     {
         readonly List<Parameter> _items;
         internal ParameterSet(IEnumerable<Parameter> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public IEnumerator<Parameter> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -77,13 +66,5 @@ namespace Autodesk.Revit.DB
             [BuiltInParameter.RBS_INSULATION_THICKNESS_FOR_DUCT] = new[] { "Thickness" },
         };
         internal static string[] For(BuiltInParameter parameter) => Names.TryGetValue(parameter, out string[] names) ? names : new string[0];
-    }
-
-    public class ForgeTypeId
-    {
-        public ForgeTypeId(string typeId) { TypeId = typeId; }
-        public string TypeId { get; }
-        public override bool Equals(object obj) => obj is ForgeTypeId other && other.TypeId == TypeId;
-        public override int GetHashCode() => TypeId?.GetHashCode() ?? 0;
     }
 }

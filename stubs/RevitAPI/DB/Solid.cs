@@ -25,9 +25,7 @@ namespace Autodesk.Revit.DB
         public FaceArray Faces => new FaceArray(_faces);
         public EdgeArray Edges => new EdgeArray(_faces.SelectMany(f => f.Loop()).GroupBy(e => e.Key).Select(g => g.First()));
         public XYZ ComputeCentroid() => Min == null ? XYZ.Zero : (Min + Max) / 2;
-        public BoundingBoxXYZ GetBoundingBox() => new BoundingBoxXYZ { Min = Min ?? XYZ.Zero, Max = Max ?? XYZ.Zero };
         public double Volume { get; }
-        public double SurfaceArea => _faces.Sum(face => face.Area);
 
         internal static Solid Box(XYZ min, XYZ max)
         {
@@ -50,14 +48,11 @@ namespace Autodesk.Revit.DB
     {
         internal readonly XYZ[] Corners;
         protected Face(XYZ[] corners) { Corners = corners; }
-        public double Area => (Corners[1] - Corners[0]).CrossProduct(Corners[3] - Corners[0]).GetLength();
         public Mesh Triangulate() => new Mesh(Corners.ToList(), new[] { 0, 1, 2, 0, 2, 3 });
-        public Mesh Triangulate(double levelOfDetail) => Triangulate();
         public EdgeArrayArray EdgeLoops => new EdgeArrayArray(new[] { new EdgeArray(Loop()) });
         public BoundingBoxUV GetBoundingBox() => new BoundingBoxUV(0, 0, (Corners[1] - Corners[0]).GetLength(), (Corners[3] - Corners[0]).GetLength());
         // The point at (u, v) along the first two sides
         public XYZ Evaluate(UV uv) => Corners[0] + (Corners[1] - Corners[0]).Normalize() * uv.U + (Corners[3] - Corners[0]).Normalize() * uv.V;
-        public abstract XYZ ComputeNormal(UV uv);
         internal IEnumerable<Edge> Loop() => Enumerable.Range(0, Corners.Length).Select(i => new Edge(Corners[i], Corners[(i + 1) % Corners.Length]));
     }
 
@@ -65,16 +60,11 @@ namespace Autodesk.Revit.DB
     {
         internal PlanarFace(XYZ normal, params XYZ[] corners) : base(corners) { FaceNormal = normal; }
         public XYZ FaceNormal { get; }
-        public override XYZ ComputeNormal(UV uv) => FaceNormal;
-        public XYZ Origin => Corners[0];
     }
 
     public class CylindricalFace : Face
     {
         internal CylindricalFace(params XYZ[] corners) : base(corners) { }
-        public XYZ Axis => XYZ.BasisZ;
-        public XYZ Origin => Corners[0];
-        public override XYZ ComputeNormal(UV uv) => XYZ.BasisX;
     }
 
     public class Edge : GeometryObject
@@ -83,18 +73,13 @@ namespace Autodesk.Revit.DB
         internal Edge(XYZ a, XYZ b) { _a = a; _b = b; }
         internal string Key => string.Join("|", new[] { _a.ToString(), _b.ToString() }.OrderBy(x => x));
         public Curve AsCurve() => Line.CreateBound(_a, _b);
-        public double ApproximateLength => _a.DistanceTo(_b);
         public IList<XYZ> Tessellate() => new List<XYZ> { _a, _b };
-        public XYZ Evaluate(double parameter) => _a + (_b - _a) * parameter;
     }
 
     public class EdgeArray : IEnumerable<Edge>
     {
         readonly List<Edge> _edges;
         internal EdgeArray(IEnumerable<Edge> edges) { _edges = edges.ToList(); }
-        public int Size => _edges.Count;
-        public bool IsEmpty => _edges.Count == 0;
-        public Edge get_Item(int index) => _edges[index];
         public IEnumerator<Edge> GetEnumerator() => _edges.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -104,8 +89,6 @@ namespace Autodesk.Revit.DB
         readonly List<EdgeArray> _loops;
         internal EdgeArrayArray(IEnumerable<EdgeArray> loops) { _loops = loops.ToList(); }
         public int Size => _loops.Count;
-        public bool IsEmpty => _loops.Count == 0;
-        public EdgeArray get_Item(int index) => _loops[index];
         public IEnumerator<EdgeArray> GetEnumerator() => _loops.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -114,11 +97,9 @@ namespace Autodesk.Revit.DB
     public class GeometryInstance : GeometryObject
     {
         readonly GeometryElement _symbol;
-        internal GeometryInstance(GeometryElement symbol, Transform transform) { _symbol = symbol; Transform = transform; }
         public Transform Transform { get; }
         public GeometryElement GetSymbolGeometry() => _symbol;
         public GeometryElement GetInstanceGeometry() => _symbol;
-        public GeometryElement GetInstanceGeometry(Transform transform) => _symbol;
     }
 
     public static class SolidUtils
@@ -140,7 +121,6 @@ namespace Autodesk.Revit.DB
         internal FaceArray(List<Face> faces) { _faces = faces; }
         public int Size => _faces.Count;
         public bool IsEmpty => _faces.Count == 0;
-        public Face get_Item(int index) => _faces[index];
         public IEnumerator<Face> GetEnumerator() => _faces.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
 
     public abstract class TransactionBase : IDisposable
     {
@@ -16,12 +16,8 @@ namespace Autodesk.Revit.DB
         protected TransactionBase(Document document, string name, string kind) { _document = document; Name = name; _kind = kind; }
 
         public string Name { get; set; }
-        public string GetName() => Name;
-        public void SetName(string name) => Name = name;
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
-        public bool IsValidObject => true;
 
         public TransactionStatus Start()
         {
@@ -66,11 +62,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class SubTransaction : TransactionBase
-    {
-        public SubTransaction(Document document) : base(document, "", "Sub-transaction") { }
-    }
-
     public interface IFailuresPreprocessor
     {
         FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor);
@@ -80,32 +71,22 @@ namespace Autodesk.Revit.DB
     {
         internal IFailuresPreprocessor Preprocessor;
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
-        public FailureHandlingOptions SetClearAfterRollback(bool clear) => this;
-        public FailureHandlingOptions SetForcedModalHandling(bool forced) => this;
-        public FailureHandlingOptions SetDelayedMiniWarnings(bool delayed) => this;
     }
 
     public class FailuresAccessor
     {
         readonly Document _document;
         internal FailuresAccessor(Document document) { _document = document; }
-        public Document GetDocument() => _document;
         public IList<FailureMessageAccessor> GetFailureMessages() => new List<FailureMessageAccessor>();
-        public IList<FailureMessageAccessor> GetFailureMessages(FailureSeverity severity) => new List<FailureMessageAccessor>();
-        public FailureSeverity GetSeverity() => FailureSeverity.None;
         public void DeleteWarning(FailureMessageAccessor failure) { }
-        public void DeleteAllWarnings() { }
         public void ResolveFailure(FailureMessageAccessor failure) { }
-        public string GetTransactionName() => "";
     }
 
     public class FailureMessageAccessor
     {
-        internal FailureMessageAccessor() { }
         public FailureSeverity GetSeverity() => FailureSeverity.Warning;
         public string GetDescriptionText() => "";
         public ICollection<ElementId> GetFailingElementIds() => new List<ElementId>();
-        public bool HasResolutions() => false;
         public int GetNumberOfResolutions() => 0;
         public bool HasResolutionOfType(FailureResolutionType type) => false;
         public void SetCurrentResolutionType(FailureResolutionType type) { }
@@ -114,7 +95,6 @@ namespace Autodesk.Revit.DB
 
     public class TransactionGroup : TransactionBase
     {
-        public TransactionGroup(Document document) : base(document, "", "Group") { }
         public TransactionGroup(Document document, string name) : base(document, name, "Group") { }
         public TransactionStatus Assimilate() => End(TransactionStatus.Committed, "assimilated");
     }
@@ -128,11 +108,6 @@ namespace Autodesk.Revit.DB
             element.MoveBy(translation);
             document.Changed(elementId);
             document.Record("Moved " + elementId + " by " + translation);
-        }
-
-        public static void MoveElements(Document document, ICollection<ElementId> elementIds, XYZ translation)
-        {
-            foreach (ElementId id in elementIds) MoveElement(document, id, translation);
         }
 
         // MEP curves are copied; other elements are not

@@ -9,15 +9,7 @@ namespace Autodesk.Revit.DB
         readonly Dictionary<ElementId, OverrideGraphicSettings> _overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
         public virtual ViewType ViewType => ViewType.Undefined;
         public bool IsTemplate => false;
-        public int Scale { get; set; } = 100;
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Fine;
         public Level GenLevel => null;
-        public XYZ ViewDirection => new XYZ(-1, 1, -1).Normalize();
-        public XYZ UpDirection => new XYZ(-1, 1, 2).Normalize();
-        public XYZ RightDirection => new XYZ(1, 1, 0).Normalize();
-        public XYZ Origin => XYZ.Zero;
-        public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
-            _overrides.TryGetValue(elementId, out OverrideGraphicSettings o) ? o : new OverrideGraphicSettings();
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrides) => _overrides[elementId] = overrides;
         readonly HashSet<ElementId> _hiddenCategories = new HashSet<ElementId>();
         public bool CanCategoryBeHidden(ElementId categoryId) => true;
@@ -36,7 +28,6 @@ namespace Autodesk.Revit.DB
         BoundingBoxXYZ _sectionBox;
         public override ViewType ViewType => ViewType.ThreeD;
         public bool IsSectionBoxActive { get => _sectionBox != null; set { if (!value) _sectionBox = null; } }
-        public bool IsPerspective => false;
         public BoundingBoxXYZ GetSectionBox() => _sectionBox == null ? new BoundingBoxXYZ { Enabled = false } :
             new BoundingBoxXYZ { Min = _sectionBox.Min, Max = _sectionBox.Max, Transform = _sectionBox.Transform };
         public void SetSectionBox(BoundingBoxXYZ box)
@@ -46,18 +37,12 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ViewPlan : View
-    {
-        public override ViewType ViewType => ViewType.FloorPlan;
-    }
-
     public class Color
     {
         public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsValid => true;
         public static Color InvalidColorValue => new Color(0, 0, 0);
     }
 

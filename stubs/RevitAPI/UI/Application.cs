@@ -29,15 +29,12 @@ namespace Autodesk.Revit.UI
     {
         public ExternalCommandData(UIApplication application) { Application = application; }
         public UIApplication Application { get; }
-        public IDictionary<string, string> JournalData { get; } = new Dictionary<string, string>();
     }
 
     public class UIApplication
     {
         static EventHandler<IdlingEventArgs> _idling;
         static EventHandler<DialogBoxShowingEventArgs> _dialogBoxShowing;
-        internal static event EventHandler<IdlingEventArgs> IdlingShared { add => _idling += value; remove => _idling -= value; }
-        internal static event EventHandler<DialogBoxShowingEventArgs> DialogShared { add => _dialogBoxShowing += value; remove => _dialogBoxShowing -= value; }
 
         public ApplicationServices.Application Application => ApplicationServices.Application.Shared;
         public UIDocument ActiveUIDocument { get; private set; }
@@ -47,7 +44,6 @@ namespace Autodesk.Revit.UI
         internal void RaiseIdling() => _idling?.Invoke(this, new IdlingEventArgs());
 
         public void PostCommand(RevitCommandId commandId) => Console.WriteLine("Posted command " + commandId.Name);
-        public bool CanPostCommand(RevitCommandId commandId) => true;
 
         public UIDocument OpenAndActivateDocument(ModelPath modelPath, OpenOptions openOptions, bool detachAndPrompt) =>
             OpenAndActivateDocument(ModelPathUtils.ConvertModelPathToUserVisiblePath(modelPath));
@@ -64,8 +60,6 @@ namespace Autodesk.Revit.UI
     {
         readonly List<RibbonPanel> _panels = new List<RibbonPanel>();
         public ApplicationServices.ControlledApplication ControlledApplication { get; } = new ApplicationServices.ControlledApplication();
-        public event EventHandler<IdlingEventArgs> Idling { add => UIApplication.IdlingShared += value; remove => UIApplication.IdlingShared -= value; }
-        public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing { add => UIApplication.DialogShared += value; remove => UIApplication.DialogShared -= value; }
 
         public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel("Add-Ins", panelName);
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
@@ -75,8 +69,6 @@ namespace Autodesk.Revit.UI
             Console.WriteLine("Ribbon panel " + tabName + " > " + panelName);
             return panel;
         }
-        public void CreateRibbonTab(string tabName) { }
-        public List<RibbonPanel> GetRibbonPanels() => new List<RibbonPanel>(_panels);
     }
 
     public class RevitCommandId
@@ -84,6 +76,5 @@ namespace Autodesk.Revit.UI
         RevitCommandId(string name) { Name = name; }
         public string Name { get; }
         public static RevitCommandId LookupPostableCommandId(PostableCommand command) => new RevitCommandId("ID_" + command.ToString().ToUpperInvariant());
-        public static RevitCommandId LookupCommandId(string name) => new RevitCommandId(name);
     }
 }

@@ -14,7 +14,6 @@ namespace Autodesk.Revit.UI
         public Selection.Selection Selection { get; }
         public UIApplication Application { get; internal set; }
         public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
-        public View ActiveGraphicalView => Document.ActiveView;
         public IList<UIView> GetOpenUIViews() => new List<UIView> { new UIView(Document.ActiveView) };
 
         // Stand-in only: the elements last shown
@@ -25,11 +24,6 @@ namespace Autodesk.Revit.UI
             Shown = elementIds.ToList();
             Console.WriteLine("Show elements: " + string.Join(", ", Shown));
         }
-        public void ShowElements(ElementId elementId) => ShowElements(new List<ElementId> { elementId });
-        public void ShowElements(Element element) => ShowElements(element.Id);
-        public void RefreshActiveView() { }
-        public void RequestViewChange(View view) => ActiveView = view;
-        public bool SaveAndClose() => Document.Close(true);
     }
 
     public class UIView
@@ -37,8 +31,6 @@ namespace Autodesk.Revit.UI
         readonly View _view;
         internal UIView(View view) { _view = view; }
         public ElementId ViewId => _view.Id;
-        public void ZoomToFit() { }
         public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) { }
-        public IList<XYZ> GetZoomCorners() => new List<XYZ> { XYZ.Zero, XYZ.Zero };
     }
 }

@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace Autodesk.Revit.UI
 {
-    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+    public enum ExternalEventRequest { Accepted, Pending, Denied }
 
     public interface IExternalEventHandler
     {
@@ -25,8 +25,6 @@ namespace Autodesk.Revit.UI
 
         public static ExternalEvent Create(IExternalEventHandler handler) =>
             new ExternalEvent(handler ?? throw new ArgumentNullException(nameof(handler)));
-
-        public bool IsPending => _pending == 1;
 
         public ExternalEventRequest Raise()
         {
@@ -58,28 +56,17 @@ namespace Autodesk.Revit.UI
 
 namespace Autodesk.Revit.UI.Events
 {
-    public class RevitAPIPreEventArgs : EventArgs
-    {
-        public bool Cancellable => false;
-    }
+    public class RevitAPIPreEventArgs : EventArgs { }
 
     // The host raises Idling from its idle loop
-    public class IdlingEventArgs : EventArgs
-    {
-        public void SetRaiseWithoutDelay() { }
-    }
+    public class IdlingEventArgs : EventArgs { }
 
     public class DialogBoxShowingEventArgs : RevitAPIPreEventArgs
     {
-        internal DialogBoxShowingEventArgs(string dialogId) { DialogId = dialogId; }
         public string DialogId { get; }
         public int OverrideResult(int resultCode) { Result = resultCode; return resultCode; }
         internal int Result;
     }
 
-    public class TaskDialogShowingEventArgs : DialogBoxShowingEventArgs
-    {
-        internal TaskDialogShowingEventArgs(string dialogId, string message) : base(dialogId) { Message = message; }
-        public string Message { get; }
-    }
+    public class TaskDialogShowingEventArgs : DialogBoxShowingEventArgs { }
 }

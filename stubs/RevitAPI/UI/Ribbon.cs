@@ -5,7 +5,7 @@ using System.Windows.Media;
 
 namespace Autodesk.Revit.UI
 {
-    public enum ContextualHelpType { None, Url, ChmFile, ContextId }
+    public enum ContextualHelpType { Url = 1 }
 
     public class ContextualHelp
     {
@@ -44,9 +44,6 @@ namespace Autodesk.Revit.UI
     {
         internal RibbonItem(RibbonItemData data) { Data = data; }
         public RibbonItemData Data { get; }
-        public string Name => Data.Name;
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
     }
 
     public class PushButton : RibbonItem
@@ -65,6 +62,5 @@ namespace Autodesk.Revit.UI
             _items.Add(item);
             return item;
         }
-        public IList<RibbonItem> GetItems() => new List<RibbonItem>(_items);
     }
 }

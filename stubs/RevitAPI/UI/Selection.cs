@@ -7,7 +7,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face, LinkedElement, Subelement }
+    public enum ObjectType { Element = 1, LinkedElement = 5 }
 
     public interface ISelectionFilter
     {
@@ -26,15 +26,9 @@ namespace Autodesk.Revit.UI.Selection
             Console.WriteLine("Selected: " + string.Join(", ", _ids));
         }
 
-        public Reference PickObject(ObjectType objectType) => PickObject(objectType, null, "");
-        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
-        public Reference PickObject(ObjectType objectType, ISelectionFilter filter) => PickObject(objectType, filter, "");
         public Reference PickObject(ObjectType objectType, ISelectionFilter filter, string statusPrompt) =>
             PickObjects(objectType, filter, statusPrompt).FirstOrDefault() ?? throw new Autodesk.Revit.Exceptions.OperationCanceledException("Pick cancelled: " + statusPrompt);
 
-        public IList<Reference> PickObjects(ObjectType objectType) => PickObjects(objectType, null, "");
-        public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) => PickObjects(objectType, null, statusPrompt);
-        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter filter) => PickObjects(objectType, filter, "");
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter filter, string statusPrompt)
         {
             Console.WriteLine("Pick (" + objectType + "): " + statusPrompt);
