@@ -95,7 +95,7 @@ namespace Autodesk.Revit.DB
         internal void ReportChanges(string transactionName)
         {
             if (_added.Count + _modified.Count + _deleted.Count == 0) return;
-            var args = new Events.DocumentChangedEventArgs(this, _added.Except(_deleted), _modified.Except(_added).Except(_deleted), _deleted, new List<string> { transactionName });
+            var args = new Events.DocumentChangedEventArgs(this, _added.Except(_deleted), _modified.Except(_added).Except(_deleted), _deleted);
             _added.Clear(); _modified.Clear(); _deleted.Clear();
             Application.RaiseDocumentChanged(args);
         }

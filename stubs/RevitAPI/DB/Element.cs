@@ -186,10 +186,8 @@ namespace Autodesk.Revit.DB
         public Reference(Element element)
         {
             ElementId = element.Id;
-            UniqueId = element.UniqueId;
             GlobalPoint = element.Box == null ? XYZ.Zero : (element.Box.Min + element.Box.Max) / 2;
         }
-        internal string UniqueId;
         public ElementId ElementId { get; internal set; }
         public ElementId LinkedElementId { get; internal set; } = ElementId.InvalidElementId;
         public XYZ GlobalPoint { get; internal set; }

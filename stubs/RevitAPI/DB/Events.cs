@@ -12,11 +12,10 @@ namespace Autodesk.Revit.DB.Events
     {
         readonly Document _document;
         readonly List<ElementId> _added, _modified, _deleted;
-        internal DocumentChangedEventArgs(Document document, IEnumerable<ElementId> added, IEnumerable<ElementId> modified, IEnumerable<ElementId> deleted, IList<string> names)
+        internal DocumentChangedEventArgs(Document document, IEnumerable<ElementId> added, IEnumerable<ElementId> modified, IEnumerable<ElementId> deleted)
         {
-            _document = document; _added = added.ToList(); _modified = modified.ToList(); _deleted = deleted.ToList(); TransactionNames = names;
+            _document = document; _added = added.ToList(); _modified = modified.ToList(); _deleted = deleted.ToList();
         }
-        internal IList<string> TransactionNames;
         public Document GetDocument() => _document;
         public ICollection<ElementId> GetAddedElementIds() => _added.ToList();
         public ICollection<ElementId> GetModifiedElementIds() => _modified.ToList();

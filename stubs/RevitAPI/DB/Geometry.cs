@@ -17,26 +17,23 @@ namespace Autodesk.Revit.DB
         public double Y { get; }
         public double Z { get; }
 
-        public XYZ Add(XYZ other) => new XYZ(X + other.X, Y + other.Y, Z + other.Z);
-        public XYZ Subtract(XYZ other) => new XYZ(X - other.X, Y - other.Y, Z - other.Z);
         public XYZ Multiply(double factor) => new XYZ(X * factor, Y * factor, Z * factor);
-        public XYZ Divide(double value) => Multiply(1 / value);
         public XYZ Negate() => Multiply(-1);
         public double DotProduct(XYZ other) => X * other.X + Y * other.Y + Z * other.Z;
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
         public double GetLength() => Math.Sqrt(DotProduct(this));
-        public double DistanceTo(XYZ other) => Subtract(other).GetLength();
-        public XYZ Normalize() { double length = GetLength(); return length == 0 ? Zero : Divide(length); }
+        public double DistanceTo(XYZ other) => (this - other).GetLength();
+        public XYZ Normalize() { double length = GetLength(); return length == 0 ? Zero : this / length; }
         public bool IsZeroLength() => GetLength() == 0;
         public bool IsAlmostEqualTo(XYZ other) => IsAlmostEqualTo(other, 1e-9);
         public bool IsAlmostEqualTo(XYZ other, double tolerance) => DistanceTo(other) <= tolerance;
 
-        public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
-        public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
+        public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
+        public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static XYZ operator -(XYZ a) => a.Negate();
         public static XYZ operator *(XYZ a, double f) => a.Multiply(f);
         public static XYZ operator *(double f, XYZ a) => a.Multiply(f);
-        public static XYZ operator /(XYZ a, double f) => a.Divide(f);
+        public static XYZ operator /(XYZ a, double f) => a.Multiply(1 / f);
 
         public override string ToString() => FormattableString.Invariant($"({X:0.000000000}, {Y:0.000000000}, {Z:0.000000000})");
     }

@@ -88,9 +88,7 @@ namespace Autodesk.Revit.DB
 
     public class WorksetConfiguration
     {
-        public WorksetConfiguration() : this(WorksetConfigurationOption.OpenAllWorksets) { }
-        public WorksetConfiguration(WorksetConfigurationOption option) { Option = option; }
-        internal WorksetConfigurationOption Option { get; }
+        public WorksetConfiguration(WorksetConfigurationOption option) { }
     }
 
     public class OpenOptions
@@ -98,8 +96,7 @@ namespace Autodesk.Revit.DB
         public DetachFromCentralOption DetachFromCentralOption { get; set; }
         public bool Audit { get; set; }
         public bool AllowOpeningLocalByWrongUser { get; set; }
-        WorksetConfiguration _worksets = new WorksetConfiguration();
-        public void SetOpenWorksetsConfiguration(WorksetConfiguration configuration) => _worksets = configuration;
+        public void SetOpenWorksetsConfiguration(WorksetConfiguration configuration) { }
     }
 
     public class WorksharingSaveAsOptions
@@ -109,8 +106,7 @@ namespace Autodesk.Revit.DB
 
     public class SaveAsOptions
     {
-        WorksharingSaveAsOptions _worksharing;
         public bool OverwriteExistingFile { get; set; }
-        public void SetWorksharingOptions(WorksharingSaveAsOptions options) => _worksharing = options;
+        public void SetWorksharingOptions(WorksharingSaveAsOptions options) { }
     }
 }

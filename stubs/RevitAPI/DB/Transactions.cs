@@ -54,7 +54,7 @@ namespace Autodesk.Revit.DB
         public void SetFailureHandlingOptions(FailureHandlingOptions options) => _failureOptions = options;
         public override TransactionStatus Commit()
         {
-            if (GetStatus() == TransactionStatus.Started && _failureOptions.Preprocessor?.PreprocessFailures(new FailuresAccessor(_document)) == FailureProcessingResult.ProceedWithRollBack)
+            if (GetStatus() == TransactionStatus.Started && _failureOptions.Preprocessor?.PreprocessFailures(new FailuresAccessor()) == FailureProcessingResult.ProceedWithRollBack)
                 return RollBack();
             TransactionStatus status = base.Commit();
             _document.ReportChanges(Name);
@@ -75,8 +75,7 @@ namespace Autodesk.Revit.DB
 
     public class FailuresAccessor
     {
-        readonly Document _document;
-        internal FailuresAccessor(Document document) { _document = document; }
+        internal FailuresAccessor() { }
         public IList<FailureMessageAccessor> GetFailureMessages() => new List<FailureMessageAccessor>();
         public void DeleteWarning(FailureMessageAccessor failure) { }
         public void ResolveFailure(FailureMessageAccessor failure) { }

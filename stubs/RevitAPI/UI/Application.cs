@@ -58,16 +58,13 @@ namespace Autodesk.Revit.UI
 
     public class UIControlledApplication
     {
-        readonly List<RibbonPanel> _panels = new List<RibbonPanel>();
         public ApplicationServices.ControlledApplication ControlledApplication { get; } = new ApplicationServices.ControlledApplication();
 
         public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel("Add-Ins", panelName);
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
-            RibbonPanel panel = new RibbonPanel(panelName);
-            _panels.Add(panel);
             Console.WriteLine("Ribbon panel " + tabName + " > " + panelName);
-            return panel;
+            return new RibbonPanel(panelName);
         }
     }
 

@@ -64,8 +64,7 @@ namespace Autodesk.Revit.UI.Events
     public class DialogBoxShowingEventArgs : RevitAPIPreEventArgs
     {
         public string DialogId { get; }
-        public int OverrideResult(int resultCode) { Result = resultCode; return resultCode; }
-        internal int Result;
+        public int OverrideResult(int resultCode) => resultCode;
     }
 
     public class TaskDialogShowingEventArgs : DialogBoxShowingEventArgs { }

@@ -53,14 +53,11 @@ namespace Autodesk.Revit.UI
 
     public class RibbonPanel
     {
-        readonly List<RibbonItem> _items = new List<RibbonItem>();
         internal RibbonPanel(string name) { Name = name; }
         public string Name { get; }
         public RibbonItem AddItem(RibbonItemData data)
         {
-            RibbonItem item = data is PushButtonData button ? new PushButton(button) : new RibbonItem(data);
-            _items.Add(item);
-            return item;
+            return data is PushButtonData button ? new PushButton(button) : new RibbonItem(data);
         }
     }
 }
