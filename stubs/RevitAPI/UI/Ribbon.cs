@@ -5,7 +5,7 @@ using System.Windows.Media;
 
 namespace Autodesk.Revit.UI
 {
-    public enum ContextualHelpType { None, Url, ChmFile, ContextId }
+    public enum ContextualHelpType { Url = 1 }
 
     public class ContextualHelp
     {
@@ -44,9 +44,6 @@ namespace Autodesk.Revit.UI
     {
         internal RibbonItem(RibbonItemData data) { Data = data; }
         public RibbonItemData Data { get; }
-        public string Name => Data.Name;
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
     }
 
     public class PushButton : RibbonItem
@@ -56,15 +53,11 @@ namespace Autodesk.Revit.UI
 
     public class RibbonPanel
     {
-        readonly List<RibbonItem> _items = new List<RibbonItem>();
         internal RibbonPanel(string name) { Name = name; }
         public string Name { get; }
         public RibbonItem AddItem(RibbonItemData data)
         {
-            RibbonItem item = data is PushButtonData button ? new PushButton(button) : new RibbonItem(data);
-            _items.Add(item);
-            return item;
+            return data is PushButtonData button ? new PushButton(button) : new RibbonItem(data);
         }
-        public IList<RibbonItem> GetItems() => new List<RibbonItem>(_items);
     }
 }
