@@ -13,8 +13,8 @@ using Run.UI.Forms;
 namespace BelmeBex
 {
     // Starts and stops the listener (the 001_ui build in the listener folder beside
-    // the add-in): its chatbot server on localhost:5055, as the MCP.chatbot command
-    // starts it and as that command's own server, and its licence session. Status is read from any thread.
+    // the add-in): its chatbot server on localhost:5055, started as the MCP.chatbot command
+    // starts it and kept as that command's server, and its licence session. Status is read from any thread.
     internal static class ListenerHost
     {
         public const string AssemblyName = "RevitPlugin_Solvivo_rest.dll";
@@ -57,9 +57,11 @@ namespace BelmeBex
         {
             try
             {
-                if (Listener != null) StopServer();
-                _event?.Dispose();
-                if (Listener != null) StopLicence();
+                if (Listener != null)
+                {
+                    StopServer();
+                    StopLicence();
+                }
             }
             catch (Exception error) { MoveApplyService.Log("Listener: stop: " + error.Message); }
             _event = null;
@@ -105,6 +107,7 @@ namespace BelmeBex
         {
             chatbot._server?.Dispose();
             chatbot._server = null;
+            _event?.Dispose();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
