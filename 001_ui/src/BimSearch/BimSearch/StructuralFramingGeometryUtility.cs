@@ -68,13 +68,21 @@ namespace Run
                 }
 
                 List<PointPairDto> orderedLines = dto.Lines.ToList();
-                var framingOrientation = GlobalData.Orientation[element.UniqueId];
-                orderedLines.Sort((a, b) => {
-                    if (framingOrientation == "X") return a.First.X.CompareTo(b.First.X);
-                    if (framingOrientation == "Y") return a.First.Y.CompareTo(b.First.Y);
-                    if (framingOrientation == "Z") return a.First.Z.CompareTo(b.First.Z);
-                    return 0;
-                });
+                try
+                {
+                    var framingOrientation = GlobalData.Orientation[element.UniqueId];
+                    orderedLines.Sort((a, b) => {
+                        if (framingOrientation == "X") return a.First.X.CompareTo(b.First.X);
+                        if (framingOrientation == "Y") return a.First.Y.CompareTo(b.First.Y);
+                        if (framingOrientation == "Z") return a.First.Z.CompareTo(b.First.Z);
+                        return 0;
+                    });
+                    dto.Lines.Clear();
+                    dto.Lines.AddRange(orderedLines);
+                }
+                catch (KeyNotFoundException)
+                {
+                }
 
 
             }
