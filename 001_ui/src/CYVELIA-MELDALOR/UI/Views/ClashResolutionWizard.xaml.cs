@@ -142,8 +142,8 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
                         {
                             try
                             {
-                                long id1 = int.Parse(values[1]);
-                                long id2 = int.Parse(values[2]);
+                                long id1 = long.Parse(values[1]);
+                                long id2 = long.Parse(values[2]);
                                 pairs.Add((id1, id2));
                             }
                             catch (FormatException)
