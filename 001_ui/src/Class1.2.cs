@@ -49,7 +49,7 @@ namespace Run
                         var systemTypeParam = elem.get_Parameter(BuiltInParameter.RBS_SYSTEM_CLASSIFICATION_PARAM);
                         if (systemTypeParam != null)  
                         {
-                            string systemTypeValue = systemTypeParam.AsValueString();
+                            string systemTypeValue = systemTypeParam.AsValueString() ?? string.Empty;
                             if (!string.IsNullOrEmpty(systemTypeParam.Definition.Name) &&
                             (systemTypeValue.IndexOf("drainage", StringComparison.OrdinalIgnoreCase) >= 0 ||
                             systemTypeValue.IndexOf("waste", StringComparison.OrdinalIgnoreCase) >= 0 ||
@@ -73,7 +73,7 @@ namespace Run
                     var systemTypeParam1 = elem.get_Parameter(BuiltInParameter.RBS_SYSTEM_CLASSIFICATION_PARAM); // string param
                     if (systemTypeParam1 != null)
                     {
-                        string systemTypeValue1 = systemTypeParam1.AsValueString();
+                        string systemTypeValue1 = systemTypeParam1.AsValueString() ?? string.Empty;
                         if (!string.IsNullOrEmpty(systemTypeParam1.Definition.Name) &&
                         (systemTypeValue1.IndexOf("drainage", StringComparison.OrdinalIgnoreCase) >= 0 ||
                         systemTypeValue1.IndexOf("waste", StringComparison.OrdinalIgnoreCase) >= 0 ||
