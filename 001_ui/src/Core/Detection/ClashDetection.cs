@@ -233,6 +233,7 @@ namespace Cymevio.Core.Detection
 
                 var localNormalDict = new ConcurrentDictionary<Vec3, double>();
                 bool faceListIsEmpty = true;
+                bool anyVertexOutside = false;
 
                 foreach (var face in faceList)
                 {
@@ -252,6 +253,9 @@ namespace Cymevio.Core.Detection
                         if (double.IsNaN(distA) || double.IsNaN(distB) || double.IsNaN(distC) ||
                             double.IsInfinity(distA) || double.IsInfinity(distB) || double.IsInfinity(distC))
                             continue;
+
+                        if (distA > conservativeContactToleranceMm || distB > conservativeContactToleranceMm || distC > conservativeContactToleranceMm)
+                            anyVertexOutside = true;
 
                         if (distA > 0 && distB > 0 && distC > 0)
                             continue;
@@ -312,7 +316,7 @@ namespace Cymevio.Core.Detection
                             distB > conservativeContactToleranceMm ||
                             distC > conservativeContactToleranceMm)
                         {
-                            isContained = true;
+                            anyVertexOutside = true;
                         }
                     }
                     catch (Exception ex)
@@ -323,8 +327,8 @@ namespace Cymevio.Core.Detection
                     }
                 }
 
-                // If valid normals were found, keep the containment flag
-                if (!faceListIsEmpty && isContained)
+                // If valid normals were found and no vertex lay outside any face plane, set the containment flag
+                if (!faceListIsEmpty && !anyVertexOutside)
                 {
                     isContained = true;
                 }
