@@ -155,7 +155,7 @@ namespace Cymevio.Core.Api
 				}
 
 
-				if (e1Data != null && e2Data != null)
+				if ((e1Data != null || e2Data != null) && _ctx.Triangles.ContainsKey(e1) && _ctx.Triangles.ContainsKey(e2))
 				{
 					if (IsClashing(e1, e2, severityMm))
 					{
@@ -317,8 +317,9 @@ namespace Cymevio.Core.Api
 			lock (_cymevioLock)
 			{
 				var result = new List<CymevioClashInfo>();
-				foreach (var (e1, e2) in ClashList(severityMm, elementAValidator, elementBValidator))
+				foreach (var pair in ClashList(severityMm, elementAValidator, elementBValidator))
 				{
+					var (e1, e2) = elementAValidator(pair.Item1) && elementBValidator(pair.Item2) ? pair : (pair.Item2, pair.Item1);
 					if (elementAValidator(e1) && elementBValidator(e2))
 					{
 						result.Add(new CymevioClashInfo
