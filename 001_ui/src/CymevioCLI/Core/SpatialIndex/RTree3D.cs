@@ -18,13 +18,25 @@ namespace Cymevio.Core.SpatialIndex
 
         public void Insert(BoundingBox bbox, string elementId)
         {
-            _removedIds.Remove(elementId);
+            if (_removedIds.Remove(elementId))
+            {
+                RemoveEntries(_root, elementId);
+            }
             InsertNode(_root, bbox, elementId);
             
             // If root exceeds capacity, we need to split it
             if (_root.Entries.Count > _maxEntries)
             {
                 SplitRoot();
+            }
+        }
+
+        private static void RemoveEntries(RTree3DNode node, string elementId)
+        {
+            node.Entries.RemoveAll(e => e.Id == elementId);
+            foreach (var child in node.Children)
+            {
+                RemoveEntries(child, elementId);
             }
         }
 
