@@ -151,7 +151,7 @@ namespace Run
 
                         string displacement_axis = b.displacement_axis;
                         double displacement_value = b.displacement_value;
-                        var selected_transform = GlobalData.Instances[GlobalData.Documents[elId]].Inverse;
+                        var selected_transform = (GlobalData.Instances.ContainsKey(GlobalData.Documents[elId]) ? GlobalData.Instances[GlobalData.Documents[elId]] : Transform.Identity).Inverse;
                         // Transform points for each point
                         string p11Source = FormatXYZ(selected_transform.OfPoint(new XYZ(point11.X / 304.8, point11.Y / 304.8, point11.Z / 304.8)) * 304.8);
                         string p1Source = FormatXYZ(selected_transform.OfPoint(new XYZ(point1.X / 304.8, point1.Y / 304.8, point1.Z / 304.8)) * 304.8);
@@ -177,7 +177,7 @@ namespace Run
 
                         string displacement_axis = b.displacement_axis;
                         double displacement_value = b.displacement_value;
-                        var selected_transform = GlobalData.Instances[GlobalData.Documents[elId]].Inverse;
+                        var selected_transform = (GlobalData.Instances.ContainsKey(GlobalData.Documents[elId]) ? GlobalData.Instances[GlobalData.Documents[elId]] : Transform.Identity).Inverse;
                         // Transform points for each point
                         string p1Source = FormatXYZ(selected_transform.OfPoint(new XYZ(point1.X / 304.8, point1.Y / 304.8, point1.Z / 304.8)) * 304.8);
                         string p2Source = FormatXYZ(selected_transform.OfPoint(new XYZ(point2.X / 304.8, point2.Y / 304.8, point2.Z / 304.8)) * 304.8);
@@ -275,10 +275,11 @@ namespace Run
                 save.BendingSystems = finalBendDict;
                 save.Orientation = GlobalData.Orientation;
                 save.RotateTransform = new List<(double, double, double)>();
-                save.RotateTransform.Add((GlobalData.RotateTransform.BasisX.X, GlobalData.RotateTransform.BasisX.Y, GlobalData.RotateTransform.BasisX.Z));
-                save.RotateTransform.Add((GlobalData.RotateTransform.BasisY.X, GlobalData.RotateTransform.BasisY.Y, GlobalData.RotateTransform.BasisY.Z));
-                save.RotateTransform.Add((GlobalData.RotateTransform.BasisZ.X, GlobalData.RotateTransform.BasisZ.Y, GlobalData.RotateTransform.BasisZ.Z));
-                save.RotateTransform.Add((GlobalData.RotateTransform.Origin.X, GlobalData.RotateTransform.Origin.Y, GlobalData.RotateTransform.Origin.Z));
+                var rotate = GlobalData.RotateTransform ?? Transform.Identity;
+                save.RotateTransform.Add((rotate.BasisX.X, rotate.BasisX.Y, rotate.BasisX.Z));
+                save.RotateTransform.Add((rotate.BasisY.X, rotate.BasisY.Y, rotate.BasisY.Z));
+                save.RotateTransform.Add((rotate.BasisZ.X, rotate.BasisZ.Y, rotate.BasisZ.Z));
+                save.RotateTransform.Add((rotate.Origin.X, rotate.Origin.Y, rotate.Origin.Z));
                 InputOutput.Log("Now saving the system bend dict");
                 InputOutput.Log("INCEPTION");
                 string jsonString = JsonConvert.SerializeObject(save, settings);
