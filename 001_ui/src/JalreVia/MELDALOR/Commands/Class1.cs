@@ -158,6 +158,7 @@ namespace Run
             }
             catch (Exception ex)
             {
+                if (token.IsCancellationRequested) throw;
                 MessageBox.Show(ex.Message);
             }
             finally

@@ -174,9 +174,9 @@ namespace Run
             {
                 var bba = element.get_BoundingBox(view);
                 if (bba != null)
-                    isoTransform = bba.Transform;
+                    isoTransform = globalTransform.Multiply(bba.Transform);
                 else
-                    isoTransform = Transform.Identity;
+                    isoTransform = globalTransform;
             }
 
             var t = isoTransform;
