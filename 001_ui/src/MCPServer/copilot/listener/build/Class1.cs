@@ -122,7 +122,13 @@ namespace Run
             }
             catch (Exception logEx)
             {
-                File.AppendAllText(@"C:\Temp\Plugin_Error_Fallback.txt", $"[FATAL] Logging failed: {logEx}\nOriginal error: {ex}\n\n");
+                try
+                {
+                    File.AppendAllText(@"C:\Temp\Plugin_Error_Fallback.txt", $"[FATAL] Logging failed: {logEx}\nOriginal error: {ex}\n\n");
+                }
+                catch (Exception)
+                {
+                }
             }
         }
 
@@ -265,6 +271,15 @@ namespace Run
         }
 
 
+        private static string StripOuterBraces(string s)
+        {
+            s = s.Trim();
+            if (s.StartsWith("{")) s = s.Substring(1);
+            if (s.EndsWith("}")) s = s.Substring(0, s.Length - 1);
+            return s;
+        }
+
+
         private static List<string> SplitJsonElements(string json)
         {
             var elements = new List<string>();
@@ -324,14 +339,14 @@ namespace Run
         {
             Dictionary<string, Dictionary<string, double>> res = new Dictionary<string, Dictionary<string, double>> ();
             // Remove outer braces manually
-            json = json.Trim().TrimStart('{').TrimEnd('}');
+            json = StripOuterBraces(json);
 
             // Extract the "input" part of JSON string
             int startIndex = json.IndexOf(":") + 1;
             string coordinates = json.Substring(startIndex).Trim();
 
             // Remove outer braces from coordinate list
-            coordinates = coordinates.Trim().TrimStart('{').TrimEnd('}');
+            coordinates = StripOuterBraces(coordinates);
 
             // Split respecting nested braces
             var elements = SplitJsonElements(coordinates);
