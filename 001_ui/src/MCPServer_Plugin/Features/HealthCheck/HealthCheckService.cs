@@ -1058,6 +1058,7 @@ namespace Run
                 _state.Instances[kv.Key] = kv.Value;
             }
 
+            _state.DoubtfulElementPair.Clear();
             var componentAdjacency = new Dictionary<int, HashSet<int>>();
             var connectionRules = GetConnectionRules();
 
@@ -1249,7 +1250,9 @@ namespace Run
                             Transform elementModelTransform = Transform.Identity;
                             if (snapshot.Instances != null && snapshot.Instances.ContainsKey(elemDoc))
                             {
-                                elementModelTransform = snapshot.Instances[elemDoc];
+                                try {
+                                    elementModelTransform = Command.GetModelToGlobalTransform(elemDoc, Command.RotateTransform, snapshot.Instances);
+                                } catch {}
                             }
 
                             Element elem = elemDoc.GetElement(new ElementId(elemId));
@@ -1405,7 +1408,9 @@ namespace Run
                                                 Transform neighborModelTransform = Transform.Identity;
                                                 if (snapshot.Instances != null && snapshot.Instances.ContainsKey(neighborDoc))
                                                 {
-                                                    neighborModelTransform = snapshot.Instances[neighborDoc];
+                                                    try {
+                                                        neighborModelTransform = Command.GetModelToGlobalTransform(neighborDoc, Command.RotateTransform, snapshot.Instances);
+                                                    } catch {}
                                                 }
                                                 XYZ neighborLoc = neighborModelTransform.Inverse.OfPoint(neighborCenter);
 
