@@ -160,6 +160,7 @@ namespace Run
 		                    tcs.SetException(new Exception("Upload failed."));
 		                    progressWindow.Cancel();
 		                }
+		                await tcs.Task;
 		               
 		            }
 		        }
