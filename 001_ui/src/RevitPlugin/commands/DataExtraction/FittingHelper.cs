@@ -79,7 +79,10 @@ public static class FittingHelper
         double radius = Math.Tan(theta / 2) * L1;
         double radius2 = Math.Tan(theta / 2) * L2;
 
-        return (intersection, radius);
+        XYZ bisector = ((portA - intersection).Normalize() + (portB - intersection).Normalize()).Normalize();
+        XYZ center = intersection + bisector * Math.Sqrt(L1 * L1 + radius * radius);
+
+        return (center, radius);
     }
     
     public static void LogAllDoubleParameters(Element element)
