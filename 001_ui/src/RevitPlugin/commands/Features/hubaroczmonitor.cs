@@ -30,7 +30,7 @@ namespace RevitPlugin.commands
                     _uiApp = uiApp;
                 }
 
-                if (_refCount == 0)
+                if (_refCount == 0 && !_pendingUnsubscribe)
                 {
                     _uiApp.Application.DocumentChanged += _handler;
                     _uiApp.Idling += _idlingHandler;
@@ -428,6 +428,12 @@ namespace RevitPlugin.commands
 
         internal static void SetUndoRedo(bool isUndo, bool isRedo)
         {
+            if (!_hasPendingChanges)
+            {
+                _isUndo = isUndo;
+                _isRedo = isRedo;
+                return;
+            }
             _isUndo |= isUndo;
             _isRedo |= isRedo;
         }
