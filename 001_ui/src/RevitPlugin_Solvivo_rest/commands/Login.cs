@@ -74,7 +74,7 @@ namespace Run
                 {
                     logoPictureBox = new PictureBox
                     {
-                        Image = Image.FromStream(stream),
+                        Image = LoadDetachedImage(stream),
                         SizeMode = PictureBoxSizeMode.Zoom,
                         Dock = DockStyle.Top,
                         Height = 100,
@@ -140,6 +140,14 @@ namespace Run
             // Center flow panel
             CenterFlowPanel();
             this.Resize += (s, e) => CenterFlowPanel();
+        }
+
+        private static Image LoadDetachedImage(Stream stream)
+        {
+            using (Image source = Image.FromStream(stream))
+            {
+                return new Bitmap(source);
+            }
         }
 
         private Button CreateStyledButton(string text)
