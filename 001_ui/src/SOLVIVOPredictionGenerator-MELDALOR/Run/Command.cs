@@ -432,8 +432,12 @@ namespace Run
 
             submitButton.Click += (sender, e) =>
             {
-                result = int.Parse(branching.Text);
-                result1 = int.Parse(maxClashes.Text);
+                if (!int.TryParse(branching.Text, out int parsedBranching) || !int.TryParse(maxClashes.Text, out int parsedMaxClashes))
+                {
+                    return;
+                }
+                result = parsedBranching;
+                result1 = parsedMaxClashes;
                 IsSubmitted = true;
                 inputForm.Close(); // Close the form after submission
             };
