@@ -53,6 +53,7 @@ namespace SyraVio.UI.Views.SyraVio
 
             // Cache conversion/category from the resolved CYMEVIO context only when selection changes
             var cymevioRef = CymevioContextResolver.Resolve(item);
+            if (item == null || cymevioRef == null) return;
             item.Conversion = cymevioRef.Conversion;
             item.ElementCategory = cymevioRef.ElementCategory;
         }
@@ -354,7 +355,17 @@ namespace SyraVio.UI.Views.SyraVio
                 if (clashQueue.Count == 0)
                 {
                     // All done, generate HTML report
-                    GenerateHTMLReport(test, reportPath, ImageFolderPath);
+                    try
+                    {
+                        GenerateHTMLReport(test, reportPath, ImageFolderPath);
+                    }
+                    catch (Exception ex)
+                    {
+                        InputOutput.Log("Error generating HTML report: " + ex.Message);
+                        Window.GetWindow(this)?.Show();
+                        MessageBox.Show("Unable to generate report: " + ex.Message);
+                        return;
+                    }
                     Dispatcher.Invoke(onComplete);
                     return;
                 }
