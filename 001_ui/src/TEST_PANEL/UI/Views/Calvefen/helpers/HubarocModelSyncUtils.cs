@@ -105,7 +105,7 @@ namespace RevitPlugin.UI.Views.Samroc.helpers
                                 : new List<ConnectorDto>();
 
                             GlobalData.Categories[el.UniqueId] = el.Category.Name;
-                            GlobalData.Orientation[el.UniqueId] = Command.GetOrientation(el, GlobalData.RotateTransform);
+                            GlobalData.Orientation[el.UniqueId] = Command.GetOrientation(el, GlobalData.RotateTransform ?? Transform.Identity);
 
                             GlobalData.Documents[el.UniqueId] = doc;
 
@@ -117,7 +117,7 @@ namespace RevitPlugin.UI.Views.Samroc.helpers
 
                             // Update OBB coordinates
                             Transform instanceTransform = GlobalData.Instances.ContainsKey(el.Document) ? GlobalData.Instances[el.Document] : Transform.Identity;
-                            Transform combinedTransform = GlobalData.RotateTransform.Multiply(instanceTransform);
+                            Transform combinedTransform = (GlobalData.RotateTransform ?? Transform.Identity).Multiply(instanceTransform);
 
                             OBBSerializable obb = Command.CreateOBBFromElement(el, doc.ActiveView, combinedTransform, coord);
 
@@ -195,7 +195,10 @@ namespace RevitPlugin.UI.Views.Samroc.helpers
                                     dto.ImmovablePipes.Add(uid);
                                 }
                                 dto.XYSlopes.Add(uid, GlobalData.XYSlopes[uid]);
-                                dto.ElementOBBs.Add(uid, GlobalData.ElementOBBs[uid]);
+                                if (GlobalData.ElementOBBs.ContainsKey(uid))
+                                {
+                                    dto.ElementOBBs.Add(uid, GlobalData.ElementOBBs[uid]);
+                                }
                                 dto.ElementConnectors.Add(uid, GlobalData.ElementConnectors[uid]);
 
                                 if (filteredFloorUids.Contains(uid))
