@@ -59,6 +59,14 @@ namespace Autodesk.Revit.DB
             if (Location is LocationPoint point) point.SetPoint(point.Point + translation);
             if (Connectors != null) foreach (Connector connector in Connectors.List) connector.Origin += translation;
         }
+
+        // What a rotation changes: the location and the connectors
+        internal virtual void RotateBy(Transform rotation)
+        {
+            if (Location is LocationCurve curve) curve.SetCurve(curve.Curve.CreateTransformed(rotation));
+            if (Location is LocationPoint point) point.SetPoint(rotation.OfPoint(point.Point));
+            if (Connectors != null) foreach (Connector connector in Connectors.List) connector.Origin = rotation.OfPoint(connector.Origin);
+        }
     }
 
     public class ElementType : Element { }
@@ -78,6 +86,12 @@ namespace Autodesk.Revit.DB
     {
         internal Element Owner;
         public bool Move(XYZ translation) { Owner.MoveBy(translation); Owner.Document?.Changed(Owner.Id); return true; }
+        public bool Rotate(Line axis, double angle)
+        {
+            Owner.RotateBy(Transform.CreateRotationAtPoint(axis.GetEndPoint(1) - axis.GetEndPoint(0), angle, axis.GetEndPoint(0)));
+            Owner.Document?.Changed(Owner.Id);
+            return true;
+        }
     }
 
     public class LocationCurve : Location

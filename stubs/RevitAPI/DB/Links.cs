@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB
     public class RevitLinkInstance : Element
     {
         internal string ModelPath;
-        internal XYZ Offset = XYZ.Zero;
+        internal Transform Placement = Transform.Identity;
         Document _linked;
         public Document GetLinkDocument()
         {
@@ -18,7 +18,7 @@ namespace Autodesk.Revit.DB
             }
             return _linked;
         }
-        public Transform GetTotalTransform() => Transform.CreateTranslation(Offset);
+        public Transform GetTotalTransform() => Placement;
         public static RevitLinkInstance Create(Document document, ElementId revitLinkTypeId)
         {
             RevitLinkType type = document.GetElement(revitLinkTypeId) as RevitLinkType
@@ -30,7 +30,8 @@ namespace Autodesk.Revit.DB
             document.AddNew(link, "RVT Links");
             return link;
         }
-        internal override void MoveBy(XYZ translation) { base.MoveBy(translation); Offset += translation; }
+        internal override void MoveBy(XYZ translation) { base.MoveBy(translation); Placement = Transform.CreateTranslation(translation).Multiply(Placement); }
+        internal override void RotateBy(Transform rotation) { base.RotateBy(rotation); Placement = rotation.Multiply(Placement); }
     }
 
     public class RevitLinkType : ElementType

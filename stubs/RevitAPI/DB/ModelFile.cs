@@ -36,7 +36,7 @@ namespace Autodesk.Revit.DB
                 RevitLinkInstance link = new RevitLinkInstance
                 {
                     ModelPath = Path.Combine(Path.GetDirectoryName(path), Text(item, "model") ?? ""),
-                    Offset = Point(item, "offset") ?? XYZ.Zero,
+                    Placement = Transform.CreateTranslation(Point(item, "offset") ?? XYZ.Zero),
                 };
                 Identify(link, item, "RVT Links");
                 document.Add(link);

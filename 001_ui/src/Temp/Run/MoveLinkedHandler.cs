@@ -224,6 +224,7 @@ namespace Run
                             if (before_document != null)
                             {
                                 before_document.Close(false);
+                                before_document = null;
                             }
 
 
@@ -410,6 +411,7 @@ namespace Run
                             InputOutput.Log("Closed Successfully " + before_document.Title);
 
                             before_document.Close(false);
+                            before_document = null;
 
                         }
                         progressForm.UpdateStage(0, "✅ Completed");
@@ -546,8 +548,10 @@ namespace Run
                             LinkLoadResult result = RevitLinkType.Create(doc, revitModelPath, options);
 
 
-                            RevitLinkInstance
-                            .Create(doc, result.ElementId).Location.Move(linkedFile.Transform.Origin);
+                            RevitLinkInstance linkInstance = RevitLinkInstance.Create(doc, result.ElementId);
+                            double angle = Math.Atan2(linkedFile.Transform.BasisX.Y, linkedFile.Transform.BasisX.X);
+                            linkInstance.Location.Rotate(Autodesk.Revit.DB.Line.CreateBound(XYZ.Zero, XYZ.BasisZ), angle);
+                            linkInstance.Location.Move(linkedFile.Transform.Origin);
                         }
                         catch (Exception e)
                         {
