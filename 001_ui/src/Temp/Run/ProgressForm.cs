@@ -70,7 +70,7 @@ namespace Run
         public new void Close()
         {
             closeRequested = true;
-            OnFormThread(() => base.Close());
+            if (this.IsHandleCreated) OnFormThread(() => base.Close());
         }
 
         /// <summary>
