@@ -170,7 +170,7 @@ namespace RevitPlugin_Solvivo_rest.UI.Views.Wizard
         /// </summary>
         public WizardStepInfo Clone()
         {
-            return new WizardStepInfo
+            var clone = new WizardStepInfo
             {
                 Id = this.Id,
                 Title = this.Title,
@@ -183,9 +183,12 @@ namespace RevitPlugin_Solvivo_rest.UI.Views.Wizard
                 OnExit = this.OnExit,
                 OnComplete = this.OnComplete,
                 OnSkip = this.OnSkip,
-                CanProceed = this.CanProceed,
                 GetButtonText = this.GetButtonText
             };
+            // The default proceed check is bound to its own step, so the clone keeps its own default
+            if (this.CanProceed?.Target != this)
+                clone.CanProceed = this.CanProceed;
+            return clone;
         }
     }
 }
