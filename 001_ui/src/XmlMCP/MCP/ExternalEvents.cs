@@ -52,7 +52,7 @@ namespace MCP
 
         public void Execute(UIApplication app)
         {
-            Document doc = app.ActiveUIDocument.Document;
+            Document doc = app.ActiveUIDocument?.Document;
             ChatbotRequest request;
 
             lock (_queue)
