@@ -181,7 +181,7 @@ public class HubarocWebSocketManager
             await ConnectWebSocket(sessionManager);
             await SendProjectDataDto(sessionManager);
 
-            await hubarocWebSocketManager.ReceiveProcessCompleteSignal(sessionManager.Ws, sessionManager.WsCts.Token, sessionManager.ProjDataAckTcs, "completed");
+            var receiveTask = hubarocWebSocketManager.ReceiveProcessCompleteSignal(sessionManager.Ws, sessionManager.WsCts.Token, sessionManager.ProjDataAckTcs, "completed");
 
             var timeout = TimeSpan.FromSeconds(30);
 
@@ -192,6 +192,7 @@ public class HubarocWebSocketManager
                 return true;
             }
 
+            sessionManager.WsCts.Cancel();
             return false;
         }
         catch (Exception e)
