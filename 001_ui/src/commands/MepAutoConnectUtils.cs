@@ -429,9 +429,28 @@ namespace Run
                 case Domain.DomainHvac:
                     return Duct.Create(doc, segmentTypeId, level.Id, connector1, connector2);
                 case Domain.DomainCableTrayConduit:
-                    return CableTray.Create(doc, segmentTypeId, connector1.Origin, connector2.Origin, level.Id);
+                    MEPCurve traySegment = doc.GetElement(segmentTypeId) is ConduitType
+                        ? (MEPCurve)Conduit.Create(doc, segmentTypeId, connector1.Origin, connector2.Origin, level.Id)
+                        : CableTray.Create(doc, segmentTypeId, connector1.Origin, connector2.Origin, level.Id);
+                    ConnectEndsToAnchors(traySegment, connector1, connector2);
+                    return traySegment;
                 default:
                     return null;
+            }
+        }
+
+        private static void ConnectEndsToAnchors(MEPCurve segment, Connector anchor1, Connector anchor2)
+        {
+            if (segment == null)
+                return;
+
+            foreach (Connector c in segment.ConnectorManager.Connectors)
+            {
+                if (c.ConnectorType != ConnectorType.End)
+                    continue;
+
+                Connector anchor = c.Origin.DistanceTo(anchor1.Origin) <= c.Origin.DistanceTo(anchor2.Origin) ? anchor1 : anchor2;
+                c.ConnectTo(anchor);
             }
         }
 

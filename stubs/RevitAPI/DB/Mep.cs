@@ -225,5 +225,10 @@ namespace Autodesk.Revit.DB.Electrical
             MEPCurve.Create<CableTray>(document, "Cable Trays", cableTrayTypeId, levelId, startPoint, endPoint);
     }
     public class CableTrayType : MEPCurveType { }
-    public class Conduit : MEPCurve { }
+    public class Conduit : MEPCurve
+    {
+        public static Conduit Create(Document document, ElementId conduitTypeId, XYZ startPoint, XYZ endPoint, ElementId levelId) =>
+            MEPCurve.Create<Conduit>(document, "Conduits", conduitTypeId, levelId, startPoint, endPoint);
+    }
+    public class ConduitType : MEPCurveType { }
 }
