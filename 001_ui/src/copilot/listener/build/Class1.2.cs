@@ -240,9 +240,10 @@ namespace Run
                         if (!GlobalData.Documents.ContainsKey(currentCode))
                         {
                             InputOutput.Log($"Document not found for {currentCode}");
+                            continue;
                         }
 
-                        foreach (string connectedCode in GetConnectedElements(GlobalData.Documents[currentCode], GlobalData.Documents[currentCode].GetElement(currentCode)).Split(';'))
+                        foreach (string connectedCode in GetConnectedElements(GlobalData.Documents[currentCode], GlobalData.Documents[currentCode].GetElement(currentCode)).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                         {
                             toProcess.Enqueue(connectedCode);
                         }
