@@ -472,21 +472,6 @@ namespace RevitPlugin.features
                                     }
                                 }
 
-                                // If queue is empty but there are remaining elements, start a new component
-                                // Pick next element by Z-coordinate order (from sortedElements)
-                                if (bfsQueue.Count == 0 && visitedElements.Count < totalElements)
-                                {
-                                    string unvisitedElement = sortedElements
-                                        .FirstOrDefault(id => !visitedElements.Contains(id));
-                                    if (unvisitedElement != null)
-                                    {
-                                        bfsQueue.Enqueue(unvisitedElement);
-                                        visitedElements.Add(unvisitedElement);
-
-                                        InputOutput.Log($"Producer: Starting new BFS component at Z={GlobalData.Coordinates[unvisitedElement]["MinZ"]:F2}");
-                                    }
-                                }
-
                                 // Progress update every 500 elements
                                 if (processedElements % 500 == 0)
                                 {
@@ -496,6 +481,21 @@ namespace RevitPlugin.features
                                         progressCallback("Simulating element geometry...", newProgress);
                                     }
                                 }
+                            }
+                        }
+
+                        // If queue is empty but there are remaining elements, start a new component
+                        // Pick next element by Z-coordinate order (from sortedElements)
+                        if (bfsQueue.Count == 0 && visitedElements.Count < totalElements)
+                        {
+                            string unvisitedElement = sortedElements
+                                .FirstOrDefault(id => !visitedElements.Contains(id));
+                            if (unvisitedElement != null)
+                            {
+                                bfsQueue.Enqueue(unvisitedElement);
+                                visitedElements.Add(unvisitedElement);
+
+                                InputOutput.Log($"Producer: Starting new BFS component at Z={GlobalData.Coordinates[unvisitedElement]["MinZ"]:F2}");
                             }
                         }
                     }
@@ -514,12 +514,12 @@ namespace RevitPlugin.features
             }
             catch (Exception ex) when (!(ex is OperationCanceledException))
             {
-                extractionContext.CompleteAdding();
+                extractionContext.TryCompleteAdding();
                 InputOutput.Log("Error populating Cymevio extraction context: " + ex.Message + "\n" + ex.StackTrace);
             }
             catch (OperationCanceledException)
             {
-                extractionContext.CompleteAdding();
+                extractionContext.TryCompleteAdding();
                 InputOutput.Log("User cancelled the operation.");
             }
         }
