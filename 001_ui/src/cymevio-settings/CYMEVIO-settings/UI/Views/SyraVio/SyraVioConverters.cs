@@ -94,7 +94,9 @@ namespace SyraVio.UI.Views.SyraVio
                     return elementContext;
                 }
 
-                DependencyObject? visualParent = System.Windows.Media.VisualTreeHelper.GetParent(current);
+                DependencyObject? visualParent = current is Visual || current is System.Windows.Media.Media3D.Visual3D
+                    ? System.Windows.Media.VisualTreeHelper.GetParent(current)
+                    : null;
                 if (visualParent != null)
                 {
                     current = visualParent;
