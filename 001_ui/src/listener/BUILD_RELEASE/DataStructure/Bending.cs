@@ -185,7 +185,8 @@ public class VerifyClashesSolve
                         !BendExecutors.CheckCorrectFile(item2, this, doc)) continue;
                     var item1cuboid = GetRevitCuboid(item1revitid, doc);
                     var item2cuboid = GetRevitCuboid(item2revitid, doc);
-                    if (!item1cuboid.IntersectsWithZeroTolerance(item2cuboid)) continue;
+                    if (item1cuboid == null || item2cuboid == null ||
+                        !item1cuboid.IntersectsWithZeroTolerance(item2cuboid)) continue;
                     InputOutput.Log("FOUND YOU CHEEKY BASTARD");
                     InputOutput.Log("Original Clash was : " + item70.Item1 + " " + item70.Item2);
                     InputOutput.Log("Clashes not resolved: " + item1 + " " + item2);
