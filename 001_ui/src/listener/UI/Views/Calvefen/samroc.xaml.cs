@@ -272,6 +272,7 @@ namespace RevitPlugin.UI.Views.Samroc
             try
             {
                 HubarocToSendForUpdationDto? data = null;
+                bool pinningWasChanged = false;
 
                 lock (Run.GlobalData.Gate)
                 {
@@ -572,6 +573,7 @@ namespace RevitPlugin.UI.Views.Samroc
                                 HubarocUpdationDto.DeletedUids.Clear();
                                 HubarocUpdationDto.ModifiedUids.Clear();
                                 HubarocUpdationDto.AddedUids.Clear();
+                                pinningWasChanged = RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.LogicalPinning.LoggicalPinningUI.IsLoggicallyPinnedElementIdsChanged;
                                 RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.LogicalPinning.LoggicalPinningUI.IsLoggicallyPinnedElementIdsChanged = false;
                             }
                         }
@@ -613,6 +615,19 @@ namespace RevitPlugin.UI.Views.Samroc
                 {
                     InputOutput.Log("Error during WebSocket send: " + sendEx.Message);
                     InputOutput.Log("Stack trace: " + sendEx.StackTrace);
+
+                    // Put the unsent change sets back so the next synchronization sends them.
+                    lock (HubarocUpdationDto.Gate)
+                    {
+                        foreach (var uid in data.DeletedUids)
+                            HubarocUpdationDto.DeletedUids.Add(uid);
+                        foreach (var uid in data.ModifiedUids)
+                            HubarocUpdationDto.ModifiedUids.Add(uid);
+                        foreach (var uid in data.AddedUids)
+                            HubarocUpdationDto.AddedUids.Add(uid);
+                        if (pinningWasChanged)
+                            RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.LogicalPinning.LoggicalPinningUI.IsLoggicallyPinnedElementIdsChanged = true;
+                    }
                 }
                 finally
                 {
