@@ -43,9 +43,9 @@ namespace RevitPlugin.UI.Views.Samroc.helpers
             "Structural Beam Systems",
             "Structural Columns",
             "Structural Framing",
-            "Ceiling",
-            "Floor",
-            "Wall"
+            "Ceilings",
+            "Floors",
+            "Walls"
         };
 
         public static StatusOption GetStatusForMissingClashSides(bool side1Missing, bool side2Missing)
