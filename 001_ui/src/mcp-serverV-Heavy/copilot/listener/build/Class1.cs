@@ -143,7 +143,7 @@ namespace Run
             var fi = element as FamilyInstance;
             if (fi != null)
             {
-                isoTransform = fi.GetTransform();
+                isoTransform = globalTransform.Multiply(fi.GetTransform());
             }
             else
             {
@@ -261,7 +261,7 @@ namespace Run
                 var conns = connectors.Cast<Connector>().ToArray();
                 var p1 = conns[0].Origin;
                 var p2 = conns[1].Origin;
-                var connDir = (p2 - p1).Normalize();
+                var connDir = globalTransform.OfVector(p2 - p1).Normalize();
 
                 lengthAxisIndex = axes
                     .Select((axis, idx) => new { axis, idx })
@@ -309,7 +309,7 @@ namespace Run
                 else
                 {
                     slopeParameter = element.get_Parameter(BuiltInParameter.RBS_PIPE_SLOPE);
-                    double slope = slopeParameter.AsDouble() * (180 / Math.PI);
+                    double slope = slopeParameter.AsDouble();
                     GlobalData.XYSlopes[element.UniqueId] = slope;
                     if (slope >= minimumSlopeThreshold && slope <= maximumSlopeThreshold)
                     {
