@@ -206,6 +206,7 @@ namespace RevitPlugin.commands.DataExtraction
                             length = length,
                             width = width,
                             height = height,
+                            diameter = GetRoundConnectorDiameter(element),
                             bendRadius = bendRadiusFt.Value * 304.8,
                             connectedElement = GetConnectedElements(element),
                             bbox = new BoundingBox(
@@ -236,7 +237,7 @@ namespace RevitPlugin.commands.DataExtraction
                             width = width,
                             height = height,
                             diameter = GetDoubleParameter(element, BuiltInParameter.RBS_PIPE_OUTER_DIAMETER) is double dOD ? dOD * 304.8 : (double?)null,
-                            thickness = GetDoubleParameter(element, BuiltInParameter.PIPE_INSIDE_DIAMETER) is double tk ? tk * 304.8 : (double?)null,
+                            thickness = GetDoubleParameter(element, BuiltInParameter.RBS_PIPE_OUTER_DIAMETER) is double tkOd && GetDoubleParameter(element, BuiltInParameter.PIPE_INSIDE_DIAMETER) is double tk ? (tkOd - tk) / 2 * 304.8 : (double?)null,
                             bbox = new BoundingBox(
                                 new Run.Vector3((float)boundingBox[0], (float)boundingBox[1], (float)boundingBox[2]),
                                 new Run.Vector3((float)boundingBox[3], (float)boundingBox[4], (float)boundingBox[5])
@@ -271,7 +272,7 @@ namespace RevitPlugin.commands.DataExtraction
                     width = width,
                     height = height,
                     diameter = GetDiameter(element),
-                    thickness = GetDoubleParameter(element, BuiltInParameter.PIPE_INSIDE_DIAMETER) is double thickness ? thickness * 304.8 : (double?)null,
+                    thickness = GetDoubleParameter(element, BuiltInParameter.RBS_PIPE_OUTER_DIAMETER) is double thicknessOd && GetDoubleParameter(element, BuiltInParameter.PIPE_INSIDE_DIAMETER) is double thickness ? (thicknessOd - thickness) / 2 * 304.8 : (double?)null,
                     bbox = new BoundingBox(
                         new Run.Vector3((float)boundingBox[0], (float)boundingBox[1], (float)boundingBox[2]),
                         new Run.Vector3((float)boundingBox[3], (float)boundingBox[4], (float)boundingBox[5])
@@ -382,6 +383,10 @@ namespace RevitPlugin.commands.DataExtraction
             {
                 double? dia = GetDoubleParameter(element, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM);
                 return dia.HasValue ? dia.Value * 304.8 : (double?)null;
+            }
+            else if (category == BuiltInCategory.OST_DuctFitting)
+            {
+                return GetRoundConnectorDiameter(element);
             }
             else if (category == BuiltInCategory.OST_CableTray)
             {
@@ -612,6 +617,9 @@ namespace RevitPlugin.commands.DataExtraction
                 case BuiltInCategory.OST_PipeCurves:
                     return Shape.Cylinder;
 
+                case BuiltInCategory.OST_DuctFitting:
+                    return GetConnectorProfileType(element) == ConnectorProfileType.Round ? Shape.Cylinder : Shape.Rectangular;
+
                 case BuiltInCategory.OST_DuctCurves:
                     var profileType = GetConnectorProfileType(element);
                     switch (profileType)
@@ -690,6 +698,21 @@ namespace RevitPlugin.commands.DataExtraction
             return System.Numerics.Quaternion.Identity;
         }
 
+
+        private static double? GetRoundConnectorDiameter(Element element)
+        {
+            ConnectorManager cm = element is MEPCurve mc ? mc.ConnectorManager : (element as FamilyInstance)?.MEPModel?.ConnectorManager;
+            if (cm == null)
+                return null;
+
+            foreach (Connector c in cm.Connectors)
+            {
+                if (c != null && c.Shape == ConnectorProfileType.Round)
+                    return c.Radius * 2 * 304.8;
+            }
+
+            return null;
+        }
 
         public static double? GetDoubleParameter(Element element, BuiltInParameter parameter)
         {
