@@ -530,6 +530,7 @@ namespace RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.LogicalPinnin
             {
                 _visiblePinnedElements.Add(row);
             }
+            OnPropertyChanged(nameof(FilteredPinnedText));
         }
 
         private void RefreshCounts(int newlyAddedCount)
