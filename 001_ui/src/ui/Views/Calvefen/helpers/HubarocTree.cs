@@ -65,7 +65,7 @@ namespace RevitPlugin.UI.Views.Samroc.helpers
                 if (Children.TryGetValue(ele, out SortedSet<string> count))
                 {
                     Run.InputOutput.Log($"{count.Count}");
-                    return count.Count >= 2;
+                    return count.Count > 0;
                 }
                 return false;
             }
@@ -229,7 +229,7 @@ namespace RevitPlugin.UI.Views.Samroc.helpers
                             Run.InputOutput.Log("Element is null");
                             if (IsNodeRooted(ele))
                             {
-                                activeRoots.Add(ele);
+                                inactiveRoots.Add(ele);
                             }
                             else
                             {
@@ -245,6 +245,10 @@ namespace RevitPlugin.UI.Views.Samroc.helpers
                             {
                                 string nextNode = Parent[ele];
                                 queue.Enqueue((nextNode, true));
+                            }
+                            else
+                            {
+                                activeRoots.Add(ele);
                             }
                         }
                     }
