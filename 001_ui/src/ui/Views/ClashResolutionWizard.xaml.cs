@@ -520,8 +520,8 @@ namespace RevitPlugin_Solvivo_rest.UI.Views
                 .Where(resolvedElement => resolvedElement?.Element != null)
                 .ToList();
 
-            group.ElementUniqueIds = resolvedElements
-                .Select(resolvedElement => resolvedElement.Element.UniqueId)
+            group.ElementUniqueIds = (group.ElementUniqueIds ?? new List<string>())
+                .Where(uniqueId => !string.IsNullOrWhiteSpace(uniqueId))
                 .Distinct()
                 .ToList();
 
