@@ -659,7 +659,10 @@ namespace RevitPlugin_Solvivo_rest.UI.Views.Wizard
                 firstStep.CardElement.Opacity = 1.0;
 
             if (firstStep.ContentElement != null)
+            {
+                firstStep.ContentElement.Opacity = 1;
                 firstStep.ContentElement.Visibility = Visibility.Visible;
+            }
 
             if (firstStep.ExpandIconElement != null)
                 firstStep.ExpandIconElement.Text = "▼";
