@@ -168,7 +168,8 @@ namespace BelmeBex
                     _event.Raise();
                     result = await Task.WhenAny(job.Done.Task,
                         Task.Delay(TimeSpan.FromMinutes(10))) == (Task)job.Done.Task
-                        ? job.Done.Task.Result
+                        || Interlocked.Exchange(ref job.Claimed, 1) != 0
+                        ? await job.Done.Task
                         : Error("Revit did not run the request within 10 minutes. Close any open dialog in Revit and try again.");
                 }
             }
@@ -223,6 +224,7 @@ namespace BelmeBex
         {
             public readonly string Body;
             public readonly Func<UIApplication, Dictionary<string, object>> Work;
+            public int Claimed;
             public readonly TaskCompletionSource<Dictionary<string, object>> Done =
                 new TaskCompletionSource<Dictionary<string, object>>(TaskCreationOptions.RunContinuationsAsynchronously);
             public ApplyJob(string body) { Body = body; }
@@ -240,6 +242,7 @@ namespace BelmeBex
             {
                 while (Jobs.TryDequeue(out ApplyJob job))
                 {
+                    if (Interlocked.Exchange(ref job.Claimed, 1) != 0) continue;
                     try
                     {
                         if (job.Work != null)
