@@ -392,7 +392,7 @@ namespace RevitPlugin.UI.Views.Samroc
                                 * 5)If it comes in the Orientation
                                 */
                                 Run.GlobalData.Orientation[element.UniqueId] =
-                                    Run.Command.GetOrientation(element, Run.GlobalData.RotateTransform);
+                                    Run.Command.GetOrientation(element, Run.GlobalData.RotateTransform ?? Transform.Identity);
 
                                 /*
                                 * 6)Structural Framing Info
@@ -439,7 +439,7 @@ namespace RevitPlugin.UI.Views.Samroc
                                                 ? Run.GlobalData.Instances[element.Document]
                                                 : Transform.Identity;
 
-                                var transformation = Run.GlobalData.RotateTransform.Multiply(transform);
+                                var transformation = (Run.GlobalData.RotateTransform ?? Transform.Identity).Multiply(transform);
                                 var obb = Run.Command.CreateOBBFromElement(element,doc.ActiveView, transformation, boundingBoxHierachy);
                                 if (obb!=null)
                                 {
