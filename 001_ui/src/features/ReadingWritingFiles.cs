@@ -41,8 +41,8 @@ namespace RevitPlugin.features
                         {
                             try
                             {
-                                int a = int.Parse(fields[1]);
-                                int b = int.Parse(fields[2]);
+                                long a = long.Parse(fields[1]);
+                                long b = long.Parse(fields[2]);
 
                                 pipeIDs.Add((a, b));
                             }

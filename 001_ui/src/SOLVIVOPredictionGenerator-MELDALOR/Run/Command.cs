@@ -347,8 +347,8 @@ namespace Run
                         }
 
                         // We skip values[0] since it's just the row number.
-                        if (!int.TryParse(values[1].Trim(), out int elementId1) ||
-                            !int.TryParse(values[2].Trim(), out int elementId2))
+                        if (!long.TryParse(values[1].Trim(), out long elementId1) ||
+                            !long.TryParse(values[2].Trim(), out long elementId2))
                         {
                             System.Windows.Forms.MessageBox.Show(
                                 $"Some fields are not correctly formatted at line {lineNumber}. Please check Id1/Id2 values.",
