@@ -793,7 +793,9 @@ namespace SyraVio.UI.Views.SyraVio
                 if (current is T typed)
                     return typed;
 
-                DependencyObject parent = VisualTreeHelper.GetParent(current);
+                DependencyObject parent = current is Visual || current is System.Windows.Media.Media3D.Visual3D
+                    ? VisualTreeHelper.GetParent(current)
+                    : null;
                 if (parent != null)
                 {
                     current = parent;

@@ -258,7 +258,9 @@ namespace SyraVio.UI.Views.SyraVio
             DependencyObject current = start;
             while (current != null)
             {
-                DependencyObject parent = VisualTreeHelper.GetParent(current);
+                DependencyObject parent = current is Visual || current is System.Windows.Media.Media3D.Visual3D
+                    ? VisualTreeHelper.GetParent(current)
+                    : null;
                 if (parent is System.Windows.Controls.ScrollViewer visualScrollViewer)
                     return visualScrollViewer;
 
