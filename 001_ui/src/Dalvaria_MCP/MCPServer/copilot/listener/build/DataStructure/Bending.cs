@@ -298,6 +298,7 @@ public static class BendExecutors
                     var revit_id = debug.GetRevitId(vid);
                     InputOutput.Log("Revit ID: " + revit_id);
                     var cuboid = debug.GetRevitCuboid(revit_id, doc);
+                    if (cuboid == null) continue;
                     var cp = RotateTransformCutPoint(cutPoint, InverseRotateTransform);
 
                     InputOutput.Log($"Cuboid: {cuboid.MinX} {cuboid.MinY} {cuboid.MinZ} {cuboid.MaxX} {cuboid.MaxY} {cuboid.MaxZ}");
