@@ -1,6 +1,9 @@
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using Cymevio.Core.Api;
 using Cymevio.Core.Detection;
+using Cymevio.Core.Geometry;
 using Xunit;
 
 namespace Solvivo.Tests.Cymevio
@@ -60,6 +63,29 @@ namespace Solvivo.Tests.Cymevio
 
             engine.ElementDeleted(new List<string> { "B" });
             Assert.Empty(Clashes(engine));
+        }
+
+        [Fact]
+        public void Clash_info_puts_each_element_on_the_side_its_validator_picks()
+        {
+            var info = NewEngine(A(), B(50)).CymevioClashInfoList(0, id => id == "B", id => id == "A");
+
+            Assert.Equal(("B", "A"), (info.Single().Element1Uid, info.Single().Element2Uid));
+        }
+
+        [Fact]
+        public void A_triangle_is_contained_only_when_no_vertex_lies_outside_a_face_plane()
+        {
+            bool Contained(Triangle triangle)
+            {
+                bool clashing = false, contained = false;
+                ClashDetection.SeverityParallel((triangle, new Vec3(0, 0, 0)), A().Faces, new ConcurrentDictionary<Vec3, double>(), 1,
+                    ref clashing, 0.1, ref contained);
+                return contained;
+            }
+
+            Assert.False(Contained(new Triangle(new Vec3(-10, 50, 50), new Vec3(10, 50, 50), new Vec3(0, 60, 50), 1)));
+            Assert.True(Contained(new Triangle(new Vec3(10, 10, 10), new Vec3(20, 10, 10), new Vec3(10, 20, 10), 1)));
         }
     }
 }

@@ -42,5 +42,19 @@ namespace Solvivo.Tests.Cymevio
                 Assert.Equal(expected, generic.Query(query3D).OrderBy(i => i));
             }
         }
+
+        [Fact]
+        public void An_element_removed_and_inserted_again_is_found_only_at_its_new_box()
+        {
+            var tree = new CymevioRTree(4);
+            for (int i = 0; i < 20; i++)
+                tree.Insert(new BoundingBox(i * 10, 0, 0, i * 10 + 5, 5, 5), i.ToString());
+
+            tree.Remove("3");
+            tree.Insert(new BoundingBox(500, 0, 0, 505, 5, 5), "3");
+
+            Assert.Empty(tree.Query(new BoundingBox(30, 0, 0, 35, 5, 5)));
+            Assert.Equal(new[] { "3" }, tree.Query(new BoundingBox(490, -5, -5, 510, 10, 10)).Select(e => e.Id));
+        }
     }
 }

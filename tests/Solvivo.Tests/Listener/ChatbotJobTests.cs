@@ -104,6 +104,13 @@ public class ChatbotJobTests
     }
 
     [Fact]
+    public void With_no_model_open_a_request_is_answered_with_an_error()
+    {
+        using HostRun run = new HostRun(openModel: false);
+        Assert.Equal(500, Chat("GetData").Status);
+    }
+
+    [Fact]
     public void A_request_from_a_browser_is_refused()
     {
         using HostRun run = new HostRun();

@@ -40,6 +40,11 @@ public class BendTests
         Assert.Equal(new[] { 7620.0, 12192.0 }, new[] { "MinX", "MaxX" }.Select(k => System.Math.Round((double)system["Elements"]["svc-pipe-1001_2"][k], 3)));
         Assert.Equal(4, saved["RotateTransform"].Count());
         Assert.Equal("X", (string)saved["Orientation"]["svc-pipe-1001"]);
+        // before a project rotation is read, the plan is saved with none
+        GlobalData.RotateTransform = null;
+        GlobalData.dataforAutomaticBendingImplementation = null;
+        Command.SaveSystemBendDict(new List<BendingSystem> { Plan(30480) }, "Host");
+        Assert.Equal(4, JObject.Parse(GlobalData.dataforAutomaticBendingImplementation)["RotateTransform"].Count());
     }
 
     [Fact]

@@ -92,6 +92,25 @@ public class MoveTests
         RevitLinkInstance relinked = new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>().Single();
         Assert.Equal(100.0, relinked.GetTotalTransform().Origin.X);
         Assert.Equal(linked.PathName, relinked.GetLinkDocument().PathName);
+        // a link placed with a turn is linked again turned
+        Transform turned = Transform.CreateTranslation(new XYZ(100, 0, 0)).Multiply(Transform.CreateRotation(XYZ.BasisZ, System.Math.PI / 2));
+        handler.AddRevitLink(doc, new List<LinkedFile> { new LinkedFile { filePath = link.filePath, Transform = turned } });
+        Transform placed = new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>().Last().GetTotalTransform();
+        Assert.True(placed.BasisX.IsAlmostEqualTo(XYZ.BasisY) && placed.Origin.IsAlmostEqualTo(new XYZ(100, 0, 0)));
+    }
+
+    [Fact]
+    public void Extraction_keeps_a_pipe_slope_as_its_ratio_and_lists_the_pipe_as_sloped()
+    {
+        using Written written = new Written();
+        Document doc = Open("host.json");
+        RevitLinkInstance link = new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>().First();
+        link.GetLinkDocument().GetElement("svc-pipe-1001").LookupParameter("Slope").Set(0.01);
+
+        Extract(doc);
+
+        Assert.Equal(0.01, GlobalData.XYSlopes["svc-pipe-1001"], 9);
+        Assert.Contains("svc-pipe-1001", GlobalData.slopedPipes);
     }
 
     [Fact]

@@ -55,6 +55,19 @@ namespace Solvivo.Tests.Samroc
         }
 
         [Fact]
+        public void Walls_floors_and_ceilings_of_the_base_model_are_immovable_and_its_ducts_are_not()
+        {
+            OpenPanelRows();
+            foreach (string category in new[] { "Walls", "Floors", "Ceilings" })
+            {
+                GlobalData.Categories["structure"] = category;
+                GlobalData.BaseModelElements.Add("structure");
+                Assert.True(HubarocHelpers.IsImmovable("structure"), category);
+            }
+            Assert.False(HubarocHelpers.IsImmovable("duct"));
+        }
+
+        [Fact]
         public void Rows_skip_pairs_outside_the_base_model_and_hidden_deleted_pairs_and_keep_stored_statuses()
         {
             GlobalData.BaseModelElements.Remove("pipe-c");

@@ -20,12 +20,12 @@ public sealed class HostRun : IDisposable
     readonly Thread _api;
     static readonly HttpClient Client = new HttpClient();
 
-    public HostRun()
+    public HostRun(bool openModel = true)
     {
         // Same configuration and framework folders as this test build
         string output = Path.GetRelativePath(Path.Combine(Root, "tests", "Solvivo.Tests"), AppContext.BaseDirectory);
         Host.LoadAddIns(Path.Combine(Root, "002_WelneLia", "src", "Copilot_Connector_Revit", "WelneLia", output));
-        Host.Open(Path.Combine(Root, "stubs", "models", "sample.json"));
+        if (openModel) Host.Open(Path.Combine(Root, "stubs", "models", "sample.json"));
         _api = new Thread(() => Host.Pump(_stop.Token));
         _api.Start();
     }
