@@ -347,8 +347,8 @@ namespace Run
                         }
 
                         // We skip values[0] since it's just the row number.
-                        if (!int.TryParse(values[1].Trim(), out int elementId1) ||
-                            !int.TryParse(values[2].Trim(), out int elementId2))
+                        if (!long.TryParse(values[1].Trim(), out long elementId1) ||
+                            !long.TryParse(values[2].Trim(), out long elementId2))
                         {
                             System.Windows.Forms.MessageBox.Show(
                                 $"Some fields are not correctly formatted at line {lineNumber}. Please check Id1/Id2 values.",
@@ -432,8 +432,12 @@ namespace Run
 
             submitButton.Click += (sender, e) =>
             {
-                result = int.Parse(branching.Text);
-                result1 = int.Parse(maxClashes.Text);
+                if (!int.TryParse(branching.Text, out int parsedBranching) || !int.TryParse(maxClashes.Text, out int parsedMaxClashes))
+                {
+                    return;
+                }
+                result = parsedBranching;
+                result1 = parsedMaxClashes;
                 IsSubmitted = true;
                 inputForm.Close(); // Close the form after submission
             };
