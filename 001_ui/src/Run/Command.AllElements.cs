@@ -345,7 +345,7 @@ namespace Run
                     }
 
                     double meanFilteredMode = (totalCount > 0)
-                            ? (double)maxCount / (double)totalCount
+                            ? maxCount / (double)totalCount
                             : 1.0;
 
                     finalAngle = meanFilteredMode >= 0.6 ? selectedAngle: meanTheta;
@@ -527,7 +527,7 @@ namespace Run
                 }
 
                 double meanFilteredMode = (totalCount > 0)
-                        ? (double)maxCount / (double)totalCount
+                        ? maxCount / (double)totalCount
                         : 1.0;
 
                 finalAngle = meanFilteredMode >= 0.6 ? selectedAngle : meanTheta;

@@ -114,7 +114,7 @@ namespace Run
 
                     Dictionary<string, double> currentWall = new Dictionary<string, double>
                     {
-                        { "Id", (double)ElementIdHelper.GetIdValue(element.Id) },
+                        { "Id", ElementIdHelper.GetIdValue(element.Id) },
                         { "MinX", BBox[0] },
                         { "MinY", BBox[1] },
                         { "MinZ", BBox[2] },

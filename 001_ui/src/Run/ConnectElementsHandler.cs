@@ -366,13 +366,13 @@ namespace Run;
         IList<Connector> allConnectors2 = new List<Connector> ();
         if (duct1 is MEPCurve mepCurve)
         {
-            allConnectors1 = (IList<Connector>)MepConnectorUtils.GetPhysicalConnectors(mepCurve);
+            allConnectors1 = MepConnectorUtils.GetPhysicalConnectors(mepCurve);
            
         }
 
         if(duct2 is MEPCurve mepCurve1)
         {
-            allConnectors2 = (IList<Connector>)MepConnectorUtils.GetPhysicalConnectors(mepCurve1);
+            allConnectors2 = MepConnectorUtils.GetPhysicalConnectors(mepCurve1);
         }
 
         else
@@ -445,13 +445,13 @@ namespace Run;
         IList<Connector> allConnectors2 = new List<Connector> ();
         if (duct1 is MEPCurve mepCurve)
         {
-            allConnectors1 = (IList<Connector>)MepConnectorUtils.GetPhysicalConnectors(mepCurve);
+            allConnectors1 = MepConnectorUtils.GetPhysicalConnectors(mepCurve);
            
         }
 
         if(duct2 is MEPCurve mepCurve1)
         {
-            allConnectors2 = (IList<Connector>)MepConnectorUtils.GetPhysicalConnectors(mepCurve1);
+            allConnectors2 = MepConnectorUtils.GetPhysicalConnectors(mepCurve1);
         }
 
         else

@@ -40,9 +40,9 @@ namespace Run {
 
         public DeletedElementsDiagnosis()
         {
-            _zoomEvent = ExternalEvent.Create((IExternalEventHandler)_zoomHandler);
-            _2dviewEvent = ExternalEvent.Create((IExternalEventHandler)_open2DView);
-            _connectexternalEvent = ExternalEvent.Create((IExternalEventHandler)_connectelementshandler);
+            _zoomEvent = ExternalEvent.Create(_zoomHandler);
+            _2dviewEvent = ExternalEvent.Create(_open2DView);
+            _connectexternalEvent = ExternalEvent.Create(_connectelementshandler);
         }
         public bool IsCommandAvailable(UIApplication uiApp, CategorySet selectedCategories){
 

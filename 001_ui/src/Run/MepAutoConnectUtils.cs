@@ -430,7 +430,7 @@ namespace Run
                     return Duct.Create(doc, segmentTypeId, level.Id, connector1, connector2);
                 case Domain.DomainCableTrayConduit:
                     MEPCurve traySegment = doc.GetElement(segmentTypeId) is ConduitType
-                        ? (MEPCurve)Conduit.Create(doc, segmentTypeId, connector1.Origin, connector2.Origin, level.Id)
+                        ? Conduit.Create(doc, segmentTypeId, connector1.Origin, connector2.Origin, level.Id)
                         : CableTray.Create(doc, segmentTypeId, connector1.Origin, connector2.Origin, level.Id);
                     ConnectEndsToAnchors(traySegment, connector1, connector2);
                     return traySegment;

@@ -375,7 +375,7 @@ namespace Run
             };
             if (xMinCandidates.Count() > 0)
             {
-                xMinCandidates = xMinCandidates.Where<Cuboid>((Func<Cuboid, bool>)(e => e.MaxX < coordinates["MinX"] + 20.0 && e.Intersects(XMinproxCuboid))).ToList<Cuboid>();
+                xMinCandidates = xMinCandidates.Where<Cuboid>(e => e.MaxX < coordinates["MinX"] + 20.0 && e.Intersects(XMinproxCuboid)).ToList<Cuboid>();
                 if (xMinCandidates.Count() > 0)
                 {
                     Cuboid cuboid = xMinCandidates[0];
@@ -396,7 +396,7 @@ namespace Run
             }
             if (yMinCandidates.Count() > 0)
             {
-                yMinCandidates = yMinCandidates.Where<Cuboid>((Func<Cuboid, bool>)(e => e.MaxY < coordinates["MinY"] + 20.0 && e.Intersects(YMinproxCuboid))).ToList<Cuboid>();
+                yMinCandidates = yMinCandidates.Where<Cuboid>(e => e.MaxY < coordinates["MinY"] + 20.0 && e.Intersects(YMinproxCuboid)).ToList<Cuboid>();
                 if (yMinCandidates.Count() > 0)
                 {
                     Cuboid cuboid = yMinCandidates[0];
@@ -417,7 +417,7 @@ namespace Run
             }
             if (zMinCandidates.Count() > 0)
             {
-                zMinCandidates = zMinCandidates.Where<Cuboid>((Func<Cuboid, bool>)(e => e.MaxZ < coordinates["MinZ"] + 20.0 && e.Intersects(ZMinproxCuboid))).ToList<Cuboid>();
+                zMinCandidates = zMinCandidates.Where<Cuboid>(e => e.MaxZ < coordinates["MinZ"] + 20.0 && e.Intersects(ZMinproxCuboid)).ToList<Cuboid>();
                 if (zMinCandidates.Count() > 0)
                 {
                     Cuboid cuboid = zMinCandidates[0];
@@ -438,7 +438,7 @@ namespace Run
             }
             if (xMaxCandidates.Count() > 0)
             {
-                xMaxCandidates = xMaxCandidates.Where<Cuboid>((Func<Cuboid, bool>)(e => e.MinX > coordinates["MaxX"] - 20.0 && e.Intersects(XMaxproxCuboid))).ToList<Cuboid>();
+                xMaxCandidates = xMaxCandidates.Where<Cuboid>(e => e.MinX > coordinates["MaxX"] - 20.0 && e.Intersects(XMaxproxCuboid)).ToList<Cuboid>();
                 if (xMaxCandidates.Count() > 0)
                 {
                     Cuboid cuboid = xMaxCandidates[0];
@@ -459,7 +459,7 @@ namespace Run
             }
             if (yMaxCandidates.Count() > 0)
             {
-                yMaxCandidates = yMaxCandidates.Where<Cuboid>((Func<Cuboid, bool>)(e => e.MinY > coordinates["MaxY"] - 20.0 && e.Intersects(YMaxproxCuboid))).ToList<Cuboid>();
+                yMaxCandidates = yMaxCandidates.Where<Cuboid>(e => e.MinY > coordinates["MaxY"] - 20.0 && e.Intersects(YMaxproxCuboid)).ToList<Cuboid>();
                 if (yMaxCandidates.Count() > 0)
                 {
                     Cuboid cuboid = yMaxCandidates[0];
@@ -480,7 +480,7 @@ namespace Run
             }
             if (zMaxCandidates.Count() > 0)
             {
-                zMaxCandidates = zMaxCandidates.Where<Cuboid>((Func<Cuboid, bool>)(e => e.MinZ > coordinates["MaxZ"] - 20.0 && e.Intersects(ZMaxproxCuboid))).ToList<Cuboid>();
+                zMaxCandidates = zMaxCandidates.Where<Cuboid>(e => e.MinZ > coordinates["MaxZ"] - 20.0 && e.Intersects(ZMaxproxCuboid)).ToList<Cuboid>();
                 if (zMaxCandidates.Count() > 0)
                 {
                     Cuboid cuboid = zMaxCandidates[0];

@@ -477,7 +477,7 @@ namespace RevitPlugin.features
                                 {
                                     if (progressCallback != null)
                                     {
-                                        int newProgress = (int)(progressStart + (progressEnd - progressStart) * ((double)processedElements / (double)totalElements));
+                                        int newProgress = (int)(progressStart + (progressEnd - progressStart) * (processedElements / (double)totalElements));
                                         progressCallback("Simulating element geometry...", newProgress);
                                     }
                                 }

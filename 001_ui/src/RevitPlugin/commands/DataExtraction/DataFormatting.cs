@@ -15,7 +15,7 @@ public static class DataFormatting
     public static OBBSerializable ConversionToObb(ExportModelElements ele)
     {
         OBBSerializable obb = new OBBSerializable{ 
-            Center = new List<double>{ (double)ele.center.X, (double)ele.center.Y, (double)ele.center.Z },
+            Center = new List<double>{ ele.center.X, ele.center.Y, ele.center.Z },
             HalfLengths = new List<double>{ ele.length/2, ele.width/2, ele.height/2 }
         };
         

@@ -236,8 +236,8 @@ namespace RevitPlugin.commands.DataExtraction
                             length = length,
                             width = width,
                             height = height,
-                            diameter = GetDoubleParameter(element, BuiltInParameter.RBS_PIPE_OUTER_DIAMETER) is double dOD ? dOD * 304.8 : (double?)null,
-                            thickness = GetDoubleParameter(element, BuiltInParameter.RBS_PIPE_OUTER_DIAMETER) is double tkOd && GetDoubleParameter(element, BuiltInParameter.PIPE_INSIDE_DIAMETER) is double tk ? (tkOd - tk) / 2 * 304.8 : (double?)null,
+                            diameter = GetDoubleParameter(element, BuiltInParameter.RBS_PIPE_OUTER_DIAMETER) is double dOD ? dOD * 304.8 : null,
+                            thickness = GetDoubleParameter(element, BuiltInParameter.RBS_PIPE_OUTER_DIAMETER) is double tkOd && GetDoubleParameter(element, BuiltInParameter.PIPE_INSIDE_DIAMETER) is double tk ? (tkOd - tk) / 2 * 304.8 : null,
                             bbox = new BoundingBox(
                                 new Run.Vector3((float)boundingBox[0], (float)boundingBox[1], (float)boundingBox[2]),
                                 new Run.Vector3((float)boundingBox[3], (float)boundingBox[4], (float)boundingBox[5])
@@ -272,12 +272,12 @@ namespace RevitPlugin.commands.DataExtraction
                     width = width,
                     height = height,
                     diameter = GetDiameter(element),
-                    thickness = GetDoubleParameter(element, BuiltInParameter.RBS_PIPE_OUTER_DIAMETER) is double thicknessOd && GetDoubleParameter(element, BuiltInParameter.PIPE_INSIDE_DIAMETER) is double thickness ? (thicknessOd - thickness) / 2 * 304.8 : (double?)null,
+                    thickness = GetDoubleParameter(element, BuiltInParameter.RBS_PIPE_OUTER_DIAMETER) is double thicknessOd && GetDoubleParameter(element, BuiltInParameter.PIPE_INSIDE_DIAMETER) is double thickness ? (thicknessOd - thickness) / 2 * 304.8 : null,
                     bbox = new BoundingBox(
                         new Run.Vector3((float)boundingBox[0], (float)boundingBox[1], (float)boundingBox[2]),
                         new Run.Vector3((float)boundingBox[3], (float)boundingBox[4], (float)boundingBox[5])
                     ),
-                    bendRadius = FittingHelper.ExtractElbowFittingRadius(element) is double r ? r * 304.8 : (double?)null,
+                    bendRadius = FittingHelper.ExtractElbowFittingRadius(element) is double r ? r * 304.8 : null,
                     start = start,
                     end = end,
                     connectedElement = GetConnectedElements(element)
@@ -377,12 +377,12 @@ namespace RevitPlugin.commands.DataExtraction
             if (category == BuiltInCategory.OST_PipeCurves)
             {
                 double? dia = GetDoubleParameter(element, BuiltInParameter.RBS_PIPE_OUTER_DIAMETER);
-                return dia.HasValue ? dia.Value * 304.8 : (double?)null;
+                return dia.HasValue ? dia.Value * 304.8 : null;
             }
             else if (category == BuiltInCategory.OST_DuctCurves)
             {
                 double? dia = GetDoubleParameter(element, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM);
-                return dia.HasValue ? dia.Value * 304.8 : (double?)null;
+                return dia.HasValue ? dia.Value * 304.8 : null;
             }
             else if (category == BuiltInCategory.OST_DuctFitting)
             {
@@ -391,7 +391,7 @@ namespace RevitPlugin.commands.DataExtraction
             else if (category == BuiltInCategory.OST_CableTray)
             {
                 double? dia = GetDoubleParameter(element, BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM);
-                return dia.HasValue ? dia.Value * 304.8 : (double?)null;
+                return dia.HasValue ? dia.Value * 304.8 : null;
             }
             else
             {

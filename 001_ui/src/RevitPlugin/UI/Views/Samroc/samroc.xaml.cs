@@ -702,49 +702,49 @@ namespace RevitPlugin.UI.Views.Samroc
                 if (onTop && onLeft)
                 {
                     handled = true;
-                    return (IntPtr)HTTOPLEFT;
+                    return HTTOPLEFT;
                 }
 
                 if (onTop && onRight)
                 {
                     handled = true;
-                    return (IntPtr)HTTOPRIGHT;
+                    return HTTOPRIGHT;
                 }
 
                 if (onBottom && onLeft)
                 {
                     handled = true;
-                    return (IntPtr)HTBOTTOMLEFT;
+                    return HTBOTTOMLEFT;
                 }
 
                 if (onBottom && onRight)
                 {
                     handled = true;
-                    return (IntPtr)HTBOTTOMRIGHT;
+                    return HTBOTTOMRIGHT;
                 }
 
                 if (onLeft)
                 {
                     handled = true;
-                    return (IntPtr)HTLEFT;
+                    return HTLEFT;
                 }
 
                 if (onRight)
                 {
                     handled = true;
-                    return (IntPtr)HTRIGHT;
+                    return HTRIGHT;
                 }
 
                 if (onTop)
                 {
                     handled = true;
-                    return (IntPtr)HTTOP;
+                    return HTTOP;
                 }
 
                 if (onBottom)
                 {
                     handled = true;
-                    return (IntPtr)HTBOTTOM;
+                    return HTBOTTOM;
                 }
             }
 

@@ -241,7 +241,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
             
             try
             {
-                CalvefenMainRow row = ((FrameworkElement)(sender as Button)).DataContext as CalvefenMainRow;
+                CalvefenMainRow row = (sender as Button).DataContext as CalvefenMainRow;
 
                 if (row == null)
                 {
