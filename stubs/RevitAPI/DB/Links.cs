@@ -18,7 +18,7 @@ namespace Autodesk.Revit.DB
             }
             return _linked;
         }
-        public Transform GetTotalTransform() => Placement;
+        public Transform GetTotalTransform() => Transform.Identity.Multiply(Placement);   // a copy, as Revit hands out
         public static RevitLinkInstance Create(Document document, ElementId revitLinkTypeId)
         {
             RevitLinkType type = document.GetElement(revitLinkTypeId) as RevitLinkType
