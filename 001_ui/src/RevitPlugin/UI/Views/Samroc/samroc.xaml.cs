@@ -619,12 +619,9 @@ namespace RevitPlugin.UI.Views.Samroc
                     // Put the unsent change sets back so the next synchronization sends them.
                     lock (HubarocUpdationDto.Gate)
                     {
-                        foreach (var uid in data.DeletedUids)
-                            HubarocUpdationDto.DeletedUids.Add(uid);
-                        foreach (var uid in data.ModifiedUids)
-                            HubarocUpdationDto.ModifiedUids.Add(uid);
-                        foreach (var uid in data.AddedUids)
-                            HubarocUpdationDto.AddedUids.Add(uid);
+                        HubarocUpdationDto.DeletedUids.UnionWith(data.DeletedUids);
+                        HubarocUpdationDto.ModifiedUids.UnionWith(data.ModifiedUids);
+                        HubarocUpdationDto.AddedUids.UnionWith(data.AddedUids);
                         if (pinningWasChanged)
                             RevitPlugin.UI.Views.Samroc.components.secondaryFeatures.LogicalPinning.LoggicalPinningUI.IsLoggicallyPinnedElementIdsChanged = true;
                     }
