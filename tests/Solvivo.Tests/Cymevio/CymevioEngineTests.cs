@@ -66,9 +66,14 @@ namespace Solvivo.Tests.Cymevio
         }
 
         [Fact]
-        public void Clash_info_puts_each_element_on_the_side_its_validator_picks()
+        public void Clash_list_keeps_to_its_validators_and_clash_info_puts_each_element_on_the_side_its_validator_picks()
         {
-            var info = NewEngine(A(), B(50)).CymevioClashInfoList(0, id => id == "B", id => id == "A");
+            var engine = NewEngine(A(), B(50));
+            Assert.Single(Clashes(engine));
+            Assert.Empty(engine.ClashList(0, id => id == "B", id => id == "B"));
+            Assert.Empty(engine.ClashList("A", 0, _ => true, id => id == "A"));
+
+            var info = engine.CymevioClashInfoList(0, id => id == "B", id => id == "A");
 
             Assert.Equal(("B", "A"), (info.Single().Element1Uid, info.Single().Element2Uid));
         }

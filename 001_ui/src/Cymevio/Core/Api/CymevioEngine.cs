@@ -294,7 +294,8 @@ namespace Cymevio.Core.Api
 					ComputeAllClashes(elementAValidator, elementBValidator);
 					_ctx.isDirty = false; // Reset the dirty flag after computing clashes
 				}
-				return _ctx.ClashMap.Where(kv => kv.Value >= severityMm)
+				return _ctx.ClashMap.Where(kv => kv.Value >= severityMm
+										&& (elementAValidator(kv.Key.Item1) && elementBValidator(kv.Key.Item2) || elementAValidator(kv.Key.Item2) && elementBValidator(kv.Key.Item1)))
 									.Select(kv => kv.Key)
 									.ToList();
 			}
@@ -384,7 +385,7 @@ namespace Cymevio.Core.Api
 			}
 			ComputeClashesForElement(elementId, false, elementBValidator);
 
-			var others = _ctx.ClashMap.Where(kv => kv.Value >= severityMm && (kv.Key.Item1 == elementId || kv.Key.Item2 == elementId)).Select(kv => kv.Key.Item1 == elementId ? kv.Key.Item2 : kv.Key.Item1).ToList();
+			var others = _ctx.ClashMap.Where(kv => kv.Value >= severityMm && (kv.Key.Item1 == elementId || kv.Key.Item2 == elementId)).Select(kv => kv.Key.Item1 == elementId ? kv.Key.Item2 : kv.Key.Item1).Where(elementBValidator).ToList();
 			return others;
 		}
 

@@ -63,6 +63,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
         private bool _eventsSubscribed;
         private bool _windowClosedHooked;
         private HashSet<(string Uid1, string Uid2)>? _firstRunCymevioCanonicalPairs;
+        private bool _cymevioRowsLoaded;
 
         public event EventHandler<ClashRefreshEventArgs>? ClashRefreshRequested;
         public event EventHandler<ClashRefreshCompletedEventArgs>? ClashRefreshCompleted;
@@ -639,7 +640,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
                         });
                     }
 
-                    if (_firstRunCymevioCanonicalPairs == null)
+                    if (_cymevioRowsLoaded && _firstRunCymevioCanonicalPairs == null)
                     {
                         _firstRunCymevioCanonicalPairs = new HashSet<(string Uid1, string Uid2)>(
                             CymevioClashRows?.Where(c => !string.IsNullOrWhiteSpace(c.Element1Uid) && !string.IsNullOrWhiteSpace(c.Element2Uid))
@@ -809,6 +810,7 @@ namespace RevitPlugin.UI.Views.Samroc.components
                         });
                     }
 
+                    _cymevioRowsLoaded = true;
                     InputOutput.Log($"Manual clash refresh UI updated with {rows.Count} clashes");
                 });
 
@@ -1348,10 +1350,13 @@ namespace RevitPlugin.UI.Views.Samroc.components
                     // All pairs from the initial panel load are recorded here as the "algo baseline".
                     if (_firstRunCymevioCanonicalPairs == null)
                     {
-                        _firstRunCymevioCanonicalPairs = new HashSet<(string Uid1, string Uid2)>();
-                        foreach (var row in CymevioClashRows)
+                        if (_cymevioRowsLoaded)
                         {
-                            _firstRunCymevioCanonicalPairs.Add(CanonicalPair(row.Element1Uid, row.Element2Uid));
+                            _firstRunCymevioCanonicalPairs = new HashSet<(string Uid1, string Uid2)>();
+                            foreach (var row in CymevioClashRows)
+                            {
+                                _firstRunCymevioCanonicalPairs.Add(CanonicalPair(row.Element1Uid, row.Element2Uid));
+                            }
                         }
                         InputOutput.Log("ClashDetectionPanel: first-run baseline not yet available. NewClashRows left empty.");
                     }
